@@ -1,0 +1,24 @@
+using System.Windows.Controls;
+using VersionConverter.Common;
+
+namespace QuariVex.DatabaseProviders.Oracle.UI.DbConnectionParameters
+{
+    /// <summary>
+    /// Interaction logic for ParametersView.xaml
+    /// </summary>
+    public partial class ParametersView : UserControl, IView
+    {
+        /// <summary>
+        /// ViewModel is set before InitializeComponent so that XAML bindings to it already find a
+        /// value when the markup loads.
+        /// </summary>
+        public ParametersView(ParametersViewModel viewModel)
+        {
+            ViewModel = viewModel;
+
+            InitializeComponent();
+        }
+
+        public ParametersViewModel ViewModel { get; }
+    }
+}

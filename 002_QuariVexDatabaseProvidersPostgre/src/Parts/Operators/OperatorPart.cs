@@ -1,0 +1,162 @@
+using Npgsql;
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using VersionConverter.Common;
+
+namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
+{
+    /// <summary>
+    /// Import part that clears operators and loads them from the export, creating an administrator
+    /// when none was imported.
+    /// </summary>
+    public class OperatorPart : IImportPart
+    {
+        #region Constructors
+
+        public OperatorPart(IImportContext importContext)
+        {
+            _importContext = importContext;
+        }
+
+        #endregion
+
+        #region Members
+
+        //
+        // Public
+        //
+
+        public IEnumerable<(string Operation, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+        {
+            // Clearing is yielded first so the import starts from an empty operator table apart
+            // from ids of zero or below.
+            yield return ("ClearOperators", ClearOperatorsAsync);
+            yield return ("ImportOperators", ImportOperatorsAsync);
+        }
+
+        //
+        // Private
+        //
+
+        private static readonly PostgresDbEntity OperatorEntity =
+            new PostgresDbEntity("oper", "operator.operators",
+                new PostgresDbEntity.Field("id", "operator_id", NpgsqlTypes.NpgsqlDbType.Integer),
+                new PostgresDbEntity.Field("profileId", "operator_role_id", NpgsqlTypes.NpgsqlDbType.Integer),
+                new PostgresDbEntity.Field("name", NpgsqlTypes.NpgsqlDbType.Varchar),
+                new PostgresDbEntity.Field("password", NpgsqlTypes.NpgsqlDbType.Varchar)
+        );
+
+        private static async Task ClearOperatorsAsync(DbConnection connection, IProgressObserver progress, CancellationToken token)
+        {
+            progress.NotifyProgress("Удаление ранее добавленных операторов");
+
+            // Rows with operator_id zero or below are kept.
+            using (var cmd = new NpgsqlCommand("delete from operator.operators where operator_id > 0", (NpgsqlConnection)connection))
+                await cmd.ExecuteNonQueryAsync(token);
+        }
+
+        private async Task ImportOperatorsAsync(DbConnection connection, IProgressObserver progress, CancellationToken token)
+        {
+            progress.NotifyProgress("Импорт операторов");
+
+            await
+                Task.Run(() =>
+                {
+                    // Stays empty if the file has no newAdminOperatorName element, and the default
+                    // administrator then gets an empty name.
+                    string sAdminOperatorLogin = string.Empty;
+                    bool isAdministratorAdded = false;
+
+                    using (var xr = _importContext.GetEntityReader(ExportEntityType.Operators))
+                    {
+                        while (xr.Read())
+                        {
+                            if (xr.Name.Equals("oper") || xr.Name.Equals("newAdminOperatorName"))
+                            {
+                                var xOperator = XElement.Load(xr.ReadSubtree());
+                                try
+                                {
+                                    // xr.Name is read after ReadSubtree has advanced the reader,
+                                    // so it names the next node rather than the loaded element;
+                                    // xOperator.Name.LocalName is the loaded element's name.
+                                    switch (xr.Name)
+                                    {
+                                        case "oper":
+                                            OperatorEntity.Insert((NpgsqlConnection)connection, xOperator);
+
+                                            // Operator 1 at level 99 counts as the administrator;
+                                            // level is read from the XML but is not one of the
+                                            // mapped columns.
+                                            if (XmlHelper.GetInt(xOperator, "id") == 1 && XmlHelper.GetInt(xOperator, "level") == 99) // новый администратор системы
+                                            {
+                                                // Gives operator 1 role 1 in staff.ut_user_roles.
+                                                using (var cmd2 = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
+                                                    cmd2.ExecuteNonQuery();
+
+                                                isAdministratorAdded = true;
+                                            }
+                                            break;
+                                        case "newAdminOperatorName":
+                                            sAdminOperatorLogin = xOperator.Value;
+                                            break;
+
+                                        default:
+                                            break;
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+
+                                    throw new ImportException(ex, ExportEntityType.Operators.ToString(), xOperator)
+                                    {
+                                        LineNumber = xmlInfo.LineNumber,
+                                        LinePosition = xmlInfo.LinePosition
+                                    };
+                                }
+                            }
+                        }
+                    }
+
+                    // When an administrator came from the file, no default one is inserted.
+                    if (isAdministratorAdded)
+                        return;
+
+                    // The default administrator always has id 1, role 7 and password q, and can
+                    // confirm requests.
+                    const string SetSystemOperatorSql = 
+@"insert into operator.operators
+  (operator_id, operator_role_id, name, password, can_confirm_request)
+values
+  (1, 7, :pOperatorName, 'q', true)";
+                    using (var cmd = new NpgsqlCommand(SetSystemOperatorSql, (NpgsqlConnection)connection))
+                    {
+                        cmd.Parameters.AddWithValue("pOperatorName", NpgsqlTypes.NpgsqlDbType.Varchar, sAdminOperatorLogin);
+                        cmd.ExecuteNonQuery();
+                    }
+
+                    // The default password is reported through progress so the user can change it.
+                    progress.NotifyProgress($"Добавлен новый оператор с привилегиями администратора: логин: {sAdminOperatorLogin}, пароль: q. Необходимо изменить его пароль.");
+                    using (var cmd = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
+                        cmd.ExecuteNonQuery();
+                }, token);
+        }
+
+        const int DefaultAdminOperId = 1;
+
+        /// <summary>
+        /// Assigns role 1 to operator 1; inserting it twice depends on the table's constraints.
+        /// </summary>
+        const string SetAtdProAdminRoleSql = 
+@"insert into staff.ut_user_roles(ut_role_id, operno) values (1, 1)";
+
+        private readonly IImportContext _importContext;
+
+        #endregion
+    }
+}

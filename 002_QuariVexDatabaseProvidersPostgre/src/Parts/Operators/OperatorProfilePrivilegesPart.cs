@@ -1,0 +1,177 @@
+using Npgsql;
+using NpgsqlTypes;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using VersionConverter.Common;
+
+namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
+{
+    /// <summary>
+    /// Import part that writes role privileges for operator profiles and copies device permissions
+    /// and script restrictions from an existing profile to each imported one.
+    /// </summary>
+    public class OperatorProfilePrivilegesPart : IImportPart
+    {
+        #region Constructors
+
+        public OperatorProfilePrivilegesPart(IImportContext importContext)
+        {
+            _importContext = importContext;
+        }
+        #endregion
+
+        #region Members
+
+        //
+        // Public
+        //
+
+        public IEnumerable<(string Operation, Func<System.Data.Common.DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+        {
+            // Operations are yielded in this order; copying permissions relies on the source
+            // profile's rows already being present.
+            yield return ("SetOperatorsProfilesPrivileges", SetOperatorsProfilesPrivilegesAsync);
+            yield return ("SetProfilesByPrivilegesPermissions", SetProfilesByPrivilegesPermissionsAsync);
+        }
+
+        //
+        // Private
+        //
+
+        private async Task SetOperatorsProfilesPrivilegesAsync(System.Data.Common.DbConnection connection, IProgressObserver progress, CancellationToken token)
+        {
+            progress.NotifyProgress("Импорт полномочий профилей операторов");
+
+            await
+                Task.Run(() =>
+                {
+                    using (var xr = _importContext.GetEntityReader(ExportEntityType.ProfilePriv))
+                    {
+                        while (xr.Read())
+                        {
+                            // Every element named profilePrivileges becomes one row in
+                            // operator.role_privileges.
+                            if (xr.Name.Equals("profilePrivileges"))
+                            {
+                                var xProfilePrivileges = XElement.Load(xr.ReadSubtree());
+                                try
+                                {
+                                    // The hasInformLogin value is always overwritten: true only
+                                    // for profile 7, false otherwise, whatever the file holds.
+                                    // Profile 7 is also the role the default administrator is
+                                    // created with.
+                                    xProfilePrivileges.SetAttributeValue("hasInformLogin", XmlHelper.GetInt(xProfilePrivileges, "profileId") == 7); // старые БД не содержат "hasInformLogin"
+
+                                    ProfilePrivilegesDbEntity.Insert((NpgsqlConnection)connection, xProfilePrivileges);
+                                }
+                                catch (Exception ex)
+                                {
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+
+                                    throw new ImportException(ex, ExportEntityType.ProfilePriv.ToString(), xProfilePrivileges)
+                                    {
+                                        LineNumber = xmlInfo.LineNumber,
+                                        LinePosition = xmlInfo.LinePosition
+                                    };
+                                }
+                            }
+                        }
+                    }
+                }, token);
+        }
+
+        /// <summary>
+        /// Maps profilePrivileges attributes to columns of operator.role_privileges; each Field
+        /// pairs an XML name with a column and its type.
+        /// </summary>
+        private readonly static PostgresDbEntity ProfilePrivilegesDbEntity =
+            new PostgresDbEntity("profilePrivileges", "operator.role_privileges",
+                new PostgresDbEntity.Field("profileId", "operator_role_id", NpgsqlDbType.Integer),
+                new PostgresDbEntity.Field("priority", "priority", NpgsqlDbType.Integer),
+
+                new PostgresDbEntity.Field("hasWebLogin", "has_web_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasLocalLogin", "has_local_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasAtdProLogin", "has_atdpro_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasBPersLogin", "has_bpers_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasIksLogin", "has_iks_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasReplB2Login", "has_replb2_login", NpgsqlDbType.Boolean),
+                new PostgresDbEntity.Field("hasInformLogin", "has_inform_login", NpgsqlDbType.Boolean) // old databases wouldn't contain this
+        );
+
+        /// <summary>
+        /// For each exported profile, duplicates the rights of the profile named by
+        /// EXISTEDPROFILEID onto the profile PROFILEID.
+        /// </summary>
+        private async Task SetProfilesByPrivilegesPermissionsAsync(System.Data.Common.DbConnection connection, IProgressObserver progress, CancellationToken token)
+        {
+            progress.NotifyProgress("Добавление прав доступа к устройствам и правил вывода камер по сценариям для профилей операторов, созданных во время подготовки полномочий для профилей операторов");
+
+            await
+                Task.Run(() =>
+                {
+                    // Attribute names here are upper case, unlike the other entities.
+                    using (var xr = _importContext.GetEntityReader(ExportEntityType.OperatorProfiles))
+                        while (xr.Read())
+                            if (xr.Name.Equals("operProfile"))
+                            {
+                                var feOperatorProfile = XElement.Load(xr.ReadSubtree());
+                                try
+                                {
+                                    int profileId = XmlHelper.GetInt(feOperatorProfile, "PROFILEID");
+                                    int existedProfileId = XmlHelper.GetInt(feOperatorProfile, "EXISTEDPROFILEID");
+
+                                    // Copies every device permission of the existing profile; if
+                                    // it has none, nothing is inserted.
+                                    const string SetDevicePermissionsSql = 
+@"insert into operator.device_permissions
+  (device_id, operator_role_id, action_code)
+  select dp.device_id, :pNewProfileId, dp.action_code
+    FROM operator.device_permissions dp
+   WHERE dp.operator_role_id = :pExistedProfileId";
+                                    // Commands are created per profile, since both SQL texts are
+                                    // declared inside the loop.
+                                    using (var cmd = new NpgsqlCommand(SetDevicePermissionsSql, (NpgsqlConnection)connection))
+                                    {
+                                        cmd.Parameters.AddWithValue("pNewProfileId", NpgsqlDbType.Integer, profileId);
+                                        cmd.Parameters.AddWithValue("pExistedProfileId", NpgsqlDbType.Integer, existedProfileId);
+                                        cmd.ExecuteNonQuery();
+                                    }
+
+                                    // Without on conflict, a pair already present for the new
+                                    // profile makes the insert fail and the import stop.
+                                    const string SetRestrictedRolesSql = 
+@"insert into script.restricted_roles
+  (script_device_id, operator_role_id)
+  SELECT rr.script_device_id, :pNewProfileId
+    FROM script.restricted_roles rr
+   WHERE rr.operator_role_id = :pExistedProfileId";
+                                    using (var cmd = new NpgsqlCommand(SetRestrictedRolesSql, (NpgsqlConnection)connection))
+                                    {
+                                        cmd.Parameters.AddWithValue("pNewProfileId", NpgsqlDbType.Integer, profileId);
+                                        cmd.Parameters.AddWithValue("pExistedProfileId", NpgsqlDbType.Integer, existedProfileId);
+                                        cmd.ExecuteNonQuery();
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+
+                                    throw new ImportException(ex, ExportEntityType.OperatorProfiles.ToString(), feOperatorProfile)
+                                    {
+                                        LineNumber = xmlInfo.LineNumber,
+                                        LinePosition = xmlInfo.LinePosition
+                                    };
+                                }
+                            }
+                }, token);
+        }
+
+        private readonly IImportContext _importContext;
+
+        #endregion
+    }
+}

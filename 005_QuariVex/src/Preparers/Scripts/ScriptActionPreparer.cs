@@ -1,0 +1,105 @@
+using QuariVex.Interfaces;
+using QuariVex.Interfaces.Contexts;
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using VersionConverter.Common;
+
+namespace QuariVex.Preparers.Scripts
+{
+    public class ScriptActionPreparer : IImportPreparer
+    {
+        private readonly IImportContext _importContext;
+        private readonly IScriptContext _scriptContext;
+        private readonly IDriverContext _driverContext;
+
+        public ScriptActionPreparer(IImportContext importContext, IScriptContext scriptContext, IDriverContext driverContext)
+        {
+            _importContext = importContext;
+            _scriptContext = scriptContext;
+            _driverContext = driverContext;
+        }
+
+        public IEnumerable<(string OpName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Operation)> GetOperationsHandlers()
+        {
+            yield return ("PrepareScriptsActions", PrepareScriptsActionsAsync);
+        }
+
+        /// <summary>
+        /// Each input action is written once for every script copy made from its scNo, so
+        /// ScriptPreparer must fill ScriptScNoRestrictProfilesSdnMap before this runs.
+        /// </summary>
+        private async Task PrepareScriptsActionsAsync
+            (DbConnection connection, IProgressObserver progress, CancellationToken token)
+        {
+            progress.NotifyProgress("Подготовка действий сценариев");
+            await Task.Run(() =>
+            {
+                using (var scriptActions = _importContext.GetEntityWriter(ExportEntityType.ScriptActions))
+                {
+                    scriptActions.WriteStartDocument();
+                    scriptActions.WriteStartElement("scriptActionList");
+                    using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptActions))
+                    {
+                        while (reader.Read())
+                        {
+                            if (reader.Name.Equals("scriptAction"))
+                            {
+                                var scriptAction = XElement.Load(reader.ReadSubtree());
+                                try
+                                {
+                                    // GetActionCode takes oldSdn by ref and may change it, so it
+                                    // must run first. The new-sdn and driver lookups then use the
+                                    // adjusted device number.
+                                    int oldSdn = scriptAction.GetInt("sdn");
+                                    int devtpid = scriptAction.GetInt("devType");
+                                    int ac = scriptAction.GetInt("actionCode");
+                                    int newac = _driverContext.GetActionCode(devtpid, ref oldSdn, ac);
+                                    int newSdn = _driverContext.GetNewSdnByOldSdn(oldSdn);
+                                    int driverId = _driverContext.GetDriverTypeByOldSdn(oldSdn);
+                                    // A -1 from any of the three lookups drops the action from the
+                                    // output. The action has no counterpart in the new
+                                    // configuration.
+                                    if (newac == -1 || newSdn == -1 || driverId == -1)
+                                        continue;
+
+                                    scriptAction.SetAttributeValue("actionCode", newac);
+                                    scriptAction.SetAttributeValue("sdn", newSdn);
+                                    scriptAction.SetAttributeValue("driverId", driverId);
+                                    int scNo = scriptAction.GetInt("scNo");
+                                    // One XElement is reused for every copy. Only scNo changes
+                                    // between writes, and WriteTo serializes its current state. If
+                                    // no map entry has this old scNo, nothing is written and the
+                                    // action is dropped.
+                                    foreach (int newScNo in _scriptContext.ScriptScNoRestrictProfilesSdnMap
+                                        .Where(x => x.Key.Item1 == scNo).Select(x => x.Value))
+                                    {
+                                        scriptAction.SetAttributeValue("scNo", newScNo);
+                                        scriptAction.WriteTo(scriptActions);
+                                    }
+                                }
+                                catch (Exception e)
+                                {
+                                    var lineInfo = (IXmlLineInfo)reader;
+                                    throw new ImportException(e, ExportEntityType.ScriptActions.ToString(), scriptAction)
+                                    {
+                                        LineNumber = lineInfo.LineNumber,
+                                        LinePosition = lineInfo.LinePosition
+                                    };
+                                }
+                            }
+                        }
+                    }
+                    scriptActions.WriteEndElement();
+                    scriptActions.WriteEndDocument();
+                    scriptActions.Close();
+                }
+            }, token);
+        }
+    }
+}
