@@ -20,6 +20,11 @@ namespace QuariVex.DatabaseProviders.Oracle
         private readonly string _tableName;
         private readonly Dictionary<string, Field> _fieldMap;
 
+        public OracleDbEntity(string entityName, string tableName, params Field[] fields)
+            : this(entityName, tableName, (IEnumerable<Field>)fields)
+        {
+        }
+
         public OracleDbEntity(string entityName, string tableName, IEnumerable<Field> fields)
         {
             _entityName = entityName;

@@ -23,10 +23,12 @@ namespace QuariVex.DatabaseProviders.Oracle
 
             // The view is keyed by the view model's full type name, so the view for a given view
             // model is resolved by that name.
+#if WINDOWS_WPF
             builder
                 .RegisterType<ParametersView>()
                 .Named<IView>(typeof(ParametersViewModel).FullName)
                 .SingleInstance();
+#endif
 
             builder
                 .RegisterType<OracleDbProvider>()

@@ -206,6 +206,11 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
         private readonly string _tableName;
         private readonly Dictionary<string, Field> _fieldMap;
 
+        public PostgresDbEntity(string entityName, string tableName, params Field[] fields)
+            : this(entityName, tableName, (IEnumerable<Field>)fields)
+        {
+        }
+
         public PostgresDbEntity(string entityName, string tableName, IEnumerable<Field> fields)
         {
             _entityName = entityName;

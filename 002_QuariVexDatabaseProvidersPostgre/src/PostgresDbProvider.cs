@@ -131,6 +131,16 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
             }
         }
 
+        /// <summary>The system server: the host with the lowest id, null when there is none.</summary>
+        public async Task<HostInfo> GetSystemServerInfoAsync(DbConnection connection, CancellationToken token)
+        {
+            using (var command = new NpgsqlCommand("select driver_host_id, name from driver.hosts order by driver_host_id limit 1", (NpgsqlConnection) connection))
+            using (var reader = await command.ExecuteReaderAsync(token))
+            {
+                return await reader.ReadAsync(token) ? new HostInfo { SocketId = reader.GetInt32(0), Name = reader.GetString(1) } : null;
+            }
+        }
+
         public async Task<int> GetNextDeviceIdAsync(DbConnection connection, CancellationToken token)
         {
             // nextval consumes the sequence value even if the caller never inserts a row with it.
@@ -157,14 +167,14 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
             }
         }
 
-        public async Task<int?> GetDriverProfileTypeAsync(DbConnection connection, int driverId, CancellationToken token)
+        public async Task<int> GetDriverProfileTypeAsync(DbConnection connection, int driverId, CancellationToken token)
         {
             using (var command = new NpgsqlCommand("select staff_profile_type_id from staff.profile_types where driver_type_id = :pDriverId", (NpgsqlConnection) connection))
             {
                 command.Parameters.AddWithValue("pDriverId", driverId);
                 var result = await command.ExecuteScalarAsync(token);
-                // No matching profile type yields null rather than an exception.
-                return result != null ? Convert.ToInt32(result) : (int?) null;
+                // No matching profile type yields 0 rather than an exception.
+                return result != null ? Convert.ToInt32(result) : 0;
             }
         }
 

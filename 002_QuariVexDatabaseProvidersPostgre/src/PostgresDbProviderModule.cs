@@ -18,7 +18,9 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
             builder.RegisterType<ParametersViewModel>().AsImplementedInterfaces().AsSelf().SingleInstance();
             // The view is keyed by the view model's full type name, so the view is found from the
             // view model type.
+#if WINDOWS_WPF
             builder.RegisterType<ParametersView>().Named<IView>(typeof(ParametersViewModel).FullName).SingleInstance();
+#endif
 
             builder.RegisterType<PostgresDbProvider>().AsImplementedInterfaces().AsSelf().WithAttributeFiltering()
                 .SingleInstance();

@@ -234,7 +234,7 @@ DECLARE
         /// Operation names are the keys the caller uses to pick a step. The handlers all run on the
         /// connection passed in and assume it is an OracleConnection.
         /// </summary>
-        public IEnumerable<(string operation, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("DisableTriggers", DisableTriggersAsync);
             yield return ("EnableTriggers", EnableTriggersAsync);

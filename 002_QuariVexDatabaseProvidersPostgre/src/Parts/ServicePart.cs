@@ -178,7 +178,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts
         /// that looks it up by name. Disabling triggers before loading data and enabling them
         /// afterwards is left to the caller; the order yielded here is not an execution order.
         /// </summary>
-        public IEnumerable<(string name, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)>
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>
             GetOperationsHandlers()
         {
             yield return ("DisableTriggers", DisableTriggersAsync);

@@ -20,7 +20,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Drivers
             _importContext = importContext;
         }
 
-        public IEnumerable<(string key, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)>
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>
             GetOperationsHandlers()
         {
             // The keys are the operation names the caller uses to pick a handler;

@@ -37,8 +37,8 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Drivers
       _importContext = importContext;
     }
 
-    public IEnumerable<(string name,
-      Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)> GetOperationsHandlers()
+    public IEnumerable<(string Name,
+      Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
     {
       // Order matters: ImportHosts sets the socket counter used by FixLocalHost, and pass-return
       // updates target NET rows created here.

@@ -70,7 +70,7 @@ values
         /// <summary>
         /// One operation per part; the name is the key the caller uses to run it.
         /// </summary>
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)>
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>
             GetOperationsHandlers()
         {
             yield return ("ImportMessageProfiles", ImportMessageProfilesAsync);

@@ -55,8 +55,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Drivers
             _importContext = importContext;
         }
 
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task>
-            handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("ImportMessages", ImportRedefinedMessagesAsync);
         }

@@ -26,8 +26,8 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Drivers
       _customAdapters = customAdapters;
     }
 
-    public IEnumerable<(string name,
-      Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)> GetOperationsHandlers()
+    public IEnumerable<(string Name,
+      Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
     {
       yield return ("ImportMigrationChanges", ImportMigrationChangesAsync);
     }

@@ -24,7 +24,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Operators
 
         private readonly IImportContext _importContext;
 
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("SetOperatorsProfilesPrivileges", SetOperatorsProfilesPrivilegesAsync);
             yield return ("SetProfilesByPrivilegesPermissions", SetProfilesByPrivilegesPermissionsAsync);

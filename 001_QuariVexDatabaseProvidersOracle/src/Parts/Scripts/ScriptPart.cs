@@ -31,7 +31,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
         private static int? _scriptDriverDin;
         private static int? _scriptDriverSdn;
 
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)>
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>
             GetOperationsHandlers()
         {
             yield return ("ImportScripts", ImportScriptsAsync);

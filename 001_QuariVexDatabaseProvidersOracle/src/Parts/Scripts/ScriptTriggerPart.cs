@@ -24,7 +24,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
 
         private readonly IImportContext _importContext;
 
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("ImportScriptTriggers", ImportScriptTriggersAsync);
         }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using VersionConverter.Common;
 
@@ -20,5 +21,11 @@ namespace QuariVex.DatabaseProviders.Oracle.UI.DbConnectionParameters
         }
 
         public ParametersViewModel ViewModel { get; }
+
+        // A PasswordBox cannot be bound, so the typed password is handed to the view model here.
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ViewModel.Password = ((PasswordBox)sender).Password;
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Common
         /// Exposes one named operation; the caller supplies the connection, progress sink and
         /// cancellation token.
         /// </summary>
-        public IEnumerable<(string OperationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> OperationHandler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("ImportGlobalParams", ImportGlobalParamsAsync);
         }

@@ -23,7 +23,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
     /// The handlers are yielded in this order. Permissions come before drivers here, so the
     /// caller's execution order decides whether any devices exist when the permissions step runs.
     /// </summary>
-    public IEnumerable<(string, Func<DbConnection, IProgressObserver, CancellationToken, Task> action)>
+    public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>
       GetOperationsHandlers()
     {
       yield return ("SetDevicesPermissions", SetDevicesPermissionsAsync);

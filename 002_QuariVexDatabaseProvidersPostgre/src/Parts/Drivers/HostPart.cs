@@ -24,8 +24,8 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
             _importContext = importContext;
         }
 
-        public IEnumerable<(string OperationName, Func<DbConnection, IProgressObserver, CancellationToken,
-            Task> Operation)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken,
+            Task> Handler)> GetOperationsHandlers()
         {
             yield return ("ImportHosts", (Func<DbConnection, IProgressObserver, CancellationToken, Task>) ImportHostsAsync);
             yield return ("ImportPassReturn",

@@ -31,7 +31,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
         // Public
         //
 
-        public IEnumerable<(string Operation, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             // Clearing is yielded first so the import starts from an empty operator table apart
             // from ids of zero or below.

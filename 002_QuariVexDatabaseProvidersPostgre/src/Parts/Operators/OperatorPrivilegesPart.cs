@@ -30,7 +30,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
         // Public
         //
 
-        public IEnumerable<(string Operation, Func<System.Data.Common.DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<System.Data.Common.DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("ImportOperatorsPrivileges", ImportOperatorsPrivilegesAsync);
         }

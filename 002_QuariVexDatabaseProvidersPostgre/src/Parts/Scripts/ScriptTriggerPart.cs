@@ -31,7 +31,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Scripts
         // Public
         //
 
-        public IEnumerable<(string Operation, Func<System.Data.Common.DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<System.Data.Common.DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             // The single operation name is the key a caller uses to select this handler.
             yield return ("ImportScriptTriggers", ImportScriptTriggersAsync);

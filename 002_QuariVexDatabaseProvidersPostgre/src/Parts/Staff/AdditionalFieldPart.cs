@@ -24,7 +24,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Staff
             _importContext = importContext;
             }
 
-        public IEnumerable<(string OperationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> OperationHandler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
             {
             yield return ("ImportAdditionalFields", ImportAdditionalFieldsAsync);
             }

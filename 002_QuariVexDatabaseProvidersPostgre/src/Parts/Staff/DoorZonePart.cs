@@ -24,7 +24,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Staff
 			this._importContext = importContext;
 		}
 
-		public IEnumerable<(string OperationId, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+		public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
 		{
 			yield return ("ImportDoorZones",
 				ImportDoorZonesAsync);

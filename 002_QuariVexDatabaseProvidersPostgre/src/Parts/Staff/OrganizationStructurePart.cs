@@ -25,7 +25,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Staff
 			this._importContext = importContext;
 		}
 
-		public IEnumerable<(string OperationId, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+		public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
 		{
 			yield return ("ImportOrganizationStructure",
 				ImportOrganizationStructureAsync);

@@ -29,7 +29,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Staff
 			this._servicePart = servicePart;
 		}
 
-		public IEnumerable<(string OperationId, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
+		public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
 		{
 			yield return ("ImportPassNumerationSettings",
 				ImportPassNumerationAsync);

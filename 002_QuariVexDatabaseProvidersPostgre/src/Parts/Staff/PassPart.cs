@@ -30,7 +30,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Staff
         /// The operations are yielded in run order: location rows are filled from staff.pass, so
         /// they must come after the passes have been inserted.
         /// </summary>
-        public IEnumerable<(string OperationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> OperationHandler)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
             {
             yield return ("ImportPasses", ImportPassesAsync);
             yield return ("UpdateLastPlaces", UpdateLastPlacesAsync);

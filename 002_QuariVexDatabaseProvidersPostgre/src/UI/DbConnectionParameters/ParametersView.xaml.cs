@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using VersionConverter.Common;
 
@@ -19,5 +20,11 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.UI.DbConnectionParameters
         }
          
         public ParametersViewModel ViewModel { get; }
+
+        // A PasswordBox cannot be bound, so the typed password is handed to the view model here.
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ViewModel.Password = ((PasswordBox)sender).Password;
+        }
     }
 }

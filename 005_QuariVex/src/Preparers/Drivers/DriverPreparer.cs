@@ -108,7 +108,7 @@ namespace QuariVex.Preparers.Drivers
         /// </summary>
         public IHostContext HostContext => _hostContext ?? (_hostContext = _componentContext.Resolve<IHostContext>());
 
-        public IEnumerable<(string operationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> prepare)> 
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> 
             GetOperationsHandlers()
         {
             yield return ("PrepareDrivers", PrepareDriversAsync);

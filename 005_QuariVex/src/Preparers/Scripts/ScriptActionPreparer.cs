@@ -25,7 +25,7 @@ namespace QuariVex.Preparers.Scripts
             _driverContext = driverContext;
         }
 
-        public IEnumerable<(string OpName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Operation)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("PrepareScriptsActions", PrepareScriptsActionsAsync);
         }

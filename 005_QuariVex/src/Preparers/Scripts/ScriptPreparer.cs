@@ -36,7 +36,7 @@ namespace QuariVex.Preparers.Scripts
         public IReadOnlyDictionary<Tuple<int, string>, int> ScriptScNoRestrictProfilesSdnMap
             => _scriptScNoRestrictProfilesSdnMap;
 
-        public IEnumerable<(string OpName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Operation)> GetOperationsHandlers()
+        public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> GetOperationsHandlers()
         {
             yield return ("PrepareScripts", PrepareScriptsAsync);
         }

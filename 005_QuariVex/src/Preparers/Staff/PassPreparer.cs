@@ -350,7 +350,7 @@ namespace QuariVex.Preparers.Staff
                                         passNode.SetAttributeValue("CARDID", cardXmlId);
                                         var newOpsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                         passNode.SetAttributeValue("opsGroupId", newOpsGroupId == -1 ? "" : newOpsGroupId.ToString());
-                                        passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationKindType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
+                                        passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
                                         // Carried as an attribute so the later loop knows whether
                                         // to draw a PIN for this node.
                                         passNode.SetAttributeValue("requirePin", requirePin);
@@ -409,7 +409,7 @@ namespace QuariVex.Preparers.Staff
 
                                     var opsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                     passNode.SetAttributeValue("opsGroupId", opsGroupId == -1 ? string.Empty : opsGroupId.ToString());
-                                    passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationKindType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
+                                    passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
                                     SetLockPassFields(passNode);
                                     passNode.WriteTo(writer);
                                     if (passInfo.ProfileId != -1)
@@ -433,7 +433,7 @@ namespace QuariVex.Preparers.Staff
                             {
                                 var opsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                 passNode.SetAttributeValue("opsGroupId", opsGroupId == -1 ? string.Empty : opsGroupId.ToString());
-                                passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationKindType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
+                                passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
                             }
                             else
                             {
@@ -518,7 +518,7 @@ namespace QuariVex.Preparers.Staff
                                 {
                                     var opsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                     passNode.SetAttributeValue("opsGroupId", opsGroupId == -1 ? string.Empty : opsGroupId.ToString());
-                                    passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationKindType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
+                                    passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
                                 }
                                 else
                                 {
