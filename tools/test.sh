@@ -11,5 +11,14 @@ trap 'pg_stop; rm -rf "$PGDIR"' EXIT
 pg_create_db quarivex_template quarivex quarivex
 export QUARIVEX_TEST_PG="Host=127.0.0.1;Port=$PGPORT;Username=quarivex;Password=quarivex"
 export MONO_IOMAP=all
+out=$(mktemp)
+status=0
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-  tests/QuariVex.Tests/bin/Release/QuariVex.Tests.dll -noshadow -parallel none "$@"
+  tests/QuariVex.Tests/bin/Release/QuariVex.Tests.dll -noshadow -parallel none "$@" | tee "$out" || status=$?
+# The runner's summary as the plain closing line.
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$out" |
+  while read -r total errors failed skipped; do
+    echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
+  done
+rm -f "$out"
+exit $status

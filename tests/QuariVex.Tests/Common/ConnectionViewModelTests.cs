@@ -9,13 +9,7 @@ namespace QuariVex.Tests.Common
 {
     public class ConnectionViewModelTests
     {
-        private static IContainer Build()
-        {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<QuariVex.DatabaseProviders.PostgreSQL.PostgresDbProviderModule>();
-            builder.RegisterModule<QuariVex.DatabaseProviders.Oracle.OracleDbProviderModule>();
-            return builder.Build();
-        }
+        private static IContainer Build() => Program.BuildContainer();
 
         private static string[] Errors(IDatabaseProviderViewModel model, string property) =>
             model.GetErrors(property).Cast<string>().ToArray();

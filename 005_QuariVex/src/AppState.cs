@@ -1,0 +1,15 @@
+namespace QuariVex
+{
+    /// <summary>
+    /// Шаги мастера импорта, в порядке их следования
+    /// </summary>
+    public enum AppState
+    {
+        Parameters,
+        SetupEnded,
+        Import,
+        Ended,
+        Failed,
+        Exit
+    }
+}
