@@ -9,6 +9,7 @@ pg_start "$PGDIR" "$(free_port)"
 trap 'pg_stop; rm -rf "$PGDIR"' EXIT
 # The tests make one database per test from this template.
 pg_create_db quarivex_template quarivex quarivex
+as_postgres "$PGBIN/psql" -q -h "$PGDIR" -p "$PGPORT" -U postgres -d postgres -c "alter role quarivex createdb"
 export QUARIVEX_TEST_PG="Host=127.0.0.1;Port=$PGPORT;Username=quarivex;Password=quarivex"
 export MONO_IOMAP=all
 out=$(mktemp)

@@ -200,14 +200,14 @@ create table staff.profiles (
   staff_profile_type_id integer,
   name                  varchar,
   description           varchar,
-  specific_params       bytea
+  specific_params       text
 );
 
 create table staff.profile_devices (
   staff_profile_id integer,
   device_id        integer,
   link_type        integer,
-  params           bytea
+  params           text
 );
 
 create table staff.card (

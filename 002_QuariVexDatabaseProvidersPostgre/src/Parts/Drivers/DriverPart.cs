@@ -87,7 +87,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
       using (xmlReader)
       {
         while (xmlReader.Read())
-          if (xmlReader.Name.Equals("addProfile") || xmlReader.Name.Equals("updateProfile"))
+          if (xmlReader.Name.Equals("addProfile") || xmlReader.Name.Equals("updateProfile") || xmlReader.Name.Equals("profile"))
           {
             var profileNode = XElement.Load(xmlReader.ReadSubtree());
             var profileId = profileNode.GetInt("id");
@@ -95,7 +95,8 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
             {
               // After XElement.Load(ReadSubtree()) the reader rests on the end tag, which has the
               // same name. That lets this check see which of the two tags was matched.
-              if (xmlReader.Name.Equals("addProfile"))
+              // A prepared "profile" is added, unless it is a predefined one the database already has.
+              if (xmlReader.Name.Equals("addProfile") || xmlReader.Name.Equals("profile") && !profileNode.GetBool("isPredefined"))
               {
                 using (var cmd = new NpgsqlCommand(@"insert into staff.profiles
   (staff_profile_id,
@@ -114,7 +115,7 @@ values
                   cmd.Parameters.AddWithValue("pDescription", NpgsqlTypes.NpgsqlDbType.Varchar,
                     profileNode.GetString("description"));
                   var specificParamsNode = profileNode.Element("SpecificParams");
-                  cmd.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Bytea,
+                  cmd.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
                     specificParamsNode != null
                       ? (object)specificParamsNode.ToString()
                       : DBNull.Value);
@@ -135,7 +136,7 @@ values
                   cmd.Parameters.AddWithValue("pDescription", NpgsqlTypes.NpgsqlDbType.Varchar,
                     profileNode.GetString("description"));
                   var specificParamsNode = profileNode.Element("SpecificParams");
-                  cmd.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Bytea,
+                  cmd.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
                     specificParamsNode != null
                       ? (object)specificParamsNode.ToString()
                       : DBNull.Value);
@@ -181,7 +182,7 @@ values
         command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, deviceNode.GetInt("newSdn"));
         command.Parameters.AddWithValue("pType", NpgsqlTypes.NpgsqlDbType.Integer, deviceNode.GetInt("type"));
         var specificParamsNode = deviceNode.Element("SpecificParams");
-        command.Parameters.AddWithValue("pParams", NpgsqlTypes.NpgsqlDbType.Bytea,
+        command.Parameters.AddWithValue("pParams", NpgsqlTypes.NpgsqlDbType.Text,
           specificParamsNode != null
             ? (object)specificParamsNode.ToString()
             : DBNull.Value);
@@ -517,7 +518,7 @@ values
         XElement specificParams = null;
         if (additionalParams != null)
           specificParams = additionalParams.Element("SpecificParams");
-        command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Bytea,
+        command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
           specificParams?.ToString() ?? (object)DBNull.Value);
         command.ExecuteNonQuery();
       }
@@ -564,10 +565,9 @@ values
       const string Sql = @"update driver.devices set specific_params = :pSpecificParams where device_id = :pSdn";
       using (var command = new NpgsqlCommand(Sql, connection))
       {
-        // These bytes come from code page 1251, while the insert paths pass the XML string
-        // straight to a Bytea parameter.
-        command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Bytea,
-          Encoding.GetEncoding(1251).GetBytes(specificParams.ToString()));
+        // The XML text is stored as it is, like the insert paths store it.
+        command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
+          specificParams.ToString());
         command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, sdn);
 
         command.ExecuteNonQuery();

@@ -43,19 +43,12 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
                 // Instances on host 0 are moved to a new host named OLD_LOCALHOST before host 0 is
                 // deleted; without them host 0 is dropped outright.
                 using (var command = new NpgsqlCommand(
-                    @"do $$
-begin  
-  if exists (select 1 from driver.instances where driver_host_id = 0) then
-      insert into driver.hosts
-        (driver_host_id, name)
-      values
-        (pSocketId, 'OLD_LOCALHOST');
-     
-      update driver.instances set driver_host_id = pSocketId where driver_host_id = 0;
-  end if;
- 
-  delete from driver.hosts where driver_host_id = 0;
-end;$$", (NpgsqlConnection) connection))
+                    @"insert into driver.hosts
+  (driver_host_id, name)
+select :pSocketId, 'OLD_LOCALHOST'
+ where exists (select 1 from driver.instances where driver_host_id = 0);
+update driver.instances set driver_host_id = :pSocketId where driver_host_id = 0;
+delete from driver.hosts where driver_host_id = 0;", (NpgsqlConnection) connection))
                 {
                     // One above the largest imported socketId, so the moved entry cannot collide
                     // with an imported host. If no hosts were imported the field is still 0 and

@@ -114,7 +114,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                 Task.Run(() =>
                 {
                     // Attribute names here are upper case, unlike the other entities.
-                    using (var xr = _importContext.GetEntityReader(ExportEntityType.OperatorProfiles))
+                    using (var xr = _importContext.GetEntityReader(ExportEntityType.OperatorProfilesCreatedByPrepareTransaction))
                         while (xr.Read())
                             if (xr.Name.Equals("operProfile"))
                             {
@@ -160,7 +160,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 {
                                     IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
 
-                                    throw new ImportException(ex, ExportEntityType.OperatorProfiles.ToString(), feOperatorProfile)
+                                    throw new ImportException(ex, ExportEntityType.OperatorProfilesCreatedByPrepareTransaction.ToString(), feOperatorProfile)
                                     {
                                         LineNumber = xmlInfo.LineNumber,
                                         LinePosition = xmlInfo.LinePosition

@@ -134,11 +134,10 @@ values
                                         )
                                     );
 
-                                // The XML is encoded with code page 1251 before being sent to a
-                                // text column.
+                                // The XML text is sent as it is to the text column.
                                 pSpecificParams.Value =
                                     specificParamsXml != null
-                                        ? Encoding.GetEncoding(1251).GetBytes(specificParamsXml.ToString())
+                                        ? specificParamsXml.ToString()
                                         : (object) DBNull.Value;
                                 // Runs once per record; there is no batching.
                                 cmd.ExecuteNonQuery();

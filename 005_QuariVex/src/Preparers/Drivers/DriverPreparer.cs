@@ -781,7 +781,7 @@ namespace QuariVex.Preparers.Drivers
                             newGroupId = GetNewSdnByTempId(XmlHelper.GetInt(groupNode, "tempId"));
                         }
 
-                        if (newGroupId == -1) return;
+                        if (newGroupId == -1) continue;
 
                         var typeId = XmlHelper.GetInt(groupNode, "typeId");
                         groupsWriter.WriteStartElement("deviceGroup");

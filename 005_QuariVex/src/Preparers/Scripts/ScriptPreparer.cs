@@ -121,12 +121,12 @@ namespace QuariVex.Preparers.Scripts
                                         // copy.
                                         script.SetAttributeValue("shortcut", string.Empty);
                                         int index = 2;
+                                        string name = script.GetString("name");
                                         // Extra copies get a numeric suffix that skips original
                                         // names. For example, if "Door" and "Door2" both exist,
                                         // the second copy is named "Door3".
                                         foreach (var next in need.GetRange(1, need.Count - 1))
                                         {
-                                            string name = script.GetString("name");
                                             string newName = name + index;
                                             while (scriptNames.Contains(newName))
                                             {
@@ -138,6 +138,7 @@ namespace QuariVex.Preparers.Scripts
                                             script.SetAttributeValue("scNo", newSdn);
                                             script.WriteTo(scripts);
                                             _scriptScNoRestrictProfilesSdnMap.Add(next, newSdn);
+                                            index++;
                                         }
                                     }
                                 }
