@@ -356,7 +356,7 @@ namespace QuariVex.DatabaseProviders.Oracle
             };
             if (!reader.IsDBNull(8))
             {
-                var sp = Encoding.UTF8.GetString(reader.GetOracleBlob(8).Value);
+                var sp = Encoding.GetEncoding(1251).GetString(reader.GetOracleBlob(8).Value);
                 device.SpecificParams.Load(sp);
             }
             return device;
@@ -389,7 +389,7 @@ namespace QuariVex.DatabaseProviders.Oracle
                 command.Parameters.Add("pVisible", OracleDbType.Int32, device.Visible ? 1 : 0, ParameterDirection.Input);
                 command.Parameters.Add("pDevno", OracleDbType.Int32, device.DeviceNo, ParameterDirection.Input);
                 command.Parameters.Add("pParent", OracleDbType.Int32, device.ParentId ?? (object)DBNull.Value, ParameterDirection.Input);
-                command.Parameters.Add("pSp", OracleDbType.Blob, Encoding.UTF8.GetBytes(device.SpecificParams.Save()), ParameterDirection.Input);
+                command.Parameters.Add("pSp", OracleDbType.Blob, Encoding.GetEncoding(1251).GetBytes(device.SpecificParams.Save()), ParameterDirection.Input);
                 
                 command.ExecuteNonQuery();
             }
@@ -412,7 +412,7 @@ namespace QuariVex.DatabaseProviders.Oracle
                 command.Parameters.Add("pAddress", OracleDbType.Int32, device.Address, ParameterDirection.Input);
                 command.Parameters.Add("pActive", OracleDbType.Int32, device.IsActive ? 1 : 0, ParameterDirection.Input);
                 command.Parameters.Add("pParentId", OracleDbType.Int32, device.ParentId ?? (object)DBNull.Value, ParameterDirection.Input);
-                command.Parameters.Add("pSp", OracleDbType.Blob, Encoding.UTF8.GetBytes(device.SpecificParams.Save()), ParameterDirection.Input);
+                command.Parameters.Add("pSp", OracleDbType.Blob, Encoding.GetEncoding(1251).GetBytes(device.SpecificParams.Save()), ParameterDirection.Input);
                 
                 command.ExecuteNonQuery();
             }

@@ -126,13 +126,14 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Staff
 
 			await Task.Run(() =>
 			{
-				// Only personnel numbers made of digits alone are considered, and only those that
-				// compare at or below the largest Int64 value as text.
+				// Only personnel numbers made of digits alone are considered, compared as numbers up
+				// to the largest Int64 value. The CASE keeps to_number away from numbers with other
+				// characters, whatever order Oracle applies the filters in.
 				var tablenoQueryCmd = new OracleCommand(@"with tablenumbers as
- (select tableno as tn
+ (select case when f_stripstring(tableno, '1234567890') is null then to_number(tableno) end as tn
     from person
    where (f_stripstring(tableno, '1234567890') is null))
-select max(t.tn) from tablenumbers t where t.tn <= '9223372036854775807'", (OracleConnection)connection);
+select max(t.tn) from tablenumbers t where t.tn <= 9223372036854775807", (OracleConnection)connection);
 
 				var sequenceQueryCmd = new OracleCommand(@"select sq.last_number
   from User_Sequences sq
@@ -141,8 +142,6 @@ select max(t.tn) from tablenumbers t where t.tn <= '9223372036854775807'", (Orac
 				using (var tablenoQueryCmdDispose = tablenoQueryCmd)
 				using (var sequenceQueryCmdDispose = sequenceQueryCmd)
 				{
-					// MAX here compares strings, so "9" outranks "10"; the result is the largest
-					// value in text order, not in numeric order.
 					var maxTablenoValue = tablenoQueryCmdDispose.ExecuteScalar();
 					var sequenceValue = sequenceQueryCmdDispose.ExecuteScalar();
 
