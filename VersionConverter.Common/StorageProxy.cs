@@ -68,7 +68,14 @@ namespace VersionConverter.Common
 
         private T Read<T>(string key, Func<byte[], T> convert, T defaultValue)
         {
-            if (!_storage.TryOpenStream(key, out var stream))
+            // An entry name holds at most 31 characters, so a longer dotted key (e.g.
+            // BDvrRecording.Duration.ItemIndex) is a path: storages named by its leading parts.
+            var storage = _storage;
+            var parts = key.Length > 31 ? key.Split('.') : new[] { key };
+            for (var i = 0; i < parts.Length - 1 && storage != null; i++)
+                storage = storage.TryOpenStorage(parts[i], out var child) ? child : null;
+
+            if (storage == null || !storage.TryOpenStream(parts[parts.Length - 1], out var stream))
                 return defaultValue;
 
             using (stream)

@@ -89,6 +89,7 @@ namespace QuariVex.VideoMigration.Intellect
                     if (driverLogicDevice.SpecificParams.ReadBool("ConfigMoved", false))
                     {
                         dvrStorage.Dispose();
+                        _listToUpdate = null;
                         return false;
                     }
                     _listToUpdate.Add(driverLogicDevice);

@@ -79,6 +79,7 @@ namespace QuariVex.VideoMigration.SecurOS
                 else if (driverLogicDevice.SpecificParams.ReadBool("ConfigMoved", false))
                 {
                     storage.Dispose();
+                    _listToUpdate = null;
                     return false;
                 }
                 else

@@ -105,6 +105,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                     if (travelled)
                     {
                         storage.Dispose();
+                        _listToUpdate = null;
                         return false;
                     }
                     _listToUpdate.Add(driverLogicDevice);

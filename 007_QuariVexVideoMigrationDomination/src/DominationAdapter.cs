@@ -51,7 +51,7 @@ namespace QuariVex.VideoMigration.Domination
                 // The existing driver instance is reused if there is one. Otherwise a new one
                 // takes the socket of the first old video driver instance, and First throws if
                 // there are none.
-                _driverInstance = dbProvider.GetDriverInstances(connection, NewDriverId).FirstOrDefault() ?? (_driverInstance = 
+                var driver = dbProvider.GetDriverInstances(connection, NewDriverId).FirstOrDefault() ?? (_driverInstance = 
                     new DriverInstance
                     {
                         Din = dataContext.GetNextDriverInstanceId(),
@@ -59,7 +59,6 @@ namespace QuariVex.VideoMigration.Domination
                         Name = "Domination",
                         Socket = dataContext.GetVideoDriverInstances(UtvDriverId).First().Socket
                     });
-                var driver = _driverInstance;
 
                 _listToUpdate = new List<Device>();
                     
@@ -85,6 +84,7 @@ namespace QuariVex.VideoMigration.Domination
                     if (device.SpecificParams.ReadBool("ConfigMoved", false))
                     {
                         ds.Dispose();
+                        _listToUpdate = null;
                         return false;
                     }
 
