@@ -33,7 +33,7 @@ namespace QuariVex.Tests.Video
             OracleStatementLog.QueueResult("where d.driverno = :pDriverId", new object[] { 30, 1, "Domination" });
 
             var folder = Write(Config(new Guid("F6727591-A24B-4b7e-AE47-F0F878962523"), system =>
-                system.Child("Dvr", Recorder).Put("HostName", "10.0.0.5").Child("Cam", Camera).Put("BDvrCamera.Input", 2)));
+                system.Child("Dvr", OldRecorder).Put("HostName", "10.0.0.5").Child("Cam", OldCamera).Put("BDvrCamera.Input", 2)));
             var progress = new Logger.ProgressObserver(1);
             using (var container = Program.BuildContainer())
             {

@@ -9,14 +9,15 @@ namespace QuariVex.Tests.Video
     /// <summary>
     /// A copy of the sample export with the old video driver (0x70000000) listed first, imported into
     /// a fresh database whose device ids start at 1000: its logic device gets 1000, the recorder 1001
-    /// with camera 1002, the recognition server 1003. The Config holds these new sdns, as the
-    /// driver's sdn converter leaves them. The camera carries a script action and a message trigger
+    /// with camera 1002, the recognition server 1003. The Config names them by their old sdns (701-703),
+    /// which the driver's sdn converter turns into the new ones. The camera carries a script action and a message trigger
     /// of the old driver's types, with counterparts of the new driver's type.
     /// </summary>
     internal static class VideoExport
     {
         public const int UtvDriverId = 0x70000000;
         public const int Recorder = 1001, Camera = 1002, Server = 1003;
+        public const int OldRecorder = 701, OldCamera = 702, OldServer = 703;
         private const int OldActionType = 9000, OldMessageType = 9100;
 
         public static TestDatabase Import(bool migrate, Action<Storage> config, int newDriverId, string arrangeSql = "")
@@ -97,8 +98,8 @@ insert into script.device_message_triggers (trigger_id, device_id, driver_messag
             manifest.Save(manifestPath);
 
             var driver = new XElement("driver", new XAttribute("id", 7), new XAttribute("name", "Видео"), new XAttribute("socketId", 1), new XAttribute("oldSdn", 700),
-                Device("Регистратор", 2, 1, 701, Device("Камера 1", 1, 1, 702)),
-                Device("Сервер распознавания", 3, 2, 703),
+                Device("Регистратор", 2, 1, OldRecorder, Device("Камера 1", 1, 1, OldCamera)),
+                Device("Сервер распознавания", 3, 2, OldServer),
                 new XElement("SpecificParams", new XElement("SpecificParams",
                     new XElement("Config", Convert.ToBase64String(CompoundConfig.Build(config))))));
             Directory.CreateDirectory(Path.Combine(folder, "Drivers", "Video"));

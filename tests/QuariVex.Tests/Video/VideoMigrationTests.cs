@@ -27,9 +27,9 @@ namespace QuariVex.Tests.Video
         private static Action<Storage> Recorders(Guid objectClass, Action<Storage> recorder, Action<Storage> camera) =>
             Config(objectClass, system =>
             {
-                var dvr = system.Child("Dvr", Recorder).Put("HostName", "10.0.0.5").Put("Connected", false);
+                var dvr = system.Child("Dvr", OldRecorder).Put("HostName", "10.0.0.5").Put("Connected", false);
                 recorder?.Invoke(dvr);
-                camera(dvr.Child("Cam", Camera).Put("BDvrMotion.AlarmEnabled", false).Put("BDvrCamera.Input", 3));
+                camera(dvr.Child("Cam", OldCamera).Put("BDvrMotion.AlarmEnabled", false).Put("BDvrCamera.Input", 3));
             });
 
         // BDvrRecording.Duration.ItemIndex is too long for one entry name, so it is stored as a path.
@@ -73,9 +73,9 @@ namespace QuariVex.Tests.Video
             var config = Config(VideoNovaB, system =>
             {
                 system.Put("userName", "admin").Put("password", "secret");
-                system.Child("Dvr", Recorder).Put("HostName", "10.0.0.5").Put("Port", 8000)
-                    .Child("Cam", Camera).Put("BDvrCamera.Input", 3);
-                system.Child("Srv", Server).Put("ObjectClass", RecognizeServer).Put("NumberIPAddress", "10.0.0.9").Put("ConnectionState", false);
+                system.Child("Dvr", OldRecorder).Put("HostName", "10.0.0.5").Put("Port", 8000)
+                    .Child("Cam", OldCamera).Put("BDvrCamera.Input", 3);
+                system.Child("Srv", OldServer).Put("ObjectClass", RecognizeServer).Put("NumberIPAddress", "10.0.0.9").Put("ConnectionState", false);
             });
             using (var db = Import(true, config, 371))
             {

@@ -894,8 +894,7 @@ namespace QuariVex.Preparers.Drivers
                             // Converters are tried in order and the first non-null result wins. If
                             // none converts, the params stay as they are.
                             foreach (var converter in ConvertersLoader
-                                .GetSpecificParamsSdnConverterList(Path.GetDirectoryName(Process
-                                    .GetCurrentProcess().MainModule.FileName), driverInfo.DriverId))
+                                .GetSpecificParamsSdnConverterList(AppDomain.CurrentDomain.BaseDirectory, driverInfo.DriverId))
                             {
                                 newSpecificParams = converter.Convert(utvSpecificParams, oldToNewSdns,
                                     _tempIdSdnDictionary);
