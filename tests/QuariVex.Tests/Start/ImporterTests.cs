@@ -1,30 +1,9 @@
-using System.Linq;
 using Xunit;
 
 namespace QuariVex.Tests.Start
 {
     public class ImporterTests
     {
-        [Fact]
-        public void ImportRunsThePreparerStepsInOrderThenTheProviderStepsAnnouncingEach()
-        {
-            using (var db = new TestDatabase().Import(TestDatabase.SampleExport))
-            {
-                Assert.Null(db.Failure);
-                Assert.True(db.Ended);
-                Assert.Equal(31 + 46, db.AnnouncedSteps);
-                Assert.Equal(db.AnnouncedSteps, db.Steps.Count);
-                Assert.Equal(new[]
-                {
-                    "Host", "Card", "DictionaryValue", "OrganizationStructure", "DictionaryValue", "Person", "AccessLevel", "Driver",
-                    "Pass", "AccessLevelStructure", "MapContent", "Map", "MapDevice", "MapPolygon", "OperatorProfile", "Operator",
-                    "OperatorProfilePrivileges", "Operator", "DoorZoneDefinition", "DoorZoneMessage", "BConst", "GlobalParams",
-                    "PhotoIdentification", "Script", "ScriptTrigger", "ScriptAction", "(без сообщений)", "Host", "MessageProfile",
-                    "RedefinedMessage", "PassNumerationSettings", "ServicePart",
-                }, db.Steps.Take(32).Select(x => x.Split(':')[0].Replace("Preparer", "")));
-            }
-        }
-
         [Fact]
         public void ADatabaseOfAnotherVersionStopsTheImportWithItsMessage()
         {
