@@ -3,8 +3,6 @@ namespace QuariVex.Preparers.Drivers
     using System;
     using System.Collections.Generic;
     using System.Data.Common;
-    using System.Diagnostics;
-    using System.IO;
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
