@@ -86,7 +86,7 @@ create table driver.hosts (
 );
 
 create table driver.instances (
-  driver_instance_id serial,
+  driver_instance_id serial primary key,
   driver_type_id     integer,
   driver_host_id     integer,
   name               varchar
@@ -94,7 +94,7 @@ create table driver.instances (
 
 create table driver.devices (
   device_id          serial,
-  driver_instance_id integer,
+  driver_instance_id integer references driver.instances on delete cascade,
   name               varchar,
   device_type_id     integer,
   address            integer,

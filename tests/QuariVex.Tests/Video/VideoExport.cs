@@ -64,13 +64,14 @@ insert into script.device_message_triggers (trigger_id, device_id, driver_messag
         /// <summary>
         /// Asserts what every adapter does: one instance of the new type, its logic device marked
         /// ConfigMoved, the recorder under that logic device, the camera on the instance, the scripts
-        /// moved to the new types and the old instance gone. Returns the instance's din.
+        /// moved to the new types and the old instance gone with its devices. Returns the instance's din.
         /// </summary>
         public static int AssertMoved(TestDatabase db, int newDriverId)
         {
             Assert.Null(db.Failure);
             Assert.Equal(1L, db.Count("driver.instances", $"driver_type_id = {newDriverId}"));
             Assert.Equal(0L, db.Count("driver.instances", $"driver_type_id = {UtvDriverId}"));
+            Assert.Equal(0L, db.Count("driver.devices", "driver_instance_id not in (select driver_instance_id from driver.instances)"));
             var din = Convert.ToInt32(db.Scalar($"select driver_instance_id from driver.instances where driver_type_id = {newDriverId}"));
             var logic = Convert.ToInt32(db.Scalar($"select device_id from driver.devices where driver_instance_id = {din} and parent_device_id is null"));
             Assert.Equal("true", db.Param(logic, "ConfigMoved"));

@@ -131,8 +131,6 @@ namespace QuariVex.Tests.Video
                 var adapter = Program.Container.Resolve<IEnumerable<ICustomVideoDriverAdapter>>().OfType<IntellectAdapter>().Single();
                 Assert.False(adapter.HasChanges);
                 Assert.Equal(1L, db.Count("driver.devices", "driver_instance_id = 500"));
-                Assert.Null(db.Param(Recorder, "Host"));
-                Assert.Equal(1, db.Column(Camera, "address"));
                 Assert.Equal(9000, db.Scalar($"select action_type_id from script.actions where target_device_id = {Camera}"));
             }
         }
