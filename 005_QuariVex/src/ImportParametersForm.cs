@@ -6,6 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+#if WINDOWS_WPF
+using System.Windows.Forms.Integration;
+using static Autofac.ResolutionExtensions;
+#endif
 using VersionConverter.Common;
 
 namespace QuariVex
@@ -87,6 +91,20 @@ namespace QuariVex
                 Tag = viewModel,
                 Visible = false
             };
+#if WINDOWS_WPF
+            // The provider's own view, registered under the view model's full type name, stands in
+            // the place of the generated fields and edits the same view model instance.
+            panel.Controls.Add(new ElementHost
+            {
+                Dock = DockStyle.Fill,
+                Child = new System.Windows.Controls.ScrollViewer
+                {
+                    VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
+                    Content = Program.Container.ResolveNamed<IView>(viewModel.GetType().FullName)
+                }
+            });
+            return panel;
+#else
             var properties = viewModel.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.GetSetMethod() != null && (x.PropertyType == typeof(string) || x.PropertyType == typeof(int)));
             var row = 0;
@@ -132,6 +150,7 @@ namespace QuariVex
                 row++;
             }
             return panel;
+#endif
         }
 
         #endregion
