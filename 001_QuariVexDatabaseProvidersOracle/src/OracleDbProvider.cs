@@ -108,7 +108,15 @@ namespace QuariVex.DatabaseProviders.Oracle
 
                 var connection = new OracleConnection(builder.ConnectionString);
 
-                connection.Open();
+                try
+                {
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
                 return connection;
             }, token);
         }
@@ -498,6 +506,7 @@ values
           from msgtypes mnew, msgtypes mold
          where mnew.devicetype = mold.devicetype
            and mnew.messagecode = mold.messagecode
+           and mnew.messagetype = mold.messagetype
            and mold.id = mt.msgtype_id
            and mnew.driverid= :pNewDriverId)
  where mt.sdn = :pSdn", connection) { BindByName = true })

@@ -154,7 +154,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                     {
                         if (value.Equals(string.Empty)) return DBNull.Value;
                         float realValue;
-                        if (!float.TryParse(value, out realValue))
+                        if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out realValue))
                             throw new VersionConverter.Common.VersionConverterException(-1);
                         return realValue;
                     }
@@ -162,9 +162,9 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                     {
                         if (value.Equals(string.Empty)) return DBNull.Value;
                         double doubleValue;
-                        // Only Double parses with the invariant culture and NumberStyles.Any, so
-                        // "1.5" reads the same on every machine; Real, Integer and the timestamps
-                        // use the current culture.
+                        // Real and Double parse with the invariant culture (Double with
+                        // NumberStyles.Any), so "1.5" reads the same on every machine; Integer and
+                        // the timestamps use the current culture.
                         if (!double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out doubleValue))
                             throw new VersionConverter.Common.VersionConverterException(-1);
                         return doubleValue;

@@ -106,9 +106,20 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
 
         public async Task<DbConnection> GetConnectionAsync(CancellationToken token)
         {
-            var npgsqlConnection = new NpgsqlConnection($"Server={Host};Port={Port};User Id={UserName};Password={Password};Database={DatabaseName}");
+            var npgsqlConnection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
+            {
+                Host = Host, Port = Port, Username = UserName, Password = Password, Database = DatabaseName
+            }.ConnectionString);
 
-            await npgsqlConnection.OpenAsync(token);
+            try
+            {
+                await npgsqlConnection.OpenAsync(token);
+            }
+            catch
+            {
+                npgsqlConnection.Dispose();
+                throw;
+            }
 
             return npgsqlConnection;
         }

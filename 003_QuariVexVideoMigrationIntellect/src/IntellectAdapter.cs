@@ -101,6 +101,7 @@ namespace QuariVex.VideoMigration.Intellect
                 int camCount = 0;
 
                 foreach (var bServerEngineStorage in bClientServerEngineStorage.SubStorageNames.Select(n => bClientServerEngineStorage.CreateStorage(n)))
+                using (bServerEngineStorage)
                 {
                     // A zero Sdn marks a recorder with no linked device; it is skipped and not
                     // counted.
@@ -121,8 +122,9 @@ namespace QuariVex.VideoMigration.Intellect
                     dvrCount++;
 
                     //Вложенный BObjList. У каждого хранилища ServerEngine этот есть только один
-                    var bCameraStorage = bServerEngineStorage.CreateStorage("BObjList");
+                    using (var bCameraStorage = bServerEngineStorage.CreateStorage("BObjList"))
                     foreach (var btvDeviceStorage in bCameraStorage.SubStorageNames.Select(n => bCameraStorage.CreateStorage(n)))
+                    using (btvDeviceStorage)
                     {
                         // Counted before the Sdn check, so cameras with no linked device still
                         // appear in the reported total.
@@ -168,11 +170,13 @@ namespace QuariVex.VideoMigration.Intellect
                         videoDevice.SpecificParams.WriteInt("ArchiveRecordTime", duration);
                     }
                 }
+                bClientServerEngineStorage.Dispose();
 
                 progress.NotifyProgress("Подготовлены изменения для перехода \"Драйвер Бастион-2 - Видео\" -> \"Бастион-2 - Интеллект\" " +
                     $"(количество регистраторов: {dvrCount}, камер: {camCount})" +
                     (_driverInstance != null ? $". Новый экземпляр драйвера с названием \"{_driverInstance.Name}\" подготовлен для добавления, поскольку он не был найден в целевой БД" : string.Empty));
 
+                dvrStorage.Dispose();
                 return true;
             }
             return false;

@@ -93,6 +93,7 @@ namespace QuariVex.VideoMigration.SecurOS
                 var buidDvrsStorage = storage.CreateStorage("BObjList");
                 int dvrCount = 0, camCount = 0;
                 foreach (var dvrStorage in buidDvrsStorage.SubStorageNames.Select(buidDvrsStorage.CreateStorage))
+                using (dvrStorage)
                 {
                     var buidSdn = (int)dvrStorage.ReadUnsignedLong("Sdn", 0);
                     // A zero Sdn means no device id was stored, so the recorder and its cameras
@@ -110,8 +111,9 @@ namespace QuariVex.VideoMigration.SecurOS
                     dvrDevice.IsActive = dvrStorage.ReadBool("Connected", true);
                     dvrCount++;
 
-                    var camStorages = dvrStorage.CreateStorage("BObjList");
+                    using (var camStorages = dvrStorage.CreateStorage("BObjList"))
                     foreach (var camStorage in camStorages.SubStorageNames.Select(camStorages.CreateStorage))
+                    using (camStorage)
                     {
                         // Counted before the Sdn check, so the reported camera count includes
                         // entries that were skipped.
@@ -145,10 +147,12 @@ namespace QuariVex.VideoMigration.SecurOS
                     }
 
                 }
+                buidDvrsStorage.Dispose();
 
                 progress.NotifyProgress("Подготовлены изменения для перехода \"Драйвер Бастион-2 - Видео\" -> \"Бастион-2 - SecurOS\" " +
                                         $"(количество регистраторов: {dvrCount}, камер: {camCount})" +
                                         (_driverInstance != null ? $". Новый экземпляр драйвера с названием \"{_driverInstance.Name}\" подготовлен для добавления, поскольку он не был найден в целевой БД" : string.Empty));
+                storage.Dispose();
                 return true;
             }
 

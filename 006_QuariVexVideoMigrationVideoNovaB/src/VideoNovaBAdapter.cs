@@ -120,6 +120,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                 var password = storage.ReadString("password", "guest");
 
                 foreach (var child in objectList.SubStorageNames.Select(objectList.CreateStorage))
+                using (child)
                 {
                     // An Sdn of zero means no database device; such entries are skipped.
                     var id = (int)child.ReadUnsignedLong("Sdn");
@@ -148,9 +149,9 @@ namespace QuariVex.VideoMigration.VideoNovaB
                         continue;
                     }
 
-                    var cameraList = child.CreateStorage("BObjList");
-
+                    using (var cameraList = child.CreateStorage("BObjList"))
                     foreach (var cameraStorage in cameraList.SubStorageNames.Select(cameraList.CreateStorage))
+                    using (cameraStorage)
                     {
                         // Counted before the zero-Sdn check, so the reported camera count includes
                         // entries that are skipped.
@@ -168,6 +169,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                         InitCameraDevice(device, cameraStorage);
                     }
                 }
+                objectList.Dispose();
 
                 // One licence object is prepared for each camera device in the list and keyed by
                 // the camera's Sdn. A later entry for the same Sdn replaces the earlier one.
@@ -200,6 +202,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                         : string.Empty)
                 );
             
+                storage.Dispose();
                 return true;
             }
 

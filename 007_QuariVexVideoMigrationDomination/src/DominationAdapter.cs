@@ -103,6 +103,7 @@ namespace QuariVex.VideoMigration.Domination
                 var login = ds.ReadString("userName", "guest");
                 var password = ds.ReadString("password", "guest");
                 foreach (var os in objectStorage.SubStorageNames.Select(objectStorage.CreateStorage))
+                using (os)
                 {
 
                     // Sdn 0 means the recorder has no device row, so there is nothing to update.
@@ -122,8 +123,9 @@ namespace QuariVex.VideoMigration.Domination
                     updateDevice.IsActive = os.ReadBool("Connected", true);
                     totalDvrCount++;
 
-                    var camerasStorage = os.CreateStorage("BObjList");
+                    using (var camerasStorage = os.CreateStorage("BObjList"))
                     foreach (var cs in camerasStorage.SubStorageNames.Select(camerasStorage.CreateStorage))
+                    using (cs)
                     {
                         // The camera is counted before the Sdn check, so cameras with Sdn 0 appear
                         // in the reported total even though they are not changed.
@@ -141,6 +143,7 @@ namespace QuariVex.VideoMigration.Domination
                         cameraDevice.DeviceNo = driver.Din;
                     }
                 }
+                objectStorage.Dispose();
 
                 // Assign each camera an analytic license object
                 foreach (var cameraDevice in _listToUpdate.Where(x => x.DeviceType == CameraDeviceType))
@@ -171,6 +174,7 @@ namespace QuariVex.VideoMigration.Domination
                                                                             $"поскольку он не был найден в целевой БД" : string.Empty)}");
                 // Only the first Domination recorder list is processed. Any later ones are left
                 // undisposed and unread.
+                ds.Dispose();
                 return true;
             }
             return false;

@@ -45,6 +45,19 @@ namespace QuariVex.Tests
             Logger.OnMainOperationFailed += OnMainOperationFailed;
         }
 
+        /// <summary>A copy of the sample export in a new temporary folder, for a test to change and delete.</summary>
+        public static string CopySampleExport()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "QuariVexExport_" + Guid.NewGuid().ToString("N"));
+            foreach (var file in Directory.GetFiles(SampleExport, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(folder, file.Substring(SampleExport.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            return folder;
+        }
+
         /// <summary>Runs the import as the wizard's progress step does.</summary>
         public TestDatabase Import(string folder)
         {

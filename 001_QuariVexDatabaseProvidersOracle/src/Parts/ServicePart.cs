@@ -300,14 +300,16 @@ DECLARE
 
                         // pSchemaName is bound twice, once to prefix each name and once to filter
                         // by owner; with BindByName one parameter serves both. Indexes on
-                        // temporary tables are left out.
+                        // temporary tables are left out, and so are LOB indexes, which Oracle
+                        // does not let be rebuilt.
                         const string indexesQuery =
 @"select :pSchemaName || '.' || AI.INDEX_NAME INDEX_NAME
   from ALL_INDEXES AI, ALL_TABLES AT
  where UPPER(AI.OWNER) = UPPER(:pSchemaName)
    and UPPER(AI.OWNER) = UPPER(AT.OWNER)
    and AT.TABLE_NAME = AI.TABLE_NAME
-   and AT.TEMPORARY = 'N'";
+   and AT.TEMPORARY = 'N'
+   and AI.INDEX_TYPE <> 'LOB'";
 
                         using (var command = new OracleCommand(indexesQuery, (OracleConnection)connection))
                         {

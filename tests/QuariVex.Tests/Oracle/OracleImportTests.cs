@@ -305,6 +305,8 @@ namespace QuariVex.Tests.Oracle
             Assert.Equal(new object[] { 7, 101, 103, 102 }, privileges.Select(x => x.GetParameterValue("pPROFILEID")));
             Assert.Equal(new object[] { 99, 50, 30, 0 }, privileges.Select(x => x.GetParameterValue("pPRIVLEVEL")));
             Assert.Equal(new object[] { 1, 0 }, Values(privileges[1], "pHAS_LOCAL_LOGIN", "pHAS_ATDPRO_LOGIN"));
+            // The inform login is the administrators' (profile 7) alone.
+            Assert.Equal(new object[] { 1, 0, 0, 0 }, privileges.Select(x => x.GetParameterValue("pHAS_INFORM_LOGIN")));
 
             Assert.Equal(new object[] { 103, 101 }, Values(Single("FROM SUBDEVID_PERMISSIONS sp"), "pNewProfileId", "pExistedProfileId"));
             Assert.Equal(new object[] { 103, 101 }, Values(Single("FROM SCRESTRICTPROFILES sc"), "pNewProfileId", "pExistedProfileId"));
@@ -371,6 +373,8 @@ namespace QuariVex.Tests.Oracle
             Assert.Contains(sequences, x => "SQ_SUBDEVID".Equals(x.GetParameterValue("pSequenceName")));
 
             Assert.Equal("PRO_BASTION", Single("ALL_INDEXES").GetParameterValue("pSchemaName"));
+            // LOB indexes cannot be rebuilt, so they are not listed.
+            Assert.Contains("AI.INDEX_TYPE <> 'LOB'", Single("ALL_INDEXES").CommandText);
             Assert.Contains("P_COMMON.CREATE_STATISTICS", _log.Last().CommandText);
         }
 

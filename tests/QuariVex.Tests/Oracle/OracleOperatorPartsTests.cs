@@ -13,7 +13,7 @@ using Xunit;
 
 namespace QuariVex.Tests.Oracle
 {
-    /// <summary>The Oracle operator parts, run against the stand-in Oracle client's statement log.</summary>
+    /// <summary>The Oracle operator parts and the script part, run against the stand-in Oracle client's statement log.</summary>
     [Collection("OracleStatementLog")]
     public class OracleOperatorPartsTests : IDisposable
     {
@@ -110,6 +110,34 @@ namespace QuariVex.Tests.Oracle
             Assert.Equal(new object[] { 50, 3, 12 },
                 new[] { "pPriority", "pGroupId", "pCode" }.Select(privilege.GetParameterValue));
             Assert.All(log.Where(x => x.Parameters.Count > 0), x => Assert.True(x.BindByName));
+        }
+
+        [Fact]
+        public async Task EachImportPutsTheScriptsUnderTheExternalCommandsOfItsOwnDatabase()
+        {
+            Write(ExportEntityType.script, "scriptList",
+                new XElement("script", new XAttribute("scNo", 1013), new XAttribute("name", "Открыть проходную"), new XAttribute("shortcut", "")));
+            _context.IsImportPhase = true;
+            var importScripts = _container.Resolve<IEnumerable<IImportPart>>()
+                .SelectMany(x => x.GetOperationsHandlers()).Single(x => x.Name == "ImportScripts").Handler;
+
+            // Two imports, into databases whose "Внешние команды" driver and device differ.
+            OracleStatementLog.Clear();
+            foreach (var (din, sdn) in new[] { (10, 100), (20, 200) })
+            {
+                OracleStatementLog.QueueResult("WHERE DRIVERNO = 5", new object[] { din });
+                OracleStatementLog.QueueResult("SUBDEVICETYPE = 0", new object[] { sdn });
+                using (var connection = new OracleConnection("Data Source=stand-in"))
+                {
+                    connection.Open();
+                    await importScripts(connection, new NullProgress(), CancellationToken.None);
+                }
+            }
+
+            Assert.Equal(new[] { new object[] { 10, 100 }, new object[] { 20, 200 } },
+                OracleStatementLog.Statements.Where(x => x.CommandText.StartsWith("insert into SUBDEVID"))
+                    .Select(x => new[] { x.GetParameterValue("pDin"), x.GetParameterValue("pParent") }));
+            OracleStatementLog.Clear();
         }
 
         private void Write(ExportEntityType entityType, string root, params XElement[] elements)

@@ -31,6 +31,8 @@ namespace QuariVex.Tests.Video
             // No instance of the new type before the import; the one just inserted when read back.
             OracleStatementLog.QueueResult("where d.driverno = :pDriverId");
             OracleStatementLog.QueueResult("where d.driverno = :pDriverId", new object[] { 30, 1, "Domination" });
+            // The camera has a message trigger, which moves to the new driver's message type.
+            OracleStatementLog.QueueResult("select distinct mt.sdn", new object[] { Camera });
 
             var folder = Write(Config(new Guid("F6727591-A24B-4b7e-AE47-F0F878962523"), system =>
                 system.Child("Dvr", OldRecorder).Put("HostName", "10.0.0.5").Child("Cam", OldCamera).Put("BDvrCamera.Input", 2)));
@@ -69,6 +71,10 @@ namespace QuariVex.Tests.Video
             Assert.Equal(Camera, licence.GetParameterValue("pParentId"));
             Assert.Equal(2, log.Count(x => x.CommandText.Contains("subdevid_permissions") && Equals(x.GetParameterValue("pSdn"), licence.GetParameterValue("pSdn"))));
             Assert.Contains(log, x => x.CommandText == $"delete from DEVICES where DRIVERNO = {UtvDriverId}");
+            // The new message type matches the old one's device type, code and message type.
+            var trigger = log.Single(x => x.CommandText.StartsWith("update device_message_trigger"));
+            Assert.Equal(Camera, trigger.GetParameterValue("pSdn"));
+            Assert.Contains("and mnew.messagetype = mold.messagetype", trigger.CommandText);
         }
     }
 }

@@ -85,14 +85,7 @@ insert into script.device_message_triggers (trigger_id, device_id, driver_messag
 
         public static string Write(Action<Storage> config)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "QuariVexVideo_" + Guid.NewGuid().ToString("N"));
-            foreach (var file in Directory.GetFiles(TestDatabase.SampleExport, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(folder, file.Substring(TestDatabase.SampleExport.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-
+            var folder = TestDatabase.CopySampleExport();
             var manifestPath = Path.Combine(folder, "Drivers", "Drivers.xml");
             var manifest = XElement.Load(manifestPath);
             manifest.AddFirst(new XElement("driver", new XAttribute("name", "Video"), new XAttribute("driverId", UtvDriverId)));

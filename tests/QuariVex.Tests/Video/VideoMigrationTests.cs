@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using OpenMcdf;
+using QuariVex.VideoMigration.Domination;
 using QuariVex.VideoMigration.Intellect;
+using QuariVex.VideoMigration.VideoNovaB;
 using VersionConverter.Common;
 using Xunit;
 using static QuariVex.Tests.Video.VideoExport;
@@ -122,13 +124,16 @@ namespace QuariVex.Tests.Video
             }
         }
 
-        [Fact]
-        public void ALogicDeviceAlreadyMarkedConfigMovedMakesTheAdapterPrepareNothing()
+        [Theory]
+        [InlineData("5f459943-92a0-4cfb-9ac4-1da0f7ccdb2a", 368, typeof(IntellectAdapter))]
+        [InlineData("3ED3DDC4-D9F6-4D0A-AD55-60AE050063F3", 371, typeof(VideoNovaBAdapter))]
+        [InlineData("F6727591-A24B-4b7e-AE47-F0F878962523", 370, typeof(DominationAdapter))]
+        public void ALogicDeviceAlreadyMarkedConfigMovedMakesTheAdapterPrepareNothing(string objectClass, int driverId, Type adapterType)
         {
-            using (var db = Import(true, Recorders(Intellect, null, cam => { }), 368, Existing(368, "{\"ConfigMoved\": true}")))
+            using (var db = Import(true, Recorders(new Guid(objectClass), null, cam => { }), driverId, Existing(driverId, "{\"ConfigMoved\": true}")))
             {
                 Assert.Null(db.Failure);
-                var adapter = Program.Container.Resolve<IEnumerable<ICustomVideoDriverAdapter>>().OfType<IntellectAdapter>().Single();
+                var adapter = Program.Container.Resolve<IEnumerable<ICustomVideoDriverAdapter>>().Single(x => x.GetType() == adapterType);
                 Assert.False(adapter.HasChanges);
                 Assert.Equal(1L, db.Count("driver.devices", "driver_instance_id = 500"));
                 Assert.Equal(9000, db.Scalar($"select action_type_id from script.actions where target_device_id = {Camera}"));

@@ -141,7 +141,8 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Operators
             new OracleDbEntity.Field("hasAtdProLogin", "HAS_ATDPRO_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0),
             new OracleDbEntity.Field("hasBPersLogin", "HAS_BPERS_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0),
             new OracleDbEntity.Field("hasIksLogin", "HAS_IKS_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0),
-            new OracleDbEntity.Field("hasReplB2Login", "HAS_REPLB2_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0));
+            new OracleDbEntity.Field("hasReplB2Login", "HAS_REPLB2_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0),
+            new OracleDbEntity.Field("hasInformLogin", "HAS_INFORM_LOGIN", OracleDbType.Int32, s => bool.Parse(s) ? 1 : 0));
 
     }
 }

@@ -25,8 +25,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
 
         private readonly IImportContext _importContext;
         /// <summary>
-        /// Cached per process, not per connection: once set, later imports reuse the value even
-        /// against a different database.
+        /// Cached for one import: each import looks them up again in its own database.
         /// </summary>
         private static int? _scriptDriverDin;
         private static int? _scriptDriverSdn;
@@ -40,6 +39,8 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
         private async Task ImportScriptsAsync(DbConnection connection, IProgressObserver progress, CancellationToken token)
         {
             progress.NotifyProgress("Импорт сценариев");
+            _scriptDriverDin = null;
+            _scriptDriverSdn = null;
 
             // The import runs synchronously on a pool thread; the token only stops the task from
             // starting and is not checked between records.
@@ -124,7 +125,8 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
 
         /// <summary>
         /// Returns the device port number of the device with driver number 5. If no row matches,
-        /// ExecuteScalar returns null and Convert.ToInt32 turns it into 0, which is then cached.
+        /// ExecuteScalar returns null and Convert.ToInt32 turns it into 0, which is then cached
+        /// for the rest of the import.
         /// </summary>
         private static int GetScriptDriverDin(OracleConnection connection)
         {

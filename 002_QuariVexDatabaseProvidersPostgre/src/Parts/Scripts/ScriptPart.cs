@@ -55,6 +55,9 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Scripts
         {
             // Reported before the blocking work starts.
             progress.NotifyProgress("Импорт сценариев");
+            // Each import looks up the "Внешние команды" instance of its own database.
+            _scriptDriverDin = null;
+            _scriptDriverSdn = null;
 
             // The inserts run synchronously in a background task; the token is checked only before
             // it starts.
@@ -162,8 +165,7 @@ values
         /// </summary>
         private static int GetScriptDriverDin(NpgsqlConnection connection)
         {
-            // The value is cached in a static field, so it is looked up once per process and
-            // reused by every later import, even on a different connection or database.
+            // The value is cached in a static field, so it is looked up once per import.
             if (_scriptDriverDin.HasValue)
                 return _scriptDriverDin.Value;
 
@@ -180,7 +182,7 @@ values
         /// </summary>
         private static int GetScriptDriverSdn(NpgsqlConnection connection)
         {
-            // Cached statically like the instance id, so it is looked up once per process.
+            // Cached statically like the instance id, so it is looked up once per import.
             if (_scriptDriverSdn.HasValue)
                 return _scriptDriverSdn.Value;
 
