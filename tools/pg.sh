@@ -1,7 +1,7 @@
 # Starts a local PostgreSQL cluster in a folder and creates target databases from the shipped
 # schema. Sourced by test.sh and start.sh; runs the server as the postgres user.
 PGBIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
-SCHEMA="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)/002_QuariVexDatabaseProvidersPostgre/sql/schema.sql"
+SCHEMA="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)/QuariVex.DatabaseProviders.PostgreSQL/sql/schema.sql"
 
 as_postgres() {
   if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi
