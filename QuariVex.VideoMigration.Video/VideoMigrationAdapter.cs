@@ -23,36 +23,36 @@ namespace QuariVex.VideoMigration.Video
         public bool TryPrepareChanges(IVideoMigrationDataContext dataContext, IDatabaseProvider dbProvider,
             DbConnection connection, IProgressObserver progress)
         {
-            var dis = dataContext.GetVideoDriverInstances(UtvDriverId);
+            var driverInstances = dataContext.GetVideoDriverInstances(UtvDriverId);
 
-            if (dis.Count == 0)
+            if (driverInstances.Count == 0)
             {
                 return false;
             }
 
             // Only the first instance is used; any further instances of the same driver are
             // ignored.
-            var ld = dataContext.GetVideoDriverLogicDevice(dis.First().Din);
+            var logicDevice = dataContext.GetVideoDriverLogicDevice(driverInstances.First().Din);
 
-            var smcPackedData = ld.SpecificParams.ReadString("Config", string.Empty);
+            var packedConfig = logicDevice.SpecificParams.ReadString("Config", string.Empty);
 
-            if (string.IsNullOrEmpty(smcPackedData))
+            if (string.IsNullOrEmpty(packedConfig))
             {
                 return false;
             }
 
             // Throws FormatException if the stored Config string is not valid Base64, so a
             // malformed value aborts the migration instead of returning false.
-            var cfgBlob = System.Convert.FromBase64String(smcPackedData);
+            var cfgBlob = System.Convert.FromBase64String(packedConfig);
             var containerProxy = StorageProxy.Create(cfgBlob);
             var objListProxy = containerProxy.CreateStorage("BObjList");
 
             var succeeded = false;
             // Adapters are tried in container order and the first that accepts stops the loop;
             // with no adapters the result is false.
-            foreach (var a in _customAdapters)
+            foreach (var adapter in _customAdapters)
             {
-                if (a.TryPrepareChanges(dataContext, dbProvider, connection, objListProxy, progress))
+                if (adapter.TryPrepareChanges(dataContext, dbProvider, connection, objListProxy, progress))
                 {
                     succeeded = true;
                     break;
