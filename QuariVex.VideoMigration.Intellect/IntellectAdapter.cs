@@ -14,7 +14,7 @@ namespace QuariVex.VideoMigration.Intellect
     /// </summary>
     public class IntellectAdapter : ICustomVideoDriverAdapter
     {
-        private const int UtvDriverId = 1879048192;
+        private const int UtvDriverId = 0x70000000;
         private const int NewDriverId = 368;
 
         //Guid Интеллекта в DvrList.lst
@@ -45,8 +45,8 @@ namespace QuariVex.VideoMigration.Intellect
 
             foreach (var dvrStorage in dvrListStorage.SubStorageNames.Select(n => dvrListStorage.CreateStorage(n)))
             {
-                var ofdClass = dvrStorage.ReadGuid("ObjectClass", Guid.Empty);
-                if (!IntellectGuid.Equals(ofdClass))
+                var objectClass = dvrStorage.ReadGuid("ObjectClass", Guid.Empty);
+                if (!IntellectGuid.Equals(objectClass))
                 {
                     //Не Интеллект - пропустить
                     dvrStorage.Dispose();
@@ -76,9 +76,9 @@ namespace QuariVex.VideoMigration.Intellect
                         Sdn = dataContext.GetNextDeviceId(),
                         DeviceNo = driverInstance.Din,
                         Name = driverInstance.Name,
-                        DeviceType = 0,
+                        DeviceType = (int)DevType.Driver,
                         Visible = false,
-                        Address = 00,
+                        Address = 0,
                         IsActive = true,
                     };
                 }
