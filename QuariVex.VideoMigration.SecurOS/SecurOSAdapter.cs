@@ -15,7 +15,7 @@ namespace QuariVex.VideoMigration.SecurOS
     {
         private static readonly Guid SecurOSGuid = new Guid("57B3A35F-499F-4FB6-89EA-FF675A204724");
 
-        private const int UtvDriverId = 1879048192;
+        private const int UtvDriverId = 0x70000000;
         private const int NewDriverId = 376;
 
         private List<Device> _listToUpdate;
@@ -70,7 +70,7 @@ namespace QuariVex.VideoMigration.SecurOS
                         Sdn = dataContext.GetNextDeviceId(),
                         DeviceNo = driverInstance.Din,
                         Name = driverInstance.Name,
-                        DeviceType = 0,
+                        DeviceType = (int)DevType.Driver,
                         Visible = false,
                         Address = 0,
                         IsActive = true
@@ -90,20 +90,20 @@ namespace QuariVex.VideoMigration.SecurOS
                 // Written before import so a repeated run sees the flag and stops.
                 driverLogicDevice.SpecificParams.WriteBool("ConfigMoved", true);
 
-                var buidDvrsStorage = storage.CreateStorage("BObjList");
+                var dvrStorages = storage.CreateStorage("BObjList");
                 int dvrCount = 0, camCount = 0;
-                foreach (var dvrStorage in buidDvrsStorage.SubStorageNames.Select(buidDvrsStorage.CreateStorage))
+                foreach (var dvrStorage in dvrStorages.SubStorageNames.Select(dvrStorages.CreateStorage))
                 using (dvrStorage)
                 {
-                    var buidSdn = (int)dvrStorage.ReadUnsignedLong("Sdn", 0);
+                    var dvrSdn = (int)dvrStorage.ReadUnsignedLong("Sdn", 0);
                     // A zero Sdn means no device id was stored, so the recorder and its cameras
                     // are skipped.
-                    if (buidSdn == 0)
+                    if (dvrSdn == 0)
                     {
                         continue;
                     }
 
-                    var dvrDevice = dataContext.GetVideoDriverDevice(buidSdn);
+                    var dvrDevice = dataContext.GetVideoDriverDevice(dvrSdn);
                     _listToUpdate.Add(dvrDevice);
                     dvrDevice.DeviceNo = driverInstance.Din;
                     dvrDevice.ParentId = driverLogicDevice.Sdn;
@@ -118,13 +118,13 @@ namespace QuariVex.VideoMigration.SecurOS
                         // Counted before the Sdn check, so the reported camera count includes
                         // entries that were skipped.
                         camCount++;
-                        var buidCamSdn = (int)camStorage.ReadUnsignedLong("Sdn", 0);
-                        if (buidCamSdn == 0)
+                        var camSdn = (int)camStorage.ReadUnsignedLong("Sdn", 0);
+                        if (camSdn == 0)
                         {
                             continue;
                         }
 
-                        var camDevice = dataContext.GetVideoDriverDevice(buidCamSdn);
+                        var camDevice = dataContext.GetVideoDriverDevice(camSdn);
                         _listToUpdate.Add(camDevice);
                         camDevice.SpecificParams.WriteBool("AlarmEnabled", camStorage.ReadBool("BDvrMotion.AlarmEnabled", true));
                         camDevice.Address = camStorage.ReadInteger("BDvrCamera.Input", 0);
@@ -147,7 +147,7 @@ namespace QuariVex.VideoMigration.SecurOS
                     }
 
                 }
-                buidDvrsStorage.Dispose();
+                dvrStorages.Dispose();
 
                 progress.NotifyProgress("Подготовлены изменения для перехода \"Драйвер Бастион-2 - Видео\" -> \"Бастион-2 - SecurOS\" " +
                                         $"(количество регистраторов: {dvrCount}, камер: {camCount})" +
@@ -186,8 +186,8 @@ namespace QuariVex.VideoMigration.SecurOS
 
             // Read back from the database so scripts move to the instance just inserted or the one
             // that already existed.
-            var jaguarDriverInstance = dbProvider.GetDriverInstances(connection, NewDriverId).First();
-            dbProvider.TransferScripts(connection, jaguarDriverInstance.Din, NewDriverId);
+            var driverInstance = dbProvider.GetDriverInstances(connection, NewDriverId).First();
+            dbProvider.TransferScripts(connection, driverInstance.Din, NewDriverId);
         }
     }
 }
