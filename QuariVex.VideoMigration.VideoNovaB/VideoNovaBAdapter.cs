@@ -60,8 +60,8 @@ namespace QuariVex.VideoMigration.VideoNovaB
             // returns from inside the loop.
             foreach (var storage in dvrListStorage.SubStorageNames.Select(dvrListStorage.CreateStorage))
             {
-                var driverId = storage.ReadGuid("ObjectClass", Guid.Empty);
-                if (!VnbGuid.Equals(driverId))
+                var objectClass = storage.ReadGuid("ObjectClass", Guid.Empty);
+                if (!VnbGuid.Equals(objectClass))
                 {
                     storage.Dispose();
                     continue;
@@ -101,8 +101,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                 {
                     // ConfigMoved marks a driver that was already migrated; running the step again
                     // returns false and changes nothing.
-                    var travelled = driverLogicDevice.SpecificParams.ReadBool("ConfigMoved");
-                    if (travelled)
+                    if (driverLogicDevice.SpecificParams.ReadBool("ConfigMoved"))
                     {
                         storage.Dispose();
                         _listToUpdate = null;
@@ -145,7 +144,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                     else
                     {
                         recognizeServersCount++;
-                        InitRecognizServerDevice(device, child);
+                        InitRecognizeServerDevice(device, child);
                         continue;
                     }
 
@@ -235,7 +234,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
             device.SpecificParams.WriteInt("InternalType", (int) InternalDevType.Registrator);
         }
         
-        private static void InitRecognizServerDevice(Device device, StorageProxy serverStorage)
+        private static void InitRecognizeServerDevice(Device device, StorageProxy serverStorage)
         {
             device.SpecificParams.WriteString("Host", serverStorage.ReadString("NumberIPAddress", "127.0.0.1"));
             device.IsActive = serverStorage.ReadBool("ConnectionState", true);
@@ -268,7 +267,7 @@ namespace QuariVex.VideoMigration.VideoNovaB
                 dbProvider.UpdateDevice(connection, device);
                 // Each device with type 1 must have an entry in the map; a missing key throws
                 // KeyNotFoundException.
-                if (device.DeviceType == 1)
+                if (device.DeviceType == (int)DevType.Camera)
                 {
                     var analyticLicenseObject = _cameraLicenseObjectMap[device.Sdn];
                     dbProvider.InsertDevice(connection, analyticLicenseObject);
