@@ -14,7 +14,7 @@ namespace QuariVex.VideoMigration.Domination
     public class DominationAdapter: ICustomVideoDriverAdapter
     {
         private static readonly Guid DominationGuid = new Guid("F6727591-A24B-4b7e-AE47-F0F878962523");
-        private const int UtvDriverId = 1879048192;
+        private const int UtvDriverId = 0x70000000;
         private const int NewDriverId = 370;
         private const int CameraDeviceType = 1;
         private const int CameraAnalyticLicenseDeviceType = 37;
@@ -38,13 +38,13 @@ namespace QuariVex.VideoMigration.Domination
             if (!dbProvider.CheckDriverTypeInstalled(connection, NewDriverId)) return false;
 
             StorageProxy objectStorage;
-            foreach (var ds in dvrListStorage.SubStorageNames.Select(dvrListStorage.CreateStorage))
+            foreach (var storage in dvrListStorage.SubStorageNames.Select(dvrListStorage.CreateStorage))
             {
-                var objectClass = ds.ReadGuid("ObjectClass", Guid.Empty);
+                var objectClass = storage.ReadGuid("ObjectClass", Guid.Empty);
                 // Storages of other driver classes are closed and skipped.
                 if (!DominationGuid.Equals(objectClass))
                 {
-                    ds.Dispose();
+                    storage.Dispose();
                     continue;
                 }
 
@@ -62,15 +62,15 @@ namespace QuariVex.VideoMigration.Domination
 
                 _listToUpdate = new List<Device>();
                     
-                var device = dbProvider.GetDriverLogicDevice(connection, driver.Din);
-                if (device == null)
+                var driverLogicDevice = dbProvider.GetDriverLogicDevice(connection, driver.Din);
+                if (driverLogicDevice == null)
                 {
-                    _driverLogicDevice = device = new Device
+                    _driverLogicDevice = driverLogicDevice = new Device
                     {
                         Sdn = dataContext.GetNextDeviceId(),
                         DeviceNo = driver.Din,
                         Name = driver.Name,
-                        DeviceType = 0,
+                        DeviceType = (int)DevType.Driver,
                         Visible = false,
                         Address = 0,
                         IsActive = true
@@ -81,62 +81,62 @@ namespace QuariVex.VideoMigration.Domination
                     // ConfigMoved marks a driver device whose setup was already moved. Returning
                     // false keeps a second run from rewiring devices or adding more license
                     // objects.
-                    if (device.SpecificParams.ReadBool("ConfigMoved", false))
+                    if (driverLogicDevice.SpecificParams.ReadBool("ConfigMoved", false))
                     {
-                        ds.Dispose();
+                        storage.Dispose();
                         _listToUpdate = null;
                         return false;
                     }
 
-                    _listToUpdate.Add(device);
+                    _listToUpdate.Add(driverLogicDevice);
                 }
 
                 // The flag goes on the device before import, so it is stored by the same
                 // InsertDevice or UpdateDevice call as the other changes.
-                device.SpecificParams.WriteBool("ConfigMoved", true);
+                driverLogicDevice.SpecificParams.WriteBool("ConfigMoved", true);
 
-                objectStorage = ds.CreateStorage("BObjList");
+                objectStorage = storage.CreateStorage("BObjList");
                 var totalDvrCount = 0;
                 var totalCameraCount = 0;
                 // Missing credentials fall back to "guest". One login and password from the list
                 // are written to every recorder.
-                var login = ds.ReadString("userName", "guest");
-                var password = ds.ReadString("password", "guest");
-                foreach (var os in objectStorage.SubStorageNames.Select(objectStorage.CreateStorage))
-                using (os)
+                var login = storage.ReadString("userName", "guest");
+                var password = storage.ReadString("password", "guest");
+                foreach (var recorderStorage in objectStorage.SubStorageNames.Select(objectStorage.CreateStorage))
+                using (recorderStorage)
                 {
 
                     // Sdn 0 means the recorder has no device row, so there is nothing to update.
-                    var objectSdn = (int)os.ReadUnsignedLong("Sdn");
-                    if (objectSdn == 0) continue;
+                    var recorderSdn = (int)recorderStorage.ReadUnsignedLong("Sdn");
+                    if (recorderSdn == 0) continue;
 
-                    var updateDevice = dataContext.GetVideoDriverDevice(objectSdn);
+                    var recorderDevice = dataContext.GetVideoDriverDevice(recorderSdn);
                     // The device object is changed in memory and written only by ImportChanges.
-                    _listToUpdate.Add(updateDevice);
-                    updateDevice.DeviceNo = driver.Din;
-                    updateDevice.ParentId = device.Sdn;
+                    _listToUpdate.Add(recorderDevice);
+                    recorderDevice.DeviceNo = driver.Din;
+                    recorderDevice.ParentId = driverLogicDevice.Sdn;
                         
-                    updateDevice.SpecificParams.WriteString("Host", os.ReadString("HostName", "127.0.0.1"));
-                    updateDevice.SpecificParams.WriteString("Login", login);
-                    updateDevice.SpecificParams.WriteString("Password", password);
-                    updateDevice.SpecificParams.WriteInt("Port", os.ReadInteger("Port", 7000));
-                    updateDevice.IsActive = os.ReadBool("Connected", true);
+                    recorderDevice.SpecificParams.WriteString("Host", recorderStorage.ReadString("HostName", "127.0.0.1"));
+                    recorderDevice.SpecificParams.WriteString("Login", login);
+                    recorderDevice.SpecificParams.WriteString("Password", password);
+                    recorderDevice.SpecificParams.WriteInt("Port", recorderStorage.ReadInteger("Port", 7000));
+                    recorderDevice.IsActive = recorderStorage.ReadBool("Connected", true);
                     totalDvrCount++;
 
-                    using (var camerasStorage = os.CreateStorage("BObjList"))
-                    foreach (var cs in camerasStorage.SubStorageNames.Select(camerasStorage.CreateStorage))
-                    using (cs)
+                    using (var camerasStorage = recorderStorage.CreateStorage("BObjList"))
+                    foreach (var cameraStorage in camerasStorage.SubStorageNames.Select(camerasStorage.CreateStorage))
+                    using (cameraStorage)
                     {
                         // The camera is counted before the Sdn check, so cameras with Sdn 0 appear
                         // in the reported total even though they are not changed.
                         totalCameraCount++;
-                        var cameraSdn = (int)cs.ReadUnsignedLong("Sdn");
+                        var cameraSdn = (int)cameraStorage.ReadUnsignedLong("Sdn");
                         if (cameraSdn == 0) continue;
 
                         var cameraDevice = dataContext.GetVideoDriverDevice(cameraSdn);
                         _listToUpdate.Add(cameraDevice);
-                        cameraDevice.SpecificParams.WriteBool("AlarmEnabled", cs.ReadBool("BDvrMotion.AlarmEnabled", true));
-                        var channelNum = cs.ReadInteger("BDvrCamera.Input", 0);
+                        cameraDevice.SpecificParams.WriteBool("AlarmEnabled", cameraStorage.ReadBool("BDvrMotion.AlarmEnabled", true));
+                        var channelNum = cameraStorage.ReadInteger("BDvrCamera.Input", 0);
                         // The recorder input is numbered from 1 and the device address from 0, so
                         // input 3 gives address 2. A missing input (default 0) gives -1.
                         cameraDevice.Address = channelNum - 1;
@@ -174,7 +174,7 @@ namespace QuariVex.VideoMigration.Domination
                                                                             $"поскольку он не был найден в целевой БД" : string.Empty)}");
                 // Only the first Domination recorder list is processed. Any later ones are left
                 // undisposed and unread.
-                ds.Dispose();
+                storage.Dispose();
                 return true;
             }
             return false;
