@@ -49,10 +49,10 @@ namespace QuariVex.DatabaseProviders.Oracle
             var operations = new Dictionary<string, SubOperation>();
             foreach (var part in parts)
             {
-                var provider = part.GetType().Name;
+                var partName = part.GetType().Name;
                 foreach (var (name, handler) in part.GetOperationsHandlers())
                 {
-                    operations[name] = (provider, handler);
+                    operations[name] = (partName, handler);
                 }
             }
 
@@ -280,10 +280,10 @@ namespace QuariVex.DatabaseProviders.Oracle
 
                 using (var reader = command.ExecuteReader())
                 {
-                    var asd = new List<DriverInstance>();
+                    var instances = new List<DriverInstance>();
                     if (!reader.HasRows)
                     {
-                        return asd;
+                        return instances;
                     }
                     while (reader.Read())
                     {
@@ -294,9 +294,9 @@ namespace QuariVex.DatabaseProviders.Oracle
                             Name = reader.GetString(2),
                             DriverId = driverId
                         };
-                        asd.Add(instance);
+                        instances.Add(instance);
                     }
-                    return asd;
+                    return instances;
                 }
             }
         }
@@ -512,11 +512,11 @@ values
  where mt.sdn = :pSdn", connection) { BindByName = true })
             {
                 command.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                var pMainBit = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
+                var pSdn = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
 
-                foreach (var scriptId in devicesSdn)
+                foreach (var sdn in devicesSdn)
                 {
-                    pMainBit.Value = scriptId;
+                    pSdn.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
@@ -542,10 +542,10 @@ values
  where sc.subdeviceno = :pSdn", connection) { BindByName = true })
             {
                 command.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                var pMainBit = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
-                foreach (var scriptId in devicesSdn)
+                var pSdn = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
+                foreach (var sdn in devicesSdn)
                 {
-                    pMainBit.Value = scriptId;
+                    pSdn.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
@@ -634,16 +634,16 @@ values
                 { BindByName = true })
                 {
                     headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pMainBit = headCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
+                    var pActId = headCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
 
-                    foreach (var scriptId in actionList)
+                    foreach (var actionId in actionList)
                     {
-                        pMainBit.Value = scriptId;
+                        pActId.Value = actionId;
                         using (var reader = headCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
-                                deleteList.Add(scriptId);
+                                deleteList.Add(actionId);
                             }
                         }
                     }
@@ -658,11 +658,11 @@ values
                     { BindByName = true })
                     {
                         command.Parameters.Add("pDin", OracleDbType.Int32, din, ParameterDirection.Input);
-                        var pMainBit = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
+                        var pMsgID = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
 
-                        foreach (var messId in deleteList)
+                        foreach (var actionId in deleteList)
                         {
-                            pMainBit.Value = messId;
+                            pMsgID.Value = actionId;
                             command.ExecuteNonQuery();
                         }
                     }
@@ -706,11 +706,11 @@ from device_message_trigger mt, subdevid s
                 { BindByName = true })
                 {
                     headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pMainBit = headCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
+                    var pId = headCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
 
                     foreach (var triggerId in triggerList)
                     {
-                        pMainBit.Value = triggerId;
+                        pId.Value = triggerId;
                         using (var reader = headCmd.ExecuteReader())
                         {
                             if (!reader.Read())
@@ -729,10 +729,10 @@ from device_message_trigger mt, subdevid s
                     { BindByName = true })
                     {
                         command.Parameters.Add("pDin", OracleDbType.Int32, din, ParameterDirection.Input);
-                        var pMainBit = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
-                        foreach (var messId in deleteList)
+                        var pMsgID = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
+                        foreach (var triggerId in deleteList)
                         {
-                            pMainBit.Value = messId;
+                            pMsgID.Value = triggerId;
                             command.ExecuteNonQuery();
                         }
                     }
