@@ -329,8 +329,7 @@ namespace QuariVex.DatabaseProviders.Oracle
                     {
                         return null;
                     }
-                    var device = ReadDeviceFull(reader);
-                    return device;
+                    return ReadDeviceFull(reader);
                 }
             }
         }
@@ -343,8 +342,7 @@ namespace QuariVex.DatabaseProviders.Oracle
             int? parentId = null;
             if (!reader.IsDBNull(3))
             {
-                var id = reader.GetInt32(3);
-                parentId = id;
+                parentId = reader.GetInt32(3);
             }
             var name = reader.GetOracleString(4).Value;
             var deviceType = reader.GetInt32(5);
