@@ -46,8 +46,8 @@ namespace QuariVex.DatabaseProviders.Oracle
 
             // Any concrete class in this assembly that implements IImportPart is registered, so
             // new import steps need no entry here.
-            var all_types = Assembly.GetExecutingAssembly().GetTypes();
-            foreach (var t in all_types)
+            var types = Assembly.GetExecutingAssembly().GetTypes();
+            foreach (var t in types)
             {
                 // Only a direct interface match on IImportPart counts; abstract classes and
                 // interfaces are skipped because they cannot be built.
