@@ -579,10 +579,10 @@ VALUES
                     parent == -1 ? DBNull.Value : (object) parent,
                     ParameterDirection.Input);
                 var specificParamsNode = deviceNode.Element("SpecificParams");
-                XElement specificParamsInclinedNode = null;
+                XElement innerSpecificParamsNode = null;
                 if (specificParamsNode != null)
                 {
-                    specificParamsInclinedNode = specificParamsNode.Element("SpecificParams");
+                    innerSpecificParamsNode = specificParamsNode.Element("SpecificParams");
                 }
 
                 // Only the inner SpecificParams element under the outer SpecificParams is stored;
@@ -590,24 +590,24 @@ VALUES
                 // code page 1251 before going into the BLOB, so readers of SPECIFICPARAMS_NEW must
                 // decode with the same code page.
                 command.Parameters.Add("pSpecificParams", OracleDbType.Blob,
-                    specificParamsInclinedNode == null
+                    innerSpecificParamsNode == null
                         ? DBNull.Value
-                        : (object) Encoding.GetEncoding(1251).GetBytes(specificParamsInclinedNode.ToString()),
+                        : (object) Encoding.GetEncoding(1251).GetBytes(innerSpecificParamsNode.ToString()),
                     ParameterDirection.Input);
                 var persistentStateNode = deviceNode.Element("PersistentState");
-                XElement persistentStateInclinedNode = null;
+                XElement innerPersistentStateNode = null;
                 if (persistentStateNode != null)
                 {
-                    persistentStateInclinedNode = persistentStateNode.Element("SpecificParams");
+                    innerPersistentStateNode = persistentStateNode.Element("SpecificParams");
                 }
 
                 // Persistent state follows the same nesting rule as specific params: the payload
                 // is the SpecificParams element inside PersistentState, stored as a 1251-encoded
                 // BLOB or NULL when absent.
                 command.Parameters.Add("pPersistentState", OracleDbType.Blob,
-                    persistentStateInclinedNode == null
+                    innerPersistentStateNode == null
                         ? DBNull.Value
-                        : (object) Encoding.GetEncoding(1251).GetBytes(persistentStateInclinedNode.ToString()),
+                        : (object) Encoding.GetEncoding(1251).GetBytes(innerPersistentStateNode.ToString()),
                     ParameterDirection.Input);
 
                 command.ExecuteNonQuery();
@@ -646,10 +646,10 @@ VALUES
             // children are still processed.
             if (newSdn != -1 && !string.IsNullOrEmpty(tag) && specificParamsNode != null)
             {
-                var specificParamsInclinedNode = specificParamsNode.Element("SpecificParams");
-                if (specificParamsInclinedNode != null)
+                var innerSpecificParamsNode = specificParamsNode.Element("SpecificParams");
+                if (innerSpecificParamsNode != null)
                 {
-                    UpdateDeviceSpecificParams(connection, newSdn, specificParamsInclinedNode);
+                    UpdateDeviceSpecificParams(connection, newSdn, innerSpecificParamsNode);
                 }
             }
 
