@@ -139,11 +139,11 @@ select max(t.tn) from tablenumbers t where t.tn <= 9223372036854775807", (Oracle
   from User_Sequences sq
  where sq.sequence_name = 'GTABLENO'", (OracleConnection)connection);
 
-				using (var tablenoQueryCmdDispose = tablenoQueryCmd)
-				using (var sequenceQueryCmdDispose = sequenceQueryCmd)
+				using (tablenoQueryCmd)
+				using (sequenceQueryCmd)
 				{
-					var maxTablenoValue = tablenoQueryCmdDispose.ExecuteScalar();
-					var sequenceValue = sequenceQueryCmdDispose.ExecuteScalar();
+					var maxTablenoValue = tablenoQueryCmd.ExecuteScalar();
+					var sequenceValue = sequenceQueryCmd.ExecuteScalar();
 
 					// When no person has a purely numeric personnel number, the sequence is left
 					// as it is.
