@@ -622,7 +622,7 @@ values
 
             if (actionList.Count != 0)
             {
-                using (var headCmd = new OracleCommand(
+                using (var lookupCmd = new OracleCommand(
                         @"select mnew.actionno
           from scaction  mnew,(select  devtype dt, actioncode mc from scaction  mold where mold.actionno = :pActId)
             where mnew.devtype = dt
@@ -631,13 +631,13 @@ values
                     connection)
                 { BindByName = true })
                 {
-                    headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pActId = headCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
+                    lookupCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
+                    var pActId = lookupCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
 
                     foreach (var actionId in actionList)
                     {
                         pActId.Value = actionId;
-                        using (var reader = headCmd.ExecuteReader())
+                        using (var reader = lookupCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
@@ -693,7 +693,7 @@ from device_message_trigger mt, subdevid s
 
             if (triggerList.Count != 0)
             {
-                using (var headCmd = new OracleCommand(
+                using (var lookupCmd = new OracleCommand(
                         @"select mnew.id
           from msgtypes mnew,(select messagetype mt, devicetype dt, messagecode mc from msgtypes mold where mold.id = :pId )
             where mnew.devicetype = dt
@@ -703,13 +703,13 @@ from device_message_trigger mt, subdevid s
                     connection)
                 { BindByName = true })
                 {
-                    headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pId = headCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
+                    lookupCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
+                    var pId = lookupCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
 
                     foreach (var triggerId in triggerList)
                     {
                         pId.Value = triggerId;
-                        using (var reader = headCmd.ExecuteReader())
+                        using (var reader = lookupCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
