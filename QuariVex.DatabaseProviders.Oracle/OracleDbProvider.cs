@@ -362,8 +362,8 @@ namespace QuariVex.DatabaseProviders.Oracle
             };
             if (!reader.IsDBNull(8))
             {
-                var sp = Encoding.GetEncoding(1251).GetString(reader.GetOracleBlob(8).Value);
-                device.SpecificParams.Load(sp);
+                var specificParams = Encoding.GetEncoding(1251).GetString(reader.GetOracleBlob(8).Value);
+                device.SpecificParams.Load(specificParams);
             }
             return device;
         }
