@@ -49,10 +49,10 @@ namespace QuariVex.DatabaseProviders.Oracle
             var operations = new Dictionary<string, SubOperation>();
             foreach (var part in parts)
             {
-                var provider = part.GetType().Name;
+                var partName = part.GetType().Name;
                 foreach (var (name, handler) in part.GetOperationsHandlers())
                 {
-                    operations[name] = (provider, handler);
+                    operations[name] = (partName, handler);
                 }
             }
 
@@ -280,10 +280,10 @@ namespace QuariVex.DatabaseProviders.Oracle
 
                 using (var reader = command.ExecuteReader())
                 {
-                    var asd = new List<DriverInstance>();
+                    var instances = new List<DriverInstance>();
                     if (!reader.HasRows)
                     {
-                        return asd;
+                        return instances;
                     }
                     while (reader.Read())
                     {
@@ -294,9 +294,9 @@ namespace QuariVex.DatabaseProviders.Oracle
                             Name = reader.GetString(2),
                             DriverId = driverId
                         };
-                        asd.Add(instance);
+                        instances.Add(instance);
                     }
-                    return asd;
+                    return instances;
                 }
             }
         }
@@ -329,8 +329,7 @@ namespace QuariVex.DatabaseProviders.Oracle
                     {
                         return null;
                     }
-                    var device = ReadDeviceFull(reader);
-                    return device;
+                    return ReadDeviceFull(reader);
                 }
             }
         }
@@ -343,8 +342,7 @@ namespace QuariVex.DatabaseProviders.Oracle
             int? parentId = null;
             if (!reader.IsDBNull(3))
             {
-                var id = reader.GetInt32(3);
-                parentId = id;
+                parentId = reader.GetInt32(3);
             }
             var name = reader.GetOracleString(4).Value;
             var deviceType = reader.GetInt32(5);
@@ -364,8 +362,8 @@ namespace QuariVex.DatabaseProviders.Oracle
             };
             if (!reader.IsDBNull(8))
             {
-                var sp = Encoding.GetEncoding(1251).GetString(reader.GetOracleBlob(8).Value);
-                device.SpecificParams.Load(sp);
+                var specificParams = Encoding.GetEncoding(1251).GetString(reader.GetOracleBlob(8).Value);
+                device.SpecificParams.Load(specificParams);
             }
             return device;
         }
@@ -512,11 +510,11 @@ values
  where mt.sdn = :pSdn", connection) { BindByName = true })
             {
                 command.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                var pMainBit = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
+                var pSdn = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
 
-                foreach (var scriptId in devicesSdn)
+                foreach (var sdn in devicesSdn)
                 {
-                    pMainBit.Value = scriptId;
+                    pSdn.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
@@ -542,10 +540,10 @@ values
  where sc.subdeviceno = :pSdn", connection) { BindByName = true })
             {
                 command.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                var pMainBit = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
-                foreach (var scriptId in devicesSdn)
+                var pSdn = command.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
+                foreach (var sdn in devicesSdn)
                 {
-                    pMainBit.Value = scriptId;
+                    pSdn.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
@@ -624,7 +622,7 @@ values
 
             if (actionList.Count != 0)
             {
-                using (var headCmd = new OracleCommand(
+                using (var lookupCmd = new OracleCommand(
                         @"select mnew.actionno
           from scaction  mnew,(select  devtype dt, actioncode mc from scaction  mold where mold.actionno = :pActId)
             where mnew.devtype = dt
@@ -633,17 +631,17 @@ values
                     connection)
                 { BindByName = true })
                 {
-                    headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pMainBit = headCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
+                    lookupCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
+                    var pActId = lookupCmd.Parameters.Add("pActId", OracleDbType.Int32, ParameterDirection.Input);
 
-                    foreach (var scriptId in actionList)
+                    foreach (var actionId in actionList)
                     {
-                        pMainBit.Value = scriptId;
-                        using (var reader = headCmd.ExecuteReader())
+                        pActId.Value = actionId;
+                        using (var reader = lookupCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
-                                deleteList.Add(scriptId);
+                                deleteList.Add(actionId);
                             }
                         }
                     }
@@ -658,11 +656,11 @@ values
                     { BindByName = true })
                     {
                         command.Parameters.Add("pDin", OracleDbType.Int32, din, ParameterDirection.Input);
-                        var pMainBit = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
+                        var pMsgID = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
 
-                        foreach (var messId in deleteList)
+                        foreach (var actionId in deleteList)
                         {
-                            pMainBit.Value = messId;
+                            pMsgID.Value = actionId;
                             command.ExecuteNonQuery();
                         }
                     }
@@ -695,7 +693,7 @@ from device_message_trigger mt, subdevid s
 
             if (triggerList.Count != 0)
             {
-                using (var headCmd = new OracleCommand(
+                using (var lookupCmd = new OracleCommand(
                         @"select mnew.id
           from msgtypes mnew,(select messagetype mt, devicetype dt, messagecode mc from msgtypes mold where mold.id = :pId )
             where mnew.devicetype = dt
@@ -705,13 +703,13 @@ from device_message_trigger mt, subdevid s
                     connection)
                 { BindByName = true })
                 {
-                    headCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
-                    var pMainBit = headCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
+                    lookupCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
+                    var pId = lookupCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
 
                     foreach (var triggerId in triggerList)
                     {
-                        pMainBit.Value = triggerId;
-                        using (var reader = headCmd.ExecuteReader())
+                        pId.Value = triggerId;
+                        using (var reader = lookupCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
@@ -729,10 +727,10 @@ from device_message_trigger mt, subdevid s
                     { BindByName = true })
                     {
                         command.Parameters.Add("pDin", OracleDbType.Int32, din, ParameterDirection.Input);
-                        var pMainBit = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
-                        foreach (var messId in deleteList)
+                        var pMsgID = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
+                        foreach (var triggerId in deleteList)
                         {
-                            pMainBit.Value = messId;
+                            pMsgID.Value = triggerId;
                             command.ExecuteNonQuery();
                         }
                     }
