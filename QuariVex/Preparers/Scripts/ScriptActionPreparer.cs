@@ -57,18 +57,18 @@ namespace QuariVex.Preparers.Scripts
                                     // must run first. The new-sdn and driver lookups then use the
                                     // adjusted device number.
                                     int oldSdn = scriptAction.GetInt("sdn");
-                                    int devtpid = scriptAction.GetInt("devType");
-                                    int ac = scriptAction.GetInt("actionCode");
-                                    int newac = _driverContext.GetActionCode(devtpid, ref oldSdn, ac);
+                                    int devType = scriptAction.GetInt("devType");
+                                    int actionCode = scriptAction.GetInt("actionCode");
+                                    int newActionCode = _driverContext.GetActionCode(devType, ref oldSdn, actionCode);
                                     int newSdn = _driverContext.GetNewSdnByOldSdn(oldSdn);
                                     int driverId = _driverContext.GetDriverTypeByOldSdn(oldSdn);
                                     // A -1 from any of the three lookups drops the action from the
                                     // output. The action has no counterpart in the new
                                     // configuration.
-                                    if (newac == -1 || newSdn == -1 || driverId == -1)
+                                    if (newActionCode == -1 || newSdn == -1 || driverId == -1)
                                         continue;
 
-                                    scriptAction.SetAttributeValue("actionCode", newac);
+                                    scriptAction.SetAttributeValue("actionCode", newActionCode);
                                     scriptAction.SetAttributeValue("sdn", newSdn);
                                     scriptAction.SetAttributeValue("driverId", driverId);
                                     int scNo = scriptAction.GetInt("scNo");
