@@ -57,9 +57,9 @@ namespace QuariVex.Preparers.Drivers
                                     // oldSdn is passed by ref, so GetMessageCode may change it,
                                     // and the later lookups use that changed value.
                                     var oldSdn = XmlHelper.GetInt(el, "sdn");
-                                    var drvType = XmlHelper.GetInt(el, "devType");
+                                    var devType = XmlHelper.GetInt(el, "devType");
                                     var msgCode = XmlHelper.GetInt(el, "msgCode");
-                                    var newMsgCode = _driverContext.GetMessageCode(drvType, ref oldSdn, msgCode);
+                                    var newMsgCode = _driverContext.GetMessageCode(devType, ref oldSdn, msgCode);
                                     var newSdn = _driverContext.GetNewSdnByOldSdn(oldSdn);
 
                                     // Messages whose code or device has no mapping, shown by -1,
