@@ -23,19 +23,19 @@ namespace QuariVex.Preparers.Staff
 
         private readonly IDriverContext _driverContext;
 
-        private readonly IOperatorProfileContext _operProfilePreparer;
+        private readonly IOperatorProfileContext _operProfileContext;
 
         /// <summary>
         /// Конструктор.
         /// </summary>
         /// <param name="importContext">Контекст выгрузки.</param>
         /// <param name="driverContext">Контекст драйверов.</param>
-        /// <param name="operProfilePreparer">Контекст профилей операторов.</param>
-        public PhotoIdentificationPreparer(IImportContext importContext, IDriverContext driverContext, IOperatorProfileContext operProfilePreparer)
+        /// <param name="operProfileContext">Контекст профилей операторов.</param>
+        public PhotoIdentificationPreparer(IImportContext importContext, IDriverContext driverContext, IOperatorProfileContext operProfileContext)
         {
             _importContext = importContext;
             _driverContext = driverContext;
-            _operProfilePreparer = operProfilePreparer;
+            _operProfileContext = operProfileContext;
         }
 
         /// <summary>
@@ -68,20 +68,20 @@ namespace QuariVex.Preparers.Staff
                                 {
                                     // -1 means the old device number has no match in the new
                                     // system.
-                                    var sdn20 = _driverContext.GetNewSdnByOldSdn(XmlHelper.GetInt(node, "sdn"));
-                                    if (sdn20 == -1)
+                                    var newSdn = _driverContext.GetNewSdnByOldSdn(XmlHelper.GetInt(node, "sdn"));
+                                    if (newSdn == -1)
                                     {
                                         // Settings for a device with no match are left out of the
                                         // output completely.
                                         continue;
                                     }
 
-                                    node.SetAttributeValue("sdn", sdn20);
+                                    node.SetAttributeValue("sdn", newSdn);
 
                                     var currentProfileId = XmlHelper.GetInt(node, "profileId");
                                     // The profile id is replaced with whatever value the operator
                                     // profile context returns, with no check of that value.
-                                    var newProfileId = _operProfilePreparer.GetNewProfileId(currentProfileId);
+                                    var newProfileId = _operProfileContext.GetNewProfileId(currentProfileId);
                                     node.SetAttributeValue("profileId", newProfileId);
 
                                     node.WriteTo(writer);
