@@ -147,9 +147,9 @@ namespace QuariVex.Preparers.Drivers
             _driverIdDriverDin[driverId] = din;
         }
 
-        private int GetDriverId(int id)
+        private int GetDriverDin(int driverId)
         {
-            return _driverIdDriverDin.TryGetValue(id, out var oldSdn) ? oldSdn : -1;
+            return _driverIdDriverDin.TryGetValue(driverId, out var din) ? din : -1;
         }
 
         /// <summary>
@@ -520,12 +520,12 @@ namespace QuariVex.Preparers.Drivers
                     var actionList = deviceNode.Element("actionList");
                     if (actionList != null)
                     {
-                        foreach (var message in actionList.Elements())
+                        foreach (var action in actionList.Elements())
                         {
                             AddActionLink(donorOldSdn,
-                                XmlHelper.GetInt(message, "oldCode"),
+                                XmlHelper.GetInt(action, "oldCode"),
                                 recipientOldSdn,
-                                XmlHelper.GetInt(message, "newCode"));
+                                XmlHelper.GetInt(action, "newCode"));
                         }
                     }
                 }
@@ -551,19 +551,19 @@ namespace QuariVex.Preparers.Drivers
             if (driverType == -1)
                 return -1;
 
-            if (!_driverTypeDevTypeActions.TryGetValue((driverType, devType, oldActionCode), out var newMessageCode))
+            if (!_driverTypeDevTypeActions.TryGetValue((driverType, devType, oldActionCode), out var newActionCode))
                 return oldActionCode;
 
-            return newMessageCode;
+            return newActionCode;
         }
 
         /// <summary>
         /// Add throws on a duplicate key. Keys are scoped by driver type, so separate drivers
         /// cannot clash.
         /// </summary>
-        private void AddActionCodeConformity(int driverType, int devType, int oldMessageCode, int newActionCode)
+        private void AddActionCodeConformity(int driverType, int devType, int oldActionCode, int newActionCode)
         {
-            _driverTypeDevTypeActions.Add((driverType, devType, oldMessageCode), newActionCode);
+            _driverTypeDevTypeActions.Add((driverType, devType, oldActionCode), newActionCode);
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace QuariVex.Preparers.Drivers
             swGroupNode.SetAttributeValue("type", (int)OpsGroupType.Software);
 
             // Driver ids not found in the current driver's map give -1.
-            swGroupNode.SetAttributeValue("din", GetDriverId(XmlHelper.GetInt(swGroupNode, "driverId")));
+            swGroupNode.SetAttributeValue("din", GetDriverDin(XmlHelper.GetInt(swGroupNode, "driverId")));
 
             foreach (var hwGroupRef in swGroupNode.Elements())
             {
@@ -738,7 +738,7 @@ namespace QuariVex.Preparers.Drivers
             AddOpsGroupIdConformity(hwGroupNode, newHwGroupId);
             hwGroupNode.SetAttributeValue("id", newHwGroupId);
             hwGroupNode.SetAttributeValue("type", (int)OpsGroupType.Hardware);
-            hwGroupNode.SetAttributeValue("din", GetDriverId(XmlHelper.GetInt(hwGroupNode, "driverId")));
+            hwGroupNode.SetAttributeValue("din", GetDriverDin(XmlHelper.GetInt(hwGroupNode, "driverId")));
 
             foreach (var device in hwGroupNode.Elements())
             {
@@ -791,9 +791,9 @@ namespace QuariVex.Preparers.Drivers
                             var newSdn = GetNewSdn(member);
                             if (newSdn != -1)
                             {
-                                var deviceNode = new XElement("member",
+                                var memberNode = new XElement("member",
                                     new XAttribute("memberId", newSdn));
-                                deviceNode.WriteTo(groupsWriter);
+                                memberNode.WriteTo(groupsWriter);
                             }
                         }
 
@@ -977,15 +977,15 @@ namespace QuariVex.Preparers.Drivers
             var specificParams = description.Element("SpecificParams");
             if (newSdn != -1 && !string.IsNullOrEmpty(tag) && specificParams != null)
             {
-                var xspecificParams = specificParams.Element("SpecificParams");
-                if (xspecificParams != null)
+                var innerSpecificParams = specificParams.Element("SpecificParams");
+                if (innerSpecificParams != null)
                 {
                     // Every occurrence of the tag text in the serialized params is replaced, not
                     // just one attribute. An unresolved target (-1) becomes "0". For example, tag
                     // "$T$" with targetNewSdn 57 puts "57" everywhere "$T$" appeared.
-                    var newSp = XElement.Parse(xspecificParams.ToString()
+                    var newSpecificParams = XElement.Parse(innerSpecificParams.ToString()
                         .Replace(tag, targetNewSdn == -1 ? "0" : targetNewSdn.ToString()));
-                    xspecificParams.ReplaceWith(newSp);
+                    innerSpecificParams.ReplaceWith(newSpecificParams);
                 }
             }
 
