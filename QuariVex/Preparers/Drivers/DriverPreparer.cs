@@ -133,8 +133,7 @@ namespace QuariVex.Preparers.Drivers
 
         private void AddDriverIdConformity(XElement description, int din)
         {
-            var id = "id";
-            var idAttribute = description.Attribute(id);
+            var idAttribute = description.Attribute("id");
             if (idAttribute == null) return;
 
             if (!int.TryParse(idAttribute.Value, out var driverId))
@@ -243,9 +242,6 @@ namespace QuariVex.Preparers.Drivers
             // Если нужно заполнить видео контекст
             if (needToFillVideoContext)
             {
-                const string address = "address";
-                const string isActive = "isActive";
-
                 var addressAttributeValue = 0;
                 var isActiveAttributeValue = true;
 
@@ -253,13 +249,13 @@ namespace QuariVex.Preparers.Drivers
                 {
                     Sdn = newSdn,
                     Address =
-                        XmlHelper.OptionalGetInt(description, address, ref addressAttributeValue)
+                        XmlHelper.OptionalGetInt(description, "address", ref addressAttributeValue)
                             ? addressAttributeValue
                             : 0,
                     DeviceNo = driverNo,
                     DeviceType = XmlHelper.GetInt(description, "devType"),
                     IsActive =
-                        XmlHelper.OptionalGetBool(description, isActive, ref isActiveAttributeValue) == false ||
+                        XmlHelper.OptionalGetBool(description, "isActive", ref isActiveAttributeValue) == false ||
                         isActiveAttributeValue,
                     Visible = XmlHelper.GetBool(description, "visible"),
                     Name = XmlHelper.GetString(description, "name"),
