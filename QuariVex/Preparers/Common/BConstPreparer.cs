@@ -49,25 +49,25 @@ namespace QuariVex.Preparers.Common
                 {
                     if (!reader.Name.Equals("const")) continue;
 
-                    var bConsts = XElement.Load(reader.ReadSubtree());
+                    var bConst = XElement.Load(reader.ReadSubtree());
 
                     try
                     {
-                        var bConstName = XmlHelper.GetString(bConsts, "name");
+                        var bConstName = XmlHelper.GetString(bConst, "name");
 
                         // Both the restricted list and the rename map match by exact,
                         // case-sensitive name.
                         if (RestrictedConsts.Contains(bConstName)) continue;
                         
                         if (RenamedConsts.ContainsKey(bConstName))
-                            bConsts.SetAttributeValue("name", RenamedConsts[bConstName]);
+                            bConst.SetAttributeValue("name", RenamedConsts[bConstName]);
 
-                        bConsts.WriteTo(writer);
+                        bConst.WriteTo(writer);
                     }
                     catch (Exception e)
                     {
                         IXmlLineInfo lineInfo = (IXmlLineInfo)reader;
-                        throw new ImportException(e, ExportEntityType.BConst.ToString(), bConsts)
+                        throw new ImportException(e, ExportEntityType.BConst.ToString(), bConst)
                         {
                             LineNumber = lineInfo.LineNumber, LinePosition = lineInfo.LinePosition
                         };
