@@ -118,17 +118,17 @@ namespace QuariVex.Preparers.Drivers
 
                             // Matches on the section number only and ignores the second key part.
                             // When several entries match, the first one wins.
-                            var scScNoRestrictProfilesSdnMap = _scriptContext.ScriptScNoRestrictProfilesSdnMap
+                            var unlockScriptEntries = _scriptContext.ScriptScNoRestrictProfilesSdnMap
                                                                    .Where(x => x.Key.Item1 == scNo)
                                                                    .ToList();
 
                             // An unlock section with no profile mapping is skipped, and this
                             // branch never falls back to the network pass-return record.
-                            if (scScNoRestrictProfilesSdnMap.Count == 0) continue;
+                            if (unlockScriptEntries.Count == 0) continue;
 
                             new XElement("insertTrigger",
                                     new XAttribute("sdn", newSdn),
-                                    new XAttribute("scNo", scScNoRestrictProfilesSdnMap.First().Value),
+                                    new XAttribute("scNo", unlockScriptEntries.First().Value),
                                     new XAttribute("paramValue", string.Empty),
                                     new XAttribute("driverId", newDriverId),
                                     new XAttribute("msgCode", newMessageCode))
