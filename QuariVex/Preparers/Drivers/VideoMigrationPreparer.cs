@@ -51,11 +51,11 @@ namespace QuariVex.Preparers.Drivers
             {
                 // Adapters run one after another on a single background task. The token only
                 // affects whether that task starts, and nothing checks it between adapters.
-                foreach (var viMigAdapter in _migrationAdapters)
+                foreach (var adapter in _migrationAdapters)
                 {
                     // The method is named TryPrepareChanges and its result is not checked, so an
                     // adapter that prepares nothing does not stop the others.
-                    viMigAdapter.TryPrepareChanges(this, _importContext.DbProvider, connection, progress);
+                    adapter.TryPrepareChanges(this, _importContext.DbProvider, connection, progress);
                 }
             }, token);
         }
