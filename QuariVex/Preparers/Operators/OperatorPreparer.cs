@@ -143,13 +143,13 @@ namespace QuariVex.Preparers.Operators
                     adminOper?.SetAttributeValue("id", ++maxId);
 
                     var adminOperName = DefaultAdminOperName;
-                    int c = 2;
+                    int suffix = 2;
                     // Picks the first free name among "q", "q2", "q3", and so on. The comparison
                     // is case-sensitive, against the original operator names.
                     while (operatorNames.Contains(adminOperName))
                     {
-                        adminOperName = $"{DefaultAdminOperName}{c}";
-                        c++;
+                        adminOperName = $"{DefaultAdminOperName}{suffix}";
+                        suffix++;
                     }
 
                     _newAdminOperName = adminOperName;
