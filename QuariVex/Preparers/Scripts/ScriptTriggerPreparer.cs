@@ -155,14 +155,14 @@ namespace QuariVex.Preparers.Scripts
 
                                     // Если все выбранные операторы не совпадают со всеми в профиле конвертации
                                     // должен быть сгенерирован профиль сопоставления, когда в нем будут исключены такие операторы
-                                    var excludeProfies =
+                                    var excludedProfiles =
                                         _operProfileContext.ProfilesOldIds.Except(
                                             profiles);
 
                                     // Each old profile not in the trigger's list gets one
                                     // restrictedProfile row. For example, known profiles 1, 2, 3
                                     // and a list "1;3" give one row, for the new id of profile 2.
-                                    foreach (var profileId in excludeProfies)
+                                    foreach (var profileId in excludedProfiles)
                                     {
                                         new XElement("restrictedProfile",
                                             new XAttribute("scNo", restrictProfileId),
