@@ -61,7 +61,6 @@ namespace QuariVex.Preparers.Staff
             }
 
             var newEmptyAccessLevelName = GeneratedEmptyAccessLevelName;
-            var defaultName = GeneratedEmptyAccessLevelName;
 
             var number = 1;
 
@@ -70,7 +69,7 @@ namespace QuariVex.Preparers.Staff
             while (_accessLevelNameList.Contains(newEmptyAccessLevelName))
             {
                 number++;
-                newEmptyAccessLevelName = defaultName + number;
+                newEmptyAccessLevelName = GeneratedEmptyAccessLevelName + number;
             }
 
             // The new id is one above the largest imported id. For example, if the maximum was 7,
