@@ -42,7 +42,7 @@ namespace QuariVex.Preparers.Operators
             {
                 // Keyed by profile id, then by priority level. Admin profile 7 at level 99 is
                 // pre-seeded with every login enabled, so such an operator never triggers a clone.
-                var operProfileList = new Dictionary<int, Dictionary<int, XElement>>
+                var privilegesByProfile = new Dictionary<int, Dictionary<int, XElement>>
                 {
                     // DefaultAdminAlarmProfile
                     {7, new Dictionary<int, XElement>
@@ -72,16 +72,16 @@ namespace QuariVex.Preparers.Operators
                     // preparation step, and on ExportedProfilesMap holding every id they use.
                     foreach (var oper in _operatorContext.Operators)
                     {
-                        var operationalModeId = oper.GetInt("profileId");
+                        var profileId = oper.GetInt("profileId");
                         var operatorLevel = oper.GetInt("level");
                         // The first operator seen for a profile claims that profile's own id for
                         // its level. Later operators of the same profile with a different level
                         // get a cloned profile.
-                        if (!operProfileList.TryGetValue(operationalModeId, out var operProList))
+                        if (!privilegesByProfile.TryGetValue(profileId, out var privilegesByLevel))
                         {
-                            operProfileList[operationalModeId] = operProList = new Dictionary<int, XElement>();
-                            operProList[operatorLevel] = new XElement("profilePrivileges",
-                                new XAttribute("profileId", operationalModeId),
+                            privilegesByProfile[profileId] = privilegesByLevel = new Dictionary<int, XElement>();
+                            privilegesByLevel[operatorLevel] = new XElement("profilePrivileges",
+                                new XAttribute("profileId", profileId),
                                 new XAttribute("priority", operatorLevel),
                                 new XAttribute("hasWebLogin", true),
                                 new XAttribute("hasLocalLogin", true),
@@ -94,11 +94,11 @@ namespace QuariVex.Preparers.Operators
 
                         // Operators sharing both profile and level reuse the privileges created
                         // earlier and are pointed at the same profile id.
-                        if (!operProList.TryGetValue(operatorLevel, out var operPriorityPermission))
+                        if (!privilegesByLevel.TryGetValue(operatorLevel, out var operPriorityPermission))
                         {
                             // Throws KeyNotFoundException if the operator's profile id was not
                             // among the exported profiles.
-                            var rootProfile = _operProfileContext.ExportedProfilesMap[operationalModeId];
+                            var rootProfile = _operProfileContext.ExportedProfilesMap[profileId];
                             // P6243: операторы разных профилей должны иметь отличные друг от друга полномочия
                             //     - создаем профиль
                             // P6243: для операторов одного профиля и разными приоритетами должны быть свои полномочия
@@ -132,18 +132,18 @@ namespace QuariVex.Preparers.Operators
                             operProfile.SetAttributeValue("PROFILENAME", profileName);
                             // The shared counter is advanced, so the new id is above every
                             // remapped and earlier cloned profile id.
-                            int newProfile = ++_operProfileContext.MaxProfileId;
-                            operProfile.SetAttributeValue("PROFILEID", newProfile);
+                            int newProfileId = ++_operProfileContext.MaxProfileId;
+                            operProfile.SetAttributeValue("PROFILEID", newProfileId);
                             // Keeps a link from the clone back to the profile it was copied from.
-                            operProfile.SetAttributeValue("EXISTEDPROFILEID", operationalModeId);
+                            operProfile.SetAttributeValue("EXISTEDPROFILEID", profileId);
                             // The cloned profile itself goes into the Operators_ProfilePrivileges
                             // file, while its privileges row goes into the insert file written
                             // below.
                             operProfile.WriteTo(operProfPrivsWriter);
 
-                            operProList[operatorLevel] = operPriorityPermission =
+                            privilegesByLevel[operatorLevel] = operPriorityPermission =
                                 new XElement("profilePrivileges",
-                                    new XAttribute("profileId", newProfile),
+                                    new XAttribute("profileId", newProfileId),
                                     new XAttribute("priority", operatorLevel),
                                     new XAttribute("hasWebLogin", true),
                                     new XAttribute("hasLocalLogin", true),
@@ -166,12 +166,12 @@ namespace QuariVex.Preparers.Operators
                 foreach (var operProfile in _operProfileContext.ExportedProfilesMap.Values)
                 {
                     var profileId = operProfile.GetInt("PROFILEID");
-                    if (!operProfileList.TryGetValue(profileId, out var operProList))
+                    if (!privilegesByProfile.TryGetValue(profileId, out var privilegesByLevel))
                     {
                         var defaultPrivileges = new XElement("profilePrivileges",
                             new XAttribute("profileId", profileId),
                             new XAttribute("priority", 0));
-                        operProfileList[profileId] = new Dictionary<int, XElement> { { 0, defaultPrivileges } };
+                        privilegesByProfile[profileId] = new Dictionary<int, XElement> { { 0, defaultPrivileges } };
                         // A profile named ATDPRO (any case) gets only the AtdPro login. Every
                         // other unused profile gets all logins except local and ReplB2.
                         if (string.Equals(operProfile.GetString("PROFILENAME"), "ATDPRO", StringComparison.OrdinalIgnoreCase))
@@ -202,7 +202,7 @@ namespace QuariVex.Preparers.Operators
                     // Writes every (profile, level) row, including seeded, cloned and default
                     // ones. This step must run after the loops above have finished filling the
                     // dictionary.
-                    foreach (var profilePrivileges in operProfileList.Values.SelectMany(x => x.Values))
+                    foreach (var profilePrivileges in privilegesByProfile.Values.SelectMany(x => x.Values))
                     {
                         profilePrivileges.WriteTo(operProfPrivsWriter);
                     }
