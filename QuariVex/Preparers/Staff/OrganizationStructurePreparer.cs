@@ -238,30 +238,30 @@ namespace QuariVex.Preparers.Staff
         /// The default name is set before the workplace and upper-case name are filled, so those
         /// always see a non-blank name; for a department, the name of its parent is used as is.
         /// </summary>
-        private static void UpdateInfo(XElement dep, OrganizationNodeType organizationNodeType)
+        private static void UpdateInfo(XElement node, OrganizationNodeType organizationNodeType)
         {
             // добавление parentId и attributeId для всех подразделений
             if (organizationNodeType == OrganizationNodeType.Department)
             {
-                if (dep.Parent != null)
+                if (node.Parent != null)
                 {
                     // Departments loaded without a parent keep whatever parentId they already had.
-                    dep.SetAttributeValue("parentId", XmlHelper.GetInt(dep.Parent, "id"));
+                    node.SetAttributeValue("parentId", XmlHelper.GetInt(node.Parent, "id"));
                 }
 
-                dep.SetAttributeValue("attributeId", DepAttributeId);
+                node.SetAttributeValue("attributeId", DepAttributeId);
             }
             else
             {
                 // Organizations are top level, marked by parentId 0.
-                dep.SetAttributeValue("parentId", 0);
-                dep.SetAttributeValue("attributeId", OrgAttributeId);
+                node.SetAttributeValue("parentId", 0);
+                node.SetAttributeValue("attributeId", OrgAttributeId);
             }
 
             // если в подразделении нет имени, добавляем Подразделение не указано
-            if (string.IsNullOrWhiteSpace(XmlHelper.GetString(dep, "name")))
+            if (string.IsNullOrWhiteSpace(XmlHelper.GetString(node, "name")))
             {
-                dep.SetAttributeValue(
+                node.SetAttributeValue(
                     "name",
                     organizationNodeType == OrganizationNodeType.Department ? DefaultDepName : DefaultOrgName);
             }
@@ -269,25 +269,25 @@ namespace QuariVex.Preparers.Staff
             // заполняем рабочее место
             if (organizationNodeType == OrganizationNodeType.Department)
             {
-                if (dep.Parent != null)
+                if (node.Parent != null)
                 {
-                    dep.SetAttributeValue("WORKPLACEORG", XmlHelper.GetString(dep.Parent, "name"));
+                    node.SetAttributeValue("WORKPLACEORG", XmlHelper.GetString(node.Parent, "name"));
                 }
 
-                dep.SetAttributeValue("WORKPLACEDEP", XmlHelper.GetString(dep, "name"));
+                node.SetAttributeValue("WORKPLACEDEP", XmlHelper.GetString(node, "name"));
             }
             else
             {
-                dep.SetAttributeValue("WORKPLACEORG", XmlHelper.GetString(dep, "name"));
+                node.SetAttributeValue("WORKPLACEORG", XmlHelper.GetString(node, "name"));
                 // Organizations have an empty department part, so their path would end in a bare
                 // backslash.
-                dep.SetAttributeValue("WORKPLACEDEP", string.Empty);
+                node.SetAttributeValue("WORKPLACEDEP", string.Empty);
             }
 
             // переводим имя подразделения в верхний регистр
-            var oldName = XmlHelper.GetString(dep, "name");
+            var name = XmlHelper.GetString(node, "name");
             // ToUpper uses the current culture, so the result can depend on the machine's locale.
-            dep.SetAttributeValue("upName", oldName.ToUpper());
+            node.SetAttributeValue("upName", name.ToUpper());
         }
 
         /// <summary>
