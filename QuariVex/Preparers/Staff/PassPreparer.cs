@@ -345,9 +345,9 @@ namespace QuariVex.Preparers.Staff
                                         passNode.SetAttributeValue("PINCODE", passInfo.Pin);
                                         // The new card record must be written before the pass that
                                         // points to it through CARDID.
-                                        var (cardXmlId, cardNode) = _cardContext.GetNewCard(passInfo.CardNumber, 7, string.Empty, 1);
+                                        var (newCardId, cardNode) = _cardContext.GetNewCard(passInfo.CardNumber, 7, string.Empty, 1);
                                         cardNode.WriteTo(writer);
-                                        passNode.SetAttributeValue("CARDID", cardXmlId);
+                                        passNode.SetAttributeValue("CARDID", newCardId);
                                         var newOpsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                         passNode.SetAttributeValue("opsGroupId", newOpsGroupId == -1 ? "" : newOpsGroupId.ToString());
                                         passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
@@ -359,10 +359,10 @@ namespace QuariVex.Preparers.Staff
                                     }
                                     else if(cardNumber != passInfo.CardNumber)
                                     {
-                                        var fakeCardNode = new XElement("updateCard",
+                                        var updateCardNode = new XElement("updateCard",
                                                 new XAttribute("cardId", cardId),
                                                 new XAttribute("cardNumber", passInfo.CardNumber));
-                                        fakeCardNode.WriteTo(writer);
+                                        updateCardNode.WriteTo(writer);
                                     }
 
                                     // A pass flagged by a duplicate driver PIN, with its card
