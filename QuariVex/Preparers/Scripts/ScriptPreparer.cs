@@ -96,7 +96,7 @@ namespace QuariVex.Preparers.Scripts
                                 try
                                 {
                                     int scNo = script.GetInt("scNo");
-                                    var need = needTriggers.Where(x => x.Item1 == scNo).ToList();
+                                    var triggerKeys = needTriggers.Where(x => x.Item1 == scNo).ToList();
                                     // Every script gets a fresh device id as its scNo, even when
                                     // only one copy is written.
                                     int newSdn = _driverContext.GetNextDeviceId();
@@ -105,17 +105,17 @@ namespace QuariVex.Preparers.Scripts
                                     // With zero or one profile list, the script keeps its name and
                                     // shortcut. For example, a script with scNo 5 and no triggers
                                     // maps (5, "") to its new id.
-                                    if (need.Count < 2)
+                                    if (triggerKeys.Count < 2)
                                     {
                                         // Dictionary.Add throws on a duplicate key. That throw is
                                         // wrapped as an ImportException below.
                                         _scriptScNoRestrictProfilesSdnMap.Add(
-                                            need.Count == 1 ? need.First() : new Tuple<int, string>(scNo, string.Empty),
+                                            triggerKeys.Count == 1 ? triggerKeys.First() : new Tuple<int, string>(scNo, string.Empty),
                                             newSdn);
                                     }
                                     else
                                     {
-                                        _scriptScNoRestrictProfilesSdnMap.Add(need.First(), newSdn);
+                                        _scriptScNoRestrictProfilesSdnMap.Add(triggerKeys.First(), newSdn);
                                         // The first copy is already written with the shortcut.
                                         // Clearing it here keeps the shortcut off every extra
                                         // copy.
@@ -125,7 +125,7 @@ namespace QuariVex.Preparers.Scripts
                                         // Extra copies get a numeric suffix that skips original
                                         // names. For example, if "Door" and "Door2" both exist,
                                         // the second copy is named "Door3".
-                                        foreach (var next in need.GetRange(1, need.Count - 1))
+                                        foreach (var next in triggerKeys.GetRange(1, triggerKeys.Count - 1))
                                         {
                                             string newName = name + index;
                                             while (scriptNames.Contains(newName))
