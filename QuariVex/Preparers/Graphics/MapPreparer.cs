@@ -47,18 +47,17 @@ namespace QuariVex.Preparers.Graphics
                             {
                                 var colBackground = map.GetInt("colBackground");
                                 // This swaps the red and blue bytes and keeps green. For example,
-                                // 0x123456 gives 0x12 + 0x3400 + 0x56*65536 = 0x563412. The
-                                // division is integer division, so Truncate has no effect. Bits
+                                // 0x123456 gives 0x12 + 0x3400 + 0x56*65536 = 0x563412. Bits
                                 // above 24 are carried into the low byte.
-                                int bgColor = (int)Math.Truncate((double)(colBackground / 65536)) + (colBackground & 65280) + (colBackground & 255) * 65536;
+                                int bgColor = colBackground / 65536 + (colBackground & 65280) + (colBackground & 255) * 65536;
                                 map.SetAttributeValue("colBackground", bgColor);
 
                                 int colFont = map.GetInt("colFont");
-                                int fontColor = (int)Math.Truncate((double)(colFont / 65536)) + (colFont & 65280) + (colFont & 255) * 65536;
+                                int fontColor = colFont / 65536 + (colFont & 65280) + (colFont & 255) * 65536;
                                 map.SetAttributeValue("colFont", fontColor);
 
                                 int colLines = map.GetInt("colLines");
-                                int linesColor = (int)Math.Truncate((double)(colLines / 65536)) + (colLines & 65280) + (colLines & 255) * 65536;
+                                int linesColor = colLines / 65536 + (colLines & 65280) + (colLines & 255) * 65536;
                                 map.SetAttributeValue("colLines", linesColor);
 
                                 map.WriteTo(mapsWriter);
