@@ -40,10 +40,10 @@ namespace QuariVex.Preparers.Scripts
             progress.NotifyProgress("Подготовка действий сценариев");
             await Task.Run(() =>
             {
-                using (var scriptActions = _importContext.GetEntityWriter(ExportEntityType.ScriptActions))
+                using (var scriptActionsWriter = _importContext.GetEntityWriter(ExportEntityType.ScriptActions))
                 {
-                    scriptActions.WriteStartDocument();
-                    scriptActions.WriteStartElement("scriptActionList");
+                    scriptActionsWriter.WriteStartDocument();
+                    scriptActionsWriter.WriteStartElement("scriptActionList");
                     using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptActions))
                     {
                         while (reader.Read())
@@ -80,7 +80,7 @@ namespace QuariVex.Preparers.Scripts
                                         .Where(x => x.Key.Item1 == scNo).Select(x => x.Value))
                                     {
                                         scriptAction.SetAttributeValue("scNo", newScNo);
-                                        scriptAction.WriteTo(scriptActions);
+                                        scriptAction.WriteTo(scriptActionsWriter);
                                     }
                                 }
                                 catch (Exception e)
@@ -95,9 +95,9 @@ namespace QuariVex.Preparers.Scripts
                             }
                         }
                     }
-                    scriptActions.WriteEndElement();
-                    scriptActions.WriteEndDocument();
-                    scriptActions.Close();
+                    scriptActionsWriter.WriteEndElement();
+                    scriptActionsWriter.WriteEndDocument();
+                    scriptActionsWriter.Close();
                 }
             }, token);
         }

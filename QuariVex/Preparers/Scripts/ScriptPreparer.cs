@@ -82,10 +82,10 @@ namespace QuariVex.Preparers.Scripts
                 // be checked against every original name.
                 var scriptNames = _importContext.LoadEntity(ExportEntityType.Scripts).Elements("script")
                     .Select(script => script.GetString("name")).ToList();
-                using (var scripts = _importContext.GetEntityWriter(ExportEntityType.Scripts))
+                using (var scriptsWriter = _importContext.GetEntityWriter(ExportEntityType.Scripts))
                 {
-                    scripts.WriteStartDocument();
-                    scripts.WriteStartElement("scriptList");
+                    scriptsWriter.WriteStartDocument();
+                    scriptsWriter.WriteStartElement("scriptList");
                     using (var reader = _importContext.GetEntityReader(ExportEntityType.Scripts))
                     {
                         while (reader.Read())
@@ -101,7 +101,7 @@ namespace QuariVex.Preparers.Scripts
                                     // only one copy is written.
                                     int newSdn = _driverContext.GetNextDeviceId();
                                     script.SetAttributeValue("scNo", newSdn);
-                                    script.WriteTo(scripts);
+                                    script.WriteTo(scriptsWriter);
                                     // With zero or one profile list, the script keeps its name and
                                     // shortcut. For example, a script with scNo 5 and no triggers
                                     // maps (5, "") to its new id.
@@ -136,7 +136,7 @@ namespace QuariVex.Preparers.Scripts
                                             script.SetAttributeValue("name", newName);
                                             newSdn = _driverContext.GetNextDeviceId();
                                             script.SetAttributeValue("scNo", newSdn);
-                                            script.WriteTo(scripts);
+                                            script.WriteTo(scriptsWriter);
                                             _scriptScNoRestrictProfilesSdnMap.Add(next, newSdn);
                                             index++;
                                         }
@@ -154,9 +154,9 @@ namespace QuariVex.Preparers.Scripts
                             }
                         }
                     }
-                    scripts.WriteEndElement();
-                    scripts.WriteEndDocument();
-                    scripts.Close();
+                    scriptsWriter.WriteEndElement();
+                    scriptsWriter.WriteEndDocument();
+                    scriptsWriter.Close();
                 }
             }, token);
         }
