@@ -245,7 +245,7 @@ namespace QuariVex.Preparers.Staff
                 do
                 {
                     var currentProcessedPassCount = 0;
-                    var entitiesNode = new List<XElement>();
+                    var passBatch = new List<XElement>();
                     // Inner loop: reads up to NodePerWriteCount pass subtrees. ReadToNextSibling
                     // also reports whether another pass follows.
                     do
@@ -263,7 +263,7 @@ namespace QuariVex.Preparers.Staff
                         {
                             throw new ImportException(ex, ExportEntityType.Pass.ToString(), node);
                         }
-                        entitiesNode.Add(node);
+                        passBatch.Add(node);
                         // The EOF check avoids calling ReadToNextSibling on a reader that is
                         // already finished.
                         hasNextPass = !passReader.EOF && passReader.ReadToNextSibling("pass");
@@ -274,7 +274,7 @@ namespace QuariVex.Preparers.Staff
                     }
                     processedPassCount += currentProcessedPassCount;
                     progress.NotifyProgress("Обработано записей " + processedPassCount);
-                    foreach (var passNode in entitiesNode)
+                    foreach (var passNode in passBatch)
                     {
                         try
                         {
@@ -479,7 +479,7 @@ namespace QuariVex.Preparers.Staff
                     do
                     {
                         var currentProcessedPassCount = 0;
-                        var entitiesNode = new List<XElement>();
+                        var passBatch = new List<XElement>();
                         do
                         {
                             currentProcessedPassCount++;
@@ -495,7 +495,7 @@ namespace QuariVex.Preparers.Staff
                             {
                                 throw new ImportException(ex, ExportEntityType.Pass.ToString(), node);
                             }
-                            entitiesNode.Add(node);
+                            passBatch.Add(node);
                             hasNextInsecurePass = !passReader.EOF && passReader.ReadToNextSibling("pass");
                         } while (hasNextInsecurePass && currentProcessedPassCount < NodePerWriteCount);
                         if (currentProcessedPassCount == 0)
@@ -504,7 +504,7 @@ namespace QuariVex.Preparers.Staff
                         }
                         processedPassCount += currentProcessedPassCount;
                         progress.NotifyProgress("Обработано записей " + processedPassCount);
-                        foreach (var passNode in entitiesNode)
+                        foreach (var passNode in passBatch)
                         {
                             try
                             {
