@@ -40,10 +40,10 @@ namespace QuariVex.Preparers.Scripts
             progress.NotifyProgress("Подготовка действий сценариев");
             await Task.Run(() =>
             {
-                using (var scriptActions = _importContext.GetEntityWriter(ExportEntityType.ScriptActions))
+                using (var scriptActionsWriter = _importContext.GetEntityWriter(ExportEntityType.ScriptActions))
                 {
-                    scriptActions.WriteStartDocument();
-                    scriptActions.WriteStartElement("scriptActionList");
+                    scriptActionsWriter.WriteStartDocument();
+                    scriptActionsWriter.WriteStartElement("scriptActionList");
                     using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptActions))
                     {
                         while (reader.Read())
@@ -57,18 +57,18 @@ namespace QuariVex.Preparers.Scripts
                                     // must run first. The new-sdn and driver lookups then use the
                                     // adjusted device number.
                                     int oldSdn = scriptAction.GetInt("sdn");
-                                    int devtpid = scriptAction.GetInt("devType");
-                                    int ac = scriptAction.GetInt("actionCode");
-                                    int newac = _driverContext.GetActionCode(devtpid, ref oldSdn, ac);
+                                    int devType = scriptAction.GetInt("devType");
+                                    int actionCode = scriptAction.GetInt("actionCode");
+                                    int newActionCode = _driverContext.GetActionCode(devType, ref oldSdn, actionCode);
                                     int newSdn = _driverContext.GetNewSdnByOldSdn(oldSdn);
                                     int driverId = _driverContext.GetDriverTypeByOldSdn(oldSdn);
                                     // A -1 from any of the three lookups drops the action from the
                                     // output. The action has no counterpart in the new
                                     // configuration.
-                                    if (newac == -1 || newSdn == -1 || driverId == -1)
+                                    if (newActionCode == -1 || newSdn == -1 || driverId == -1)
                                         continue;
 
-                                    scriptAction.SetAttributeValue("actionCode", newac);
+                                    scriptAction.SetAttributeValue("actionCode", newActionCode);
                                     scriptAction.SetAttributeValue("sdn", newSdn);
                                     scriptAction.SetAttributeValue("driverId", driverId);
                                     int scNo = scriptAction.GetInt("scNo");
@@ -80,7 +80,7 @@ namespace QuariVex.Preparers.Scripts
                                         .Where(x => x.Key.Item1 == scNo).Select(x => x.Value))
                                     {
                                         scriptAction.SetAttributeValue("scNo", newScNo);
-                                        scriptAction.WriteTo(scriptActions);
+                                        scriptAction.WriteTo(scriptActionsWriter);
                                     }
                                 }
                                 catch (Exception e)
@@ -95,9 +95,9 @@ namespace QuariVex.Preparers.Scripts
                             }
                         }
                     }
-                    scriptActions.WriteEndElement();
-                    scriptActions.WriteEndDocument();
-                    scriptActions.Close();
+                    scriptActionsWriter.WriteEndElement();
+                    scriptActionsWriter.WriteEndDocument();
+                    scriptActionsWriter.Close();
                 }
             }, token);
         }

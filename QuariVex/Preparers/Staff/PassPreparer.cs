@@ -245,7 +245,7 @@ namespace QuariVex.Preparers.Staff
                 do
                 {
                     var currentProcessedPassCount = 0;
-                    var entitiesNode = new List<XElement>();
+                    var passBatch = new List<XElement>();
                     // Inner loop: reads up to NodePerWriteCount pass subtrees. ReadToNextSibling
                     // also reports whether another pass follows.
                     do
@@ -263,7 +263,7 @@ namespace QuariVex.Preparers.Staff
                         {
                             throw new ImportException(ex, ExportEntityType.Pass.ToString(), node);
                         }
-                        entitiesNode.Add(node);
+                        passBatch.Add(node);
                         // The EOF check avoids calling ReadToNextSibling on a reader that is
                         // already finished.
                         hasNextPass = !passReader.EOF && passReader.ReadToNextSibling("pass");
@@ -274,7 +274,7 @@ namespace QuariVex.Preparers.Staff
                     }
                     processedPassCount += currentProcessedPassCount;
                     progress.NotifyProgress("Обработано записей " + processedPassCount);
-                    foreach (var passNode in entitiesNode)
+                    foreach (var passNode in passBatch)
                     {
                         try
                         {
@@ -345,9 +345,9 @@ namespace QuariVex.Preparers.Staff
                                         passNode.SetAttributeValue("PINCODE", passInfo.Pin);
                                         // The new card record must be written before the pass that
                                         // points to it through CARDID.
-                                        var (cardXmlId, cardNode) = _cardContext.GetNewCard(passInfo.CardNumber, 7, string.Empty, 1);
+                                        var (newCardId, cardNode) = _cardContext.GetNewCard(passInfo.CardNumber, 7, string.Empty, 1);
                                         cardNode.WriteTo(writer);
-                                        passNode.SetAttributeValue("CARDID", cardXmlId);
+                                        passNode.SetAttributeValue("CARDID", newCardId);
                                         var newOpsGroupId = _driverContext.GetOpsGroupId(passInfo.OpsGroupId);
                                         passNode.SetAttributeValue("opsGroupId", newOpsGroupId == -1 ? "" : newOpsGroupId.ToString());
                                         passNode.SetAttributeValue("identificationType", passInfo.IdentificationType == IdentificationType.Undefined ? string.Empty : ((int)passInfo.IdentificationType).ToString());
@@ -359,10 +359,10 @@ namespace QuariVex.Preparers.Staff
                                     }
                                     else if(cardNumber != passInfo.CardNumber)
                                     {
-                                        var fakeCardNode = new XElement("updateCard",
+                                        var updateCardNode = new XElement("updateCard",
                                                 new XAttribute("cardId", cardId),
                                                 new XAttribute("cardNumber", passInfo.CardNumber));
-                                        fakeCardNode.WriteTo(writer);
+                                        updateCardNode.WriteTo(writer);
                                     }
 
                                     // A pass flagged by a duplicate driver PIN, with its card
@@ -479,7 +479,7 @@ namespace QuariVex.Preparers.Staff
                     do
                     {
                         var currentProcessedPassCount = 0;
-                        var entitiesNode = new List<XElement>();
+                        var passBatch = new List<XElement>();
                         do
                         {
                             currentProcessedPassCount++;
@@ -495,7 +495,7 @@ namespace QuariVex.Preparers.Staff
                             {
                                 throw new ImportException(ex, ExportEntityType.Pass.ToString(), node);
                             }
-                            entitiesNode.Add(node);
+                            passBatch.Add(node);
                             hasNextInsecurePass = !passReader.EOF && passReader.ReadToNextSibling("pass");
                         } while (hasNextInsecurePass && currentProcessedPassCount < NodePerWriteCount);
                         if (currentProcessedPassCount == 0)
@@ -504,7 +504,7 @@ namespace QuariVex.Preparers.Staff
                         }
                         processedPassCount += currentProcessedPassCount;
                         progress.NotifyProgress("Обработано записей " + processedPassCount);
-                        foreach (var passNode in entitiesNode)
+                        foreach (var passNode in passBatch)
                         {
                             try
                             {
