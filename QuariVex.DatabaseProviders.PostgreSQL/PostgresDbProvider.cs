@@ -416,14 +416,14 @@ values
             CheckActions(npgsqlConnection, newDriverDin, newDriverId);
             CheckTriggers(npgsqlConnection, newDriverDin, newDriverId);
 
-            var deviseListA = GetDevicesWithScripts(npgsqlConnection, newDriverDin);
+            var devicesWithActions = GetDevicesWithScripts(npgsqlConnection, newDriverDin);
             // Transfer is skipped when no device of this instance has actions.
-            if (deviseListA.Count != 0)
-                TransferActions(npgsqlConnection, deviseListA, newDriverId);
+            if (devicesWithActions.Count != 0)
+                TransferActions(npgsqlConnection, devicesWithActions, newDriverId);
 
-            var deviceListT = GetDevicesWithTriggers(npgsqlConnection, newDriverDin);
-            if (deviceListT?.Count != 0)
-                TransferTriggers(npgsqlConnection, deviceListT, newDriverId);
+            var devicesWithTriggers = GetDevicesWithTriggers(npgsqlConnection, newDriverDin);
+            if (devicesWithTriggers?.Count != 0)
+                TransferTriggers(npgsqlConnection, devicesWithTriggers, newDriverId);
         }
 
 
@@ -433,8 +433,8 @@ values
         /// </summary>
         private static void CheckActions(NpgsqlConnection connection, int din, int newDriverId)
         {
-            var delActList = new List<int>();
-            var actTypeMsgIdList = new List<int>();
+            var unmatchedActionTypeIds = new List<int>();
+            var actionTypeIds = new List<int>();
 
             #region Выбираем все действия для набора КТС
 
@@ -449,8 +449,8 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                 {
                     while (reader.Read())
                     {
-                        var aId = reader.GetInt32(0);
-                        actTypeMsgIdList.Add(aId);
+                        var actionTypeId = reader.GetInt32(0);
+                        actionTypeIds.Add(actionTypeId);
                     }
                 }
             }
@@ -459,7 +459,7 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
 
             #region Для каждого экземпляра драйвера - проверяем наличие тип действия в базе
 
-            if (actTypeMsgIdList.Count != 0)
+            if (actionTypeIds.Count != 0)
             {
                 // An old action type matches a new one when both share device_type_id and code and
                 // the new one belongs to newDriverId.
@@ -474,7 +474,7 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                     // One prepared command is reused for every id; only the parameter value
                     // changes per run.
                     var actId = command.Parameters.Add("pActId", NpgsqlDbType.Integer);
-                    foreach (var v in actTypeMsgIdList)
+                    foreach (var v in actionTypeIds)
                     {
                         actId.Value = v;
                         using (var reader = command.ExecuteReader())
@@ -483,7 +483,7 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                             {
                                 #region Если загружаемый драйвер не поддерживает действия, заведенные в базе, то запоминаем список идентификаторов для удаления
 
-                                delActList.Add(v);
+                                unmatchedActionTypeIds.Add(v);
 
                                 #endregion
                             }
@@ -495,7 +495,7 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
 
                 #region Эти действия удаляем. 
 
-                if (delActList.Count > 0)
+                if (unmatchedActionTypeIds.Count > 0)
                 {
                     // The delete is limited to actions whose target device belongs to this driver
                     // instance.
@@ -505,7 +505,7 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                     {
                         command.Parameters.AddWithValue("pDin", NpgsqlDbType.Integer, din);
                         var id = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
-                        foreach (var v in delActList)
+                        foreach (var v in unmatchedActionTypeIds)
                         {
                             id.Value = v;
                             command.ExecuteNonQuery();
@@ -524,8 +524,8 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
         {
             #region Триггеры
 
-            var delTriggerList = new List<int>();
-            var msgIdList = new List<int>();
+            var unmatchedMessageTypeIds = new List<int>();
+            var messageTypeIds = new List<int>();
 
             #region Выбираем все триггеры для набора КТС
 
@@ -541,7 +541,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                     while (reader.Read())
                     {
                         var id = reader.GetInt32(0);
-                        msgIdList.Add(id);
+                        messageTypeIds.Add(id);
                     }
                 }
             }
@@ -550,7 +550,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
 
             #region Для каждого экземпляра драйвера - проверяем наличие триггера в базе
 
-            if (msgIdList.Count != 0)
+            if (messageTypeIds.Count != 0)
             {
                 // An old message type matches a new one by device_type_id and code under
                 // newDriverId.
@@ -563,7 +563,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                 {
                     command.Parameters.AddWithValue("pNewDriverId", NpgsqlDbType.Integer, newDriverId);
                     var id = command.Parameters.Add("pId", NpgsqlDbType.Integer);
-                    foreach (var v in msgIdList)
+                    foreach (var v in messageTypeIds)
                     {
                         id.Value = v;
                         using (var reader = command.ExecuteReader())
@@ -572,7 +572,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                             {
                                 #region Если загружаемый драйвер не поддерживает триггер, заведенный в базе, то запоминаем список идентификаторов для удаления
 
-                                delTriggerList.Add(v);
+                                unmatchedMessageTypeIds.Add(v);
 
                                 #endregion
                             }
@@ -584,7 +584,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
 
                 #region Эти триггеры удаляем. 
 
-                if (delTriggerList.Count > 0)
+                if (unmatchedMessageTypeIds.Count > 0)
                 {
                     using (var command =
                         new NpgsqlCommand(@"delete from script.device_message_triggers as mt USING driver.devices as d
@@ -592,7 +592,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                     {
                         command.Parameters.AddWithValue("pDin", NpgsqlDbType.Integer, din);
                         var id = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
-                        foreach (var v in delTriggerList)
+                        foreach (var v in unmatchedMessageTypeIds)
                         {
                             id.Value = v;
                             command.ExecuteNonQuery();
@@ -608,7 +608,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
 
         private static List<int> GetDevicesWithScripts(NpgsqlConnection connection, int driverDin)
         {
-            var deviseList = new List<int>();
+            var deviceIds = new List<int>();
 
             using (var command =
                 new NpgsqlCommand(@"select distinct sc.target_device_id
@@ -622,12 +622,12 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                     while (reader.Read())
                     {
                         var sdn = reader.GetInt32(0);
-                        deviseList.Add(sdn);
+                        deviceIds.Add(sdn);
                     }
                 }
             }
 
-            return deviseList;
+            return deviceIds;
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
 
         private static List<int> GetDevicesWithTriggers(NpgsqlConnection connection, int driverDin)
         {
-            var deviseList = new List<int>();
+            var deviceIds = new List<int>();
 
             using (var command =
                 new NpgsqlCommand(@"select distinct mt.device_id
@@ -676,12 +676,12 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                     while (reader.Read())
                     {
                         var sdn = reader.GetInt32(0);
-                        deviseList.Add(sdn);
+                        deviceIds.Add(sdn);
                     }
                 }
             }
 
-            return deviseList;
+            return deviceIds;
         }
 
         /// <summary>
