@@ -27,12 +27,12 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
         public IEnumerable<(string Name, Func<DbConnection, IProgressObserver, CancellationToken,
             Task> Handler)> GetOperationsHandlers()
         {
-            yield return ("ImportHosts", (Func<DbConnection, IProgressObserver, CancellationToken, Task>) ImportHostsAsync);
+            yield return ("ImportHosts", ImportHostsAsync);
             yield return ("ImportPassReturn",
-                         (Func<DbConnection, IProgressObserver, CancellationToken, Task>) ImportPassReturnAsync);
+                         ImportPassReturnAsync);
             // Must run after ImportHosts: the new identifier comes from _maxSocketId, which only
             // ImportHosts raises from the imported socketIds.
-            yield return ("FixLocalHost", (Func<DbConnection, IProgressObserver, CancellationToken, Task>) FixLocalHostAsync);
+            yield return ("FixLocalHost", FixLocalHostAsync);
         }
 
         private async Task FixLocalHostAsync(DbConnection connection, IProgressObserver progress, CancellationToken token)
