@@ -75,7 +75,7 @@ delete from driver.hosts where driver_host_id = 0;", (NpgsqlConnection) connecti
                             case "insertTrigger":
                                 // ReadSubtree lets the whole element be loaded while the outer
                                 // reader keeps its place, so the loop goes on after it.
-                                var x = XElement.Load(reader.ReadSubtree());
+                                var triggerElement = XElement.Load(reader.ReadSubtree());
                                 try
                                 {
                                     int triggerId;
@@ -86,7 +86,7 @@ values
   (:pScNo, :pTriggerType) returning trigger_id", (NpgsqlConnection) connection))
                                     {
                                         command.Parameters.AddWithValue("pScNo",
-                                            NpgsqlTypes.NpgsqlDbType.Integer, XmlHelper.GetInt(x, "scNo"));
+                                            NpgsqlTypes.NpgsqlDbType.Integer, XmlHelper.GetInt(triggerElement, "scNo"));
                                         // Every imported pass-return trigger gets type 0.
                                         command.Parameters.AddWithValue("pTriggerType",
                                             NpgsqlTypes.NpgsqlDbType.Integer, 0);
@@ -113,13 +113,13 @@ values
                                         command.Parameters.AddWithValue("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer,
                                             triggerId);
                                         command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer,
-                                            XmlHelper.GetInt(x, "sdn"));
+                                            XmlHelper.GetInt(triggerElement, "sdn"));
                                         command.Parameters.AddWithValue("pParamValue", NpgsqlTypes.NpgsqlDbType.Varchar,
-                                            XmlHelper.GetString(x, "paramValue"));
+                                            XmlHelper.GetString(triggerElement, "paramValue"));
                                         command.Parameters.AddWithValue("pDriverId", NpgsqlTypes.NpgsqlDbType.Integer,
-                                            XmlHelper.GetInt(x, "driverId"));
+                                            XmlHelper.GetInt(triggerElement, "driverId"));
                                         command.Parameters.AddWithValue("pMsgCode", NpgsqlTypes.NpgsqlDbType.Integer,
-                                            XmlHelper.GetInt(x, "msgCode"));
+                                            XmlHelper.GetInt(triggerElement, "msgCode"));
                                         command.ExecuteNonQuery();
                                     }
                                 }
@@ -129,7 +129,7 @@ values
                                     // position point near the end of the failing element, not at
                                     // its start.
                                     var li = (IXmlLineInfo) reader;
-                                    throw new ImportException(e, ExportEntityType.PassReturnSettings.ToString(), x)
+                                    throw new ImportException(e, ExportEntityType.PassReturnSettings.ToString(), triggerElement)
                                     {
                                         LineNumber = li.LineNumber, LinePosition = li.LinePosition
                                     };
@@ -166,8 +166,8 @@ values
                         if (!reader.Name.Equals("workstation"))
                             continue;
 
-                        var x = XElement.Load(reader.ReadSubtree());
-                        var socketId = XmlHelper.GetInt(x, "socketId");
+                        var workstationElement = XElement.Load(reader.ReadSubtree());
+                        var socketId = XmlHelper.GetInt(workstationElement, "socketId");
                         // Tracks the highest socketId seen, so FixLocalHost can pick an unused
                         // one. The value is read from the element before the insert, so a row that
                         // then fails to insert still counts.
@@ -175,12 +175,12 @@ values
 
                         try
                         {
-                            NetEntity.Insert((NpgsqlConnection) connection, x);
+                            NetEntity.Insert((NpgsqlConnection) connection, workstationElement);
                         }
                         catch (Exception e)
                         {
                             var li = (IXmlLineInfo) reader;
-                            throw new ImportException(e, ExportEntityType.NetbusController.ToString(), x)
+                            throw new ImportException(e, ExportEntityType.NetbusController.ToString(), workstationElement)
                             {
                                 LineNumber = li.LineNumber, LinePosition = li.LinePosition
                             };
