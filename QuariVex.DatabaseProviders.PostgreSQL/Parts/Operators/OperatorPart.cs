@@ -69,30 +69,30 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                 {
                     // Stays empty if the file has no newAdminOperatorName element, and the default
                     // administrator then gets an empty name.
-                    string sAdminOperatorLogin = string.Empty;
+                    string adminOperatorLogin = string.Empty;
                     bool isAdministratorAdded = false;
 
-                    using (var xr = _importContext.GetEntityReader(ExportEntityType.Operators))
+                    using (var reader = _importContext.GetEntityReader(ExportEntityType.Operators))
                     {
-                        while (xr.Read())
+                        while (reader.Read())
                         {
-                            if (xr.Name.Equals("oper") || xr.Name.Equals("newAdminOperatorName"))
+                            if (reader.Name.Equals("oper") || reader.Name.Equals("newAdminOperatorName"))
                             {
-                                var xOperator = XElement.Load(xr.ReadSubtree());
+                                var operatorElement = XElement.Load(reader.ReadSubtree());
                                 try
                                 {
-                                    // xr.Name is read after ReadSubtree has advanced the reader,
+                                    // reader.Name is read after ReadSubtree has advanced the reader,
                                     // so it names the next node rather than the loaded element;
-                                    // xOperator.Name.LocalName is the loaded element's name.
-                                    switch (xr.Name)
+                                    // operatorElement.Name.LocalName is the loaded element's name.
+                                    switch (reader.Name)
                                     {
                                         case "oper":
-                                            OperatorEntity.Insert((NpgsqlConnection)connection, xOperator);
+                                            OperatorEntity.Insert((NpgsqlConnection)connection, operatorElement);
 
                                             // Operator 1 at level 99 counts as the administrator;
                                             // level is read from the XML but is not one of the
                                             // mapped columns.
-                                            if (XmlHelper.GetInt(xOperator, "id") == 1 && XmlHelper.GetInt(xOperator, "level") == 99) // новый администратор системы
+                                            if (XmlHelper.GetInt(operatorElement, "id") == 1 && XmlHelper.GetInt(operatorElement, "level") == 99) // новый администратор системы
                                             {
                                                 // Gives operator 1 role 1 in staff.ut_user_roles.
                                                 using (var cmd2 = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
@@ -102,7 +102,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                             }
                                             break;
                                         case "newAdminOperatorName":
-                                            sAdminOperatorLogin = xOperator.Value;
+                                            adminOperatorLogin = operatorElement.Value;
                                             break;
 
                                         default:
@@ -111,9 +111,9 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
-                                    throw new ImportException(ex, ExportEntityType.Operators.ToString(), xOperator)
+                                    throw new ImportException(ex, ExportEntityType.Operators.ToString(), operatorElement)
                                     {
                                         LineNumber = xmlInfo.LineNumber,
                                         LinePosition = xmlInfo.LinePosition
@@ -136,12 +136,12 @@ values
   (1, 7, :pOperatorName, 'q', true)";
                     using (var cmd = new NpgsqlCommand(SetSystemOperatorSql, (NpgsqlConnection)connection))
                     {
-                        cmd.Parameters.AddWithValue("pOperatorName", NpgsqlTypes.NpgsqlDbType.Varchar, sAdminOperatorLogin);
+                        cmd.Parameters.AddWithValue("pOperatorName", NpgsqlTypes.NpgsqlDbType.Varchar, adminOperatorLogin);
                         cmd.ExecuteNonQuery();
                     }
 
                     // The default password is reported through progress so the user can change it.
-                    progress.NotifyProgress($"Добавлен новый оператор с привилегиями администратора: логин: {sAdminOperatorLogin}, пароль: q. Необходимо изменить его пароль.");
+                    progress.NotifyProgress($"Добавлен новый оператор с привилегиями администратора: логин: {adminOperatorLogin}, пароль: q. Необходимо изменить его пароль.");
                     using (var cmd = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
                         cmd.ExecuteNonQuery();
                 }, token);

@@ -46,15 +46,15 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
             await
                 Task.Run(() =>
                 {
-                    using (var xr = _importContext.GetEntityReader(ExportEntityType.OperPriv))
+                    using (var reader = _importContext.GetEntityReader(ExportEntityType.OperPriv))
                     {
                         // Each opPriv element updates at most the one privilege keyed by groupId
                         // and code.
-                        while (xr.Read())
+                        while (reader.Read())
                         {
-                            if (xr.Name.Equals("opPriv"))
+                            if (reader.Name.Equals("opPriv"))
                             {
-                                var feOperPriv = XElement.Load(xr.ReadSubtree());
+                                var privilegeElement = XElement.Load(reader.ReadSubtree());
                                 try
                                 {
                                     // This is an update, not an insert: a privilege missing from
@@ -68,17 +68,17 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                     {
                                         // Parameter types are inferred from the int values, unlike
                                         // the explicit types elsewhere.
-                                        cmd.Parameters.AddWithValue("pPriority", XmlHelper.GetInt(feOperPriv, "priority"));
-                                        cmd.Parameters.AddWithValue("pGroupId", XmlHelper.GetInt(feOperPriv, "groupId"));
-                                        cmd.Parameters.AddWithValue("pCode", XmlHelper.GetInt(feOperPriv, "code"));
+                                        cmd.Parameters.AddWithValue("pPriority", XmlHelper.GetInt(privilegeElement, "priority"));
+                                        cmd.Parameters.AddWithValue("pGroupId", XmlHelper.GetInt(privilegeElement, "groupId"));
+                                        cmd.Parameters.AddWithValue("pCode", XmlHelper.GetInt(privilegeElement, "code"));
                                         cmd.ExecuteNonQuery();
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
-                                    throw new ImportException(ex, ExportEntityType.OperPriv.ToString(), feOperPriv)
+                                    throw new ImportException(ex, ExportEntityType.OperPriv.ToString(), privilegeElement)
                                     {
                                         LineNumber = xmlInfo.LineNumber,
                                         LinePosition = xmlInfo.LinePosition

@@ -49,30 +49,30 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
             await
                 Task.Run(() =>
                 {
-                    using (var xr = _importContext.GetEntityReader(ExportEntityType.ProfilePriv))
+                    using (var reader = _importContext.GetEntityReader(ExportEntityType.ProfilePriv))
                     {
-                        while (xr.Read())
+                        while (reader.Read())
                         {
                             // Every element named profilePrivileges becomes one row in
                             // operator.role_privileges.
-                            if (xr.Name.Equals("profilePrivileges"))
+                            if (reader.Name.Equals("profilePrivileges"))
                             {
-                                var xProfilePrivileges = XElement.Load(xr.ReadSubtree());
+                                var privilegesElement = XElement.Load(reader.ReadSubtree());
                                 try
                                 {
                                     // The hasInformLogin value is always overwritten: true only
                                     // for profile 7, false otherwise, whatever the file holds.
                                     // Profile 7 is also the role the default administrator is
                                     // created with.
-                                    xProfilePrivileges.SetAttributeValue("hasInformLogin", XmlHelper.GetInt(xProfilePrivileges, "profileId") == 7); // старые БД не содержат "hasInformLogin"
+                                    privilegesElement.SetAttributeValue("hasInformLogin", XmlHelper.GetInt(privilegesElement, "profileId") == 7); // старые БД не содержат "hasInformLogin"
 
-                                    ProfilePrivilegesDbEntity.Insert((NpgsqlConnection)connection, xProfilePrivileges);
+                                    ProfilePrivilegesDbEntity.Insert((NpgsqlConnection)connection, privilegesElement);
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
-                                    throw new ImportException(ex, ExportEntityType.ProfilePriv.ToString(), xProfilePrivileges)
+                                    throw new ImportException(ex, ExportEntityType.ProfilePriv.ToString(), privilegesElement)
                                     {
                                         LineNumber = xmlInfo.LineNumber,
                                         LinePosition = xmlInfo.LinePosition
@@ -114,15 +114,15 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                 Task.Run(() =>
                 {
                     // Attribute names here are upper case, unlike the other entities.
-                    using (var xr = _importContext.GetEntityReader(ExportEntityType.OperatorProfilesCreatedByPrepareTransaction))
-                        while (xr.Read())
-                            if (xr.Name.Equals("operProfile"))
+                    using (var reader = _importContext.GetEntityReader(ExportEntityType.OperatorProfilesCreatedByPrepareTransaction))
+                        while (reader.Read())
+                            if (reader.Name.Equals("operProfile"))
                             {
-                                var feOperatorProfile = XElement.Load(xr.ReadSubtree());
+                                var profileElement = XElement.Load(reader.ReadSubtree());
                                 try
                                 {
-                                    int profileId = XmlHelper.GetInt(feOperatorProfile, "PROFILEID");
-                                    int existedProfileId = XmlHelper.GetInt(feOperatorProfile, "EXISTEDPROFILEID");
+                                    int profileId = XmlHelper.GetInt(profileElement, "PROFILEID");
+                                    int existedProfileId = XmlHelper.GetInt(profileElement, "EXISTEDPROFILEID");
 
                                     // Copies every device permission of the existing profile; if
                                     // it has none, nothing is inserted.
@@ -158,9 +158,9 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
-                                    throw new ImportException(ex, ExportEntityType.OperatorProfilesCreatedByPrepareTransaction.ToString(), feOperatorProfile)
+                                    throw new ImportException(ex, ExportEntityType.OperatorProfilesCreatedByPrepareTransaction.ToString(), profileElement)
                                     {
                                         LineNumber = xmlInfo.LineNumber,
                                         LinePosition = xmlInfo.LinePosition

@@ -86,17 +86,17 @@ values
 
                             // Each scriptTrigger element yields two inserts: first the main
                             // trigger, then its device message reaction with the same reactId.
-                            using (var xr = _importContext.GetEntityReader(ExportEntityType.ScriptTriggers))
-                                while (xr.Read())
-                                    if (xr.Name.Equals("scriptTrigger"))
+                            using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptTriggers))
+                                while (reader.Read())
+                                    if (reader.Name.Equals("scriptTrigger"))
                                     {
                                         // ReadSubtree moves the reader past the element, so a
                                         // later Read continues with the following sibling.
-                                        var feScriptTrigger = XElement.Load(xr.ReadSubtree());
+                                        var triggerElement = XElement.Load(reader.ReadSubtree());
                                         try
                                         {
-                                            triggerIdParameter.Value = XmlHelper.GetInt(feScriptTrigger, "reactId");
-                                            scNoParameter.Value = XmlHelper.GetInt(feScriptTrigger, "scNo");
+                                            triggerIdParameter.Value = XmlHelper.GetInt(triggerElement, "reactId");
+                                            scNoParameter.Value = XmlHelper.GetInt(triggerElement, "scNo");
                                             // The main trigger row is inserted before the device
                                             // message row, which carries the same trigger id.
                                             cmd.ExecuteNonQuery();
@@ -104,11 +104,11 @@ values
                                             //
                                             // реакция на сообщение от устройства
 
-                                            triggerIdParameter2.Value = XmlHelper.GetInt(feScriptTrigger, "reactId");
-                                            sdnParameter.Value = XmlHelper.GetInt(feScriptTrigger, "sdn");
-                                            paramValueParameter.Value = XmlHelper.GetString(feScriptTrigger, "paramValue");
-                                            driverIdParameter.Value = XmlHelper.GetInt(feScriptTrigger, "driverId");
-                                            msgCodeParameter.Value = XmlHelper.GetInt(feScriptTrigger, "msgCode");
+                                            triggerIdParameter2.Value = XmlHelper.GetInt(triggerElement, "reactId");
+                                            sdnParameter.Value = XmlHelper.GetInt(triggerElement, "sdn");
+                                            paramValueParameter.Value = XmlHelper.GetString(triggerElement, "paramValue");
+                                            driverIdParameter.Value = XmlHelper.GetInt(triggerElement, "driverId");
+                                            msgCodeParameter.Value = XmlHelper.GetInt(triggerElement, "msgCode");
                                             cmd2.ExecuteNonQuery();
                                         }
                                         catch (Exception ex)
@@ -116,11 +116,11 @@ values
                                             // Reader position is taken after the subtree was
                                             // consumed, so it points just past the failing element
                                             // rather than at its start.
-                                            IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                            IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
                                             // Any failure aborts the whole import; the offending
                                             // element and position travel with the exception.
-                                            throw new ImportException(ex, ExportEntityType.ScriptTriggers.ToString(), feScriptTrigger)
+                                            throw new ImportException(ex, ExportEntityType.ScriptTriggers.ToString(), triggerElement)
                                             {
                                                 LineNumber = xmlInfo.LineNumber,
                                                 LinePosition = xmlInfo.LinePosition
@@ -143,22 +143,22 @@ values
                         var roleIdParameter = cmd.Parameters.Add("pProfileId", NpgsqlTypes.NpgsqlDbType.Integer);
 
                         // Restrictions are read only after all triggers have been written.
-                        using (var xr = _importContext.GetEntityReader(ExportEntityType.ScriptRestrictedProfiles))
-                            while (xr.Read())
-                                if (xr.Name.Equals("restrictedProfile"))
+                        using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptRestrictedProfiles))
+                            while (reader.Read())
+                                if (reader.Name.Equals("restrictedProfile"))
                                 {
-                                    var feScriptRestrictedProfile = XElement.Load(xr.ReadSubtree());
+                                    var restrictedProfileElement = XElement.Load(reader.ReadSubtree());
                                     try
                                     {
-                                        scNoParameter.Value = XmlHelper.GetInt(feScriptRestrictedProfile, "scNo");
-                                        roleIdParameter.Value = XmlHelper.GetInt(feScriptRestrictedProfile, "profileId");
+                                        scNoParameter.Value = XmlHelper.GetInt(restrictedProfileElement, "scNo");
+                                        roleIdParameter.Value = XmlHelper.GetInt(restrictedProfileElement, "profileId");
                                         cmd.ExecuteNonQuery();
                                     }
                                     catch (Exception ex)
                                     {
-                                        IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                        IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
 
-                                        throw new ImportException(ex, ExportEntityType.ScriptRestrictedProfiles.ToString(), feScriptRestrictedProfile)
+                                        throw new ImportException(ex, ExportEntityType.ScriptRestrictedProfiles.ToString(), restrictedProfileElement)
                                         {
                                             LineNumber = xmlInfo.LineNumber,
                                             LinePosition = xmlInfo.LinePosition
