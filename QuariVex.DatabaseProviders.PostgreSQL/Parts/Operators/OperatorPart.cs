@@ -111,7 +111,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                    IXmlLineInfo xmlInfo = reader;
 
                                     throw new ImportException(ex, ExportEntityType.Operators.ToString(), operatorElement)
                                     {

@@ -76,7 +76,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                    IXmlLineInfo xmlInfo = reader;
 
                                     throw new ImportException(ex, ExportEntityType.OperPriv.ToString(), privilegeElement)
                                     {

@@ -70,7 +70,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                    IXmlLineInfo xmlInfo = reader;
 
                                     throw new ImportException(ex, ExportEntityType.ProfilePriv.ToString(), privilegesElement)
                                     {
@@ -158,7 +158,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                 }
                                 catch (Exception ex)
                                 {
-                                    IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                    IXmlLineInfo xmlInfo = reader;
 
                                     throw new ImportException(ex, ExportEntityType.OperatorProfilesCreatedByPrepareTransaction.ToString(), profileElement)
                                     {

@@ -116,7 +116,7 @@ values
                                             // Reader position is taken after the subtree was
                                             // consumed, so it points just past the failing element
                                             // rather than at its start.
-                                            IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                            IXmlLineInfo xmlInfo = reader;
 
                                             // Any failure aborts the whole import; the offending
                                             // element and position travel with the exception.
@@ -156,7 +156,7 @@ values
                                     }
                                     catch (Exception ex)
                                     {
-                                        IXmlLineInfo xmlInfo = (IXmlLineInfo)reader;
+                                        IXmlLineInfo xmlInfo = reader;
 
                                         throw new ImportException(ex, ExportEntityType.ScriptRestrictedProfiles.ToString(), restrictedProfileElement)
                                         {
