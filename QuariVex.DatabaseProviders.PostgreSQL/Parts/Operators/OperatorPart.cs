@@ -92,7 +92,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                             // Operator 1 at level 99 counts as the administrator;
                                             // level is read from the XML but is not one of the
                                             // mapped columns.
-                                            if (XmlHelper.GetInt(operatorElement, "id") == 1 && XmlHelper.GetInt(operatorElement, "level") == 99) // новый администратор системы
+                                            if (XmlHelper.GetInt(operatorElement, "id") == DefaultAdminOperId && XmlHelper.GetInt(operatorElement, "level") == 99) // новый администратор системы
                                             {
                                                 // Gives operator 1 role 1 in staff.ut_user_roles.
                                                 using (var cmd2 = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
