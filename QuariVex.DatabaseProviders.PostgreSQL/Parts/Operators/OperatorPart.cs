@@ -95,8 +95,8 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Operators
                                             if (XmlHelper.GetInt(operatorElement, "id") == DefaultAdminOperId && XmlHelper.GetInt(operatorElement, "level") == 99) // новый администратор системы
                                             {
                                                 // Gives operator 1 role 1 in staff.ut_user_roles.
-                                                using (var cmd2 = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
-                                                    cmd2.ExecuteNonQuery();
+                                                using (var adminRoleCmd = new NpgsqlCommand(SetAtdProAdminRoleSql, (NpgsqlConnection)connection))
+                                                    adminRoleCmd.ExecuteNonQuery();
 
                                                 isAdministratorAdded = true;
                                             }

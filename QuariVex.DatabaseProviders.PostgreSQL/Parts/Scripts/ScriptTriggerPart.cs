@@ -76,13 +76,13 @@ values
      and code = :pMsgCode
      and device_type_id in
          (select d.device_type_id from driver.devices d where d.device_id = :pSdn)";
-                        using (var cmd2 = new NpgsqlCommand(SetDeviceMessageScriptTriggerSql, (NpgsqlConnection)connection))
+                        using (var messageTriggerCmd = new NpgsqlCommand(SetDeviceMessageScriptTriggerSql, (NpgsqlConnection)connection))
                         {
-                            var triggerIdParameter2 = cmd2.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var sdnParameter = cmd2.Parameters.Add("pSdn", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var paramValueParameter = cmd2.Parameters.Add("pParamValue", NpgsqlTypes.NpgsqlDbType.Varchar);
-                            var driverIdParameter = cmd2.Parameters.Add("pDriverId", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var msgCodeParameter = cmd2.Parameters.Add("pMsgCode", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var messageTriggerIdParameter = messageTriggerCmd.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var sdnParameter = messageTriggerCmd.Parameters.Add("pSdn", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var paramValueParameter = messageTriggerCmd.Parameters.Add("pParamValue", NpgsqlTypes.NpgsqlDbType.Varchar);
+                            var driverIdParameter = messageTriggerCmd.Parameters.Add("pDriverId", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var msgCodeParameter = messageTriggerCmd.Parameters.Add("pMsgCode", NpgsqlTypes.NpgsqlDbType.Integer);
 
                             // Each scriptTrigger element yields two inserts: first the main
                             // trigger, then its device message reaction with the same reactId.
@@ -104,12 +104,12 @@ values
                                             //
                                             // реакция на сообщение от устройства
 
-                                            triggerIdParameter2.Value = XmlHelper.GetInt(triggerElement, "reactId");
+                                            messageTriggerIdParameter.Value = XmlHelper.GetInt(triggerElement, "reactId");
                                             sdnParameter.Value = XmlHelper.GetInt(triggerElement, "sdn");
                                             paramValueParameter.Value = XmlHelper.GetString(triggerElement, "paramValue");
                                             driverIdParameter.Value = XmlHelper.GetInt(triggerElement, "driverId");
                                             msgCodeParameter.Value = XmlHelper.GetInt(triggerElement, "msgCode");
-                                            cmd2.ExecuteNonQuery();
+                                            messageTriggerCmd.ExecuteNonQuery();
                                         }
                                         catch (Exception ex)
                                         {
