@@ -50,14 +50,14 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Scripts
             await
                 Task.Run(() =>
                 {
-                    const string SetMainScriptTrgigerSql = 
+                    const string SetMainScriptTriggerSql = 
 @"insert into script.triggers
   (trigger_id, script_device_id, type)
 values
   (:pTriggerId, :pScNo, :pTriggerType)";
                     // Both commands are built once and reused for every trigger, with only their
                     // parameter values changing per element.
-                    using (var cmd = new NpgsqlCommand(SetMainScriptTrgigerSql, (NpgsqlConnection)connection))
+                    using (var cmd = new NpgsqlCommand(SetMainScriptTriggerSql, (NpgsqlConnection)connection))
                     {
                         var scNoParameter = cmd.Parameters.Add("pScNo", NpgsqlTypes.NpgsqlDbType.Integer);
                         var triggerIdParameter = cmd.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
