@@ -16,10 +16,10 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
     public class VideoMigrationPart : IImportPart
     {
         /// <summary>
-        /// unchecked is required because 0x70000000 is a uint literal; the value still fits in int,
+        /// 0x70000000 is an int literal; the value is
         /// 1879048192.
         /// </summary>
-        private const int UtvDriverId = unchecked((int)0x70000000);
+        private const int UtvDriverId = 0x70000000;
         private readonly IImportContext _importContext;
         private readonly IEnumerable<ICustomVideoDriverAdapter> _customAdapters;
 
