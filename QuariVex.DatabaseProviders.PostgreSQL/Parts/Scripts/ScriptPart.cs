@@ -188,9 +188,9 @@ values
 
             // Finds the root device (type 0) of the driver instance; scenario devices hang under
             // it.
-            const string sqlSelectDriverDin =
+            const string sqlSelectDriverSdn =
                 "select device_id from driver.devices where driver_instance_id = :pDeviceNo and device_type_id = 0";
-            using (var cmd = new NpgsqlCommand(sqlSelectDriverDin, connection))
+            using (var cmd = new NpgsqlCommand(sqlSelectDriverSdn, connection))
             {
                 // Reuses the cached instance id, so the root device is always taken from the same
                 // instance.
