@@ -1,7 +1,6 @@
 using Npgsql;
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
