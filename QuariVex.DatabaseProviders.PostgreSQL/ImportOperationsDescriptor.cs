@@ -257,8 +257,8 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                 // attribute are left out of the insert and get their table default.
                 foreach (var field in _fieldMap.Values)
                 {
-                    var value = description.Attribute(field.DescriptionName);
-                    if (value != null)
+                    var attribute = description.Attribute(field.DescriptionName);
+                    if (attribute != null)
                     {
                         importFields.Add(field);
                         // Parameter names are built from PostgresName and must match the
@@ -266,7 +266,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                         // usable inside a parameter name.
                         insertCmd.Parameters.Add(new NpgsqlParameter($":p{field.PostgresName}", field.DbType)
                         {
-                            Value = field.GetParameterValue(value.Value),
+                            Value = field.GetParameterValue(attribute.Value),
                             Direction = System.Data.ParameterDirection.Input
                         });
                     }
