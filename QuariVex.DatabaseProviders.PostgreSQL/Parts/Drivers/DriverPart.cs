@@ -418,10 +418,10 @@ values
 
             // если дошли до сюда, то значит драйвер  с устройствами вставлены успешно, дальше 
             // вставляем дочерние устройства 
-            foreach (var xElement in driverNode.Elements())
+            foreach (var childNode in driverNode.Elements())
               try
               {
-                switch (xElement.Name.ToString())
+                switch (childNode.Name.ToString())
                 {
                   // A comPort falls through to the device branch. It is inserted as a device row
                   // so that devices nested under it point to it as their parent.
@@ -429,17 +429,17 @@ values
                   // вставляем порт (исключительно для иерархии устройств), а так строим 
                   // иерархию )
                   case "device":
-                    InsertDeviceWithDescendants(connection, xElement);
+                    InsertDeviceWithDescendants(connection, childNode);
                     break;
                   case "updateDevice":
-                    UpdateDeviceSpecificParamsWithDescendants(connection, xElement);
+                    UpdateDeviceSpecificParamsWithDescendants(connection, childNode);
                     break;
                 }
               }
               catch (Exception e)
               {
                 var xmlInfo = (IXmlLineInfo)xmlReader;
-                throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.Driver}", xElement)
+                throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.Driver}", childNode)
                   { LineNumber = xmlInfo.LineNumber, LinePosition = xmlInfo.LinePosition };
               }
           }
