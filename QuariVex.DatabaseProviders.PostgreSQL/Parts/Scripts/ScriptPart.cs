@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
@@ -188,9 +187,9 @@ values
 
             // Finds the root device (type 0) of the driver instance; scenario devices hang under
             // it.
-            const string sqlSelectDriverDin =
+            const string sqlSelectDriverSdn =
                 "select device_id from driver.devices where driver_instance_id = :pDeviceNo and device_type_id = 0";
-            using (var cmd = new NpgsqlCommand(sqlSelectDriverDin, connection))
+            using (var cmd = new NpgsqlCommand(sqlSelectDriverSdn, connection))
             {
                 // Reuses the cached instance id, so the root device is always taken from the same
                 // instance.

@@ -1,7 +1,6 @@
 using Npgsql;
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
@@ -50,14 +49,14 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Scripts
             await
                 Task.Run(() =>
                 {
-                    const string SetMainScriptTrgigerSql = 
+                    const string SetMainScriptTriggerSql = 
 @"insert into script.triggers
   (trigger_id, script_device_id, type)
 values
   (:pTriggerId, :pScNo, :pTriggerType)";
                     // Both commands are built once and reused for every trigger, with only their
                     // parameter values changing per element.
-                    using (var cmd = new NpgsqlCommand(SetMainScriptTrgigerSql, (NpgsqlConnection)connection))
+                    using (var cmd = new NpgsqlCommand(SetMainScriptTriggerSql, (NpgsqlConnection)connection))
                     {
                         var scNoParameter = cmd.Parameters.Add("pScNo", NpgsqlTypes.NpgsqlDbType.Integer);
                         var triggerIdParameter = cmd.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
@@ -76,27 +75,27 @@ values
      and code = :pMsgCode
      and device_type_id in
          (select d.device_type_id from driver.devices d where d.device_id = :pSdn)";
-                        using (var cmd2 = new NpgsqlCommand(SetDeviceMessageScriptTriggerSql, (NpgsqlConnection)connection))
+                        using (var messageTriggerCmd = new NpgsqlCommand(SetDeviceMessageScriptTriggerSql, (NpgsqlConnection)connection))
                         {
-                            var triggerIdParameter2 = cmd2.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var sdnParameter = cmd2.Parameters.Add("pSdn", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var paramValueParameter = cmd2.Parameters.Add("pParamValue", NpgsqlTypes.NpgsqlDbType.Varchar);
-                            var driverIdParameter = cmd2.Parameters.Add("pDriverId", NpgsqlTypes.NpgsqlDbType.Integer);
-                            var msgCodeParameter = cmd2.Parameters.Add("pMsgCode", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var messageTriggerIdParameter = messageTriggerCmd.Parameters.Add("pTriggerId", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var sdnParameter = messageTriggerCmd.Parameters.Add("pSdn", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var paramValueParameter = messageTriggerCmd.Parameters.Add("pParamValue", NpgsqlTypes.NpgsqlDbType.Varchar);
+                            var driverIdParameter = messageTriggerCmd.Parameters.Add("pDriverId", NpgsqlTypes.NpgsqlDbType.Integer);
+                            var msgCodeParameter = messageTriggerCmd.Parameters.Add("pMsgCode", NpgsqlTypes.NpgsqlDbType.Integer);
 
                             // Each scriptTrigger element yields two inserts: first the main
                             // trigger, then its device message reaction with the same reactId.
-                            using (var xr = _importContext.GetEntityReader(ExportEntityType.ScriptTriggers))
-                                while (xr.Read())
-                                    if (xr.Name.Equals("scriptTrigger"))
+                            using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptTriggers))
+                                while (reader.Read())
+                                    if (reader.Name.Equals("scriptTrigger"))
                                     {
                                         // ReadSubtree moves the reader past the element, so a
                                         // later Read continues with the following sibling.
-                                        var feScriptTrigger = XElement.Load(xr.ReadSubtree());
+                                        var triggerElement = XElement.Load(reader.ReadSubtree());
                                         try
                                         {
-                                            triggerIdParameter.Value = XmlHelper.GetInt(feScriptTrigger, "reactId");
-                                            scNoParameter.Value = XmlHelper.GetInt(feScriptTrigger, "scNo");
+                                            triggerIdParameter.Value = XmlHelper.GetInt(triggerElement, "reactId");
+                                            scNoParameter.Value = XmlHelper.GetInt(triggerElement, "scNo");
                                             // The main trigger row is inserted before the device
                                             // message row, which carries the same trigger id.
                                             cmd.ExecuteNonQuery();
@@ -104,23 +103,23 @@ values
                                             //
                                             // реакция на сообщение от устройства
 
-                                            triggerIdParameter2.Value = XmlHelper.GetInt(feScriptTrigger, "reactId");
-                                            sdnParameter.Value = XmlHelper.GetInt(feScriptTrigger, "sdn");
-                                            paramValueParameter.Value = XmlHelper.GetString(feScriptTrigger, "paramValue");
-                                            driverIdParameter.Value = XmlHelper.GetInt(feScriptTrigger, "driverId");
-                                            msgCodeParameter.Value = XmlHelper.GetInt(feScriptTrigger, "msgCode");
-                                            cmd2.ExecuteNonQuery();
+                                            messageTriggerIdParameter.Value = XmlHelper.GetInt(triggerElement, "reactId");
+                                            sdnParameter.Value = XmlHelper.GetInt(triggerElement, "sdn");
+                                            paramValueParameter.Value = XmlHelper.GetString(triggerElement, "paramValue");
+                                            driverIdParameter.Value = XmlHelper.GetInt(triggerElement, "driverId");
+                                            msgCodeParameter.Value = XmlHelper.GetInt(triggerElement, "msgCode");
+                                            messageTriggerCmd.ExecuteNonQuery();
                                         }
                                         catch (Exception ex)
                                         {
                                             // Reader position is taken after the subtree was
                                             // consumed, so it points just past the failing element
                                             // rather than at its start.
-                                            IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                            IXmlLineInfo xmlInfo = reader;
 
                                             // Any failure aborts the whole import; the offending
                                             // element and position travel with the exception.
-                                            throw new ImportException(ex, ExportEntityType.ScriptTriggers.ToString(), feScriptTrigger)
+                                            throw new ImportException(ex, ExportEntityType.ScriptTriggers.ToString(), triggerElement)
                                             {
                                                 LineNumber = xmlInfo.LineNumber,
                                                 LinePosition = xmlInfo.LinePosition
@@ -143,22 +142,22 @@ values
                         var roleIdParameter = cmd.Parameters.Add("pProfileId", NpgsqlTypes.NpgsqlDbType.Integer);
 
                         // Restrictions are read only after all triggers have been written.
-                        using (var xr = _importContext.GetEntityReader(ExportEntityType.ScriptRestrictedProfiles))
-                            while (xr.Read())
-                                if (xr.Name.Equals("restrictedProfile"))
+                        using (var reader = _importContext.GetEntityReader(ExportEntityType.ScriptRestrictedProfiles))
+                            while (reader.Read())
+                                if (reader.Name.Equals("restrictedProfile"))
                                 {
-                                    var feScriptRestrictedProfile = XElement.Load(xr.ReadSubtree());
+                                    var restrictedProfileElement = XElement.Load(reader.ReadSubtree());
                                     try
                                     {
-                                        scNoParameter.Value = XmlHelper.GetInt(feScriptRestrictedProfile, "scNo");
-                                        roleIdParameter.Value = XmlHelper.GetInt(feScriptRestrictedProfile, "profileId");
+                                        scNoParameter.Value = XmlHelper.GetInt(restrictedProfileElement, "scNo");
+                                        roleIdParameter.Value = XmlHelper.GetInt(restrictedProfileElement, "profileId");
                                         cmd.ExecuteNonQuery();
                                     }
                                     catch (Exception ex)
                                     {
-                                        IXmlLineInfo xmlInfo = (IXmlLineInfo)xr;
+                                        IXmlLineInfo xmlInfo = reader;
 
-                                        throw new ImportException(ex, ExportEntityType.ScriptRestrictedProfiles.ToString(), feScriptRestrictedProfile)
+                                        throw new ImportException(ex, ExportEntityType.ScriptRestrictedProfiles.ToString(), restrictedProfileElement)
                                         {
                                             LineNumber = xmlInfo.LineNumber,
                                             LinePosition = xmlInfo.LinePosition
