@@ -15,10 +15,6 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
     /// </summary>
     public class VideoMigrationPart : IImportPart
     {
-        /// <summary>
-        /// 0x70000000 is an int literal; the value is
-        /// 1879048192.
-        /// </summary>
         private const int UtvDriverId = 0x70000000;
         private readonly IImportContext _importContext;
         private readonly IEnumerable<ICustomVideoDriverAdapter> _customAdapters;
