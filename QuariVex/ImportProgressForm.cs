@@ -76,7 +76,7 @@ namespace QuariVex
         /// <summary>
         /// Событие открытия формы
         /// </summary>
-        private void ExportProgressForm_Shown(object sender, EventArgs e)
+        private void ImportProgressForm_Shown(object sender, EventArgs e)
         {
             Location = Program.FormLocation;
 
@@ -336,7 +336,7 @@ namespace QuariVex
             MinimizeBox = false;
             Name = "ImportProgressForm";
             Text = "Утилита импорта данных в АПК \"Бастион-2\"";
-            Shown += ExportProgressForm_Shown;
+            Shown += ImportProgressForm_Shown;
             FooterPanel.ResumeLayout(false);
             startPagePanel.ResumeLayout(false);
             startPagePanel.PerformLayout();
