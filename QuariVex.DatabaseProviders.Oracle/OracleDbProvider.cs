@@ -60,12 +60,12 @@ namespace QuariVex.DatabaseProviders.Oracle
             var operationsNames = operationsDescriptor.GetOperationsNamesQueue();
             while (operationsNames.Count > 0)
             {
-                var operation = operationsNames.Dequeue();
-                if (!operations.TryGetValue(operation, out var op))
+                var operationName = operationsNames.Dequeue();
+                if (!operations.TryGetValue(operationName, out var operationInfo))
                 {
-                    throw new Exception($"Отсутствует обработчик операции импорта (операция: \"{operation}\")");
+                    throw new Exception($"Отсутствует обработчик операции импорта (операция: \"{operationName}\")");
                 }
-                _operations.Add(op);
+                _operations.Add(operationInfo);
             }
 
             OperationsCount = _operations.Count;
