@@ -46,7 +46,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
                         (OracleConnection)connection)
                     { BindByName = true })
                     {
-                        var pTriggerId1 = insertTriggerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, ParameterDirection.Input);
+                        var pTriggerId = insertTriggerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, ParameterDirection.Input);
                         var pScNo = insertTriggerCmd.Parameters.Add("pScNo", OracleDbType.Int32, ParameterDirection.Input);
                         // Trigger type 0 is fixed for every row, as all imported triggers are
                         // device-message triggers.
@@ -66,7 +66,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
                             (OracleConnection)connection)
                         { BindByName = true })
                         {
-                            var pTriggerId2 = insertMsgTriggerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, ParameterDirection.Input);
+                            var pMessageTriggerId = insertMsgTriggerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, ParameterDirection.Input);
                             var pSdn = insertMsgTriggerCmd.Parameters.Add("pSdn", OracleDbType.Int32, ParameterDirection.Input);
                             var pParamValue = insertMsgTriggerCmd.Parameters.Add("pParamValue", OracleDbType.Varchar2, ParameterDirection.Input);
                             var pDriverId = insertMsgTriggerCmd.Parameters.Add("pDriverId", OracleDbType.Int32, ParameterDirection.Input);
@@ -81,14 +81,14 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Scripts
                                     {
                                         // The exported reaction id becomes TRIGGER_ID in both
                                         // tables, which links the two inserted rows.
-                                        pTriggerId1.Value = XmlHelper.GetInt(el, "reactId");
+                                        pTriggerId.Value = XmlHelper.GetInt(el, "reactId");
                                         pScNo.Value = XmlHelper.GetInt(el, "scNo");
 
                                         // The parent row must go in first so that the detail row
                                         // has a trigger to refer to.
                                         insertTriggerCmd.ExecuteNonQuery();
 
-                                        pTriggerId2.Value = XmlHelper.GetInt(el, "reactId");
+                                        pMessageTriggerId.Value = XmlHelper.GetInt(el, "reactId");
                                         pSdn.Value = XmlHelper.GetInt(el, "sdn");
                                         pParamValue.Value = XmlHelper.GetString(el, "paramValue");
                                         pDriverId.Value = XmlHelper.GetInt(el, "driverId");
