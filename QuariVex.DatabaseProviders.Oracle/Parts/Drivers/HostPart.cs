@@ -130,7 +130,7 @@ VALUES
                   // Inserts one row per message type matching driver, code and the device types of
                   // the given SDN; when nothing matches no row is added, leaving the script
                   // trigger without a message trigger.
-                  using (var innerCmd = new OracleCommand(
+                  using (var messageTriggerCmd = new OracleCommand(
                     @"INSERT INTO DEVICE_MESSAGE_TRIGGER
   (TRIGGER_ID, SDN, MSGTYPE_ID, PARAMETERS)
   SELECT :pTriggerId, :pSdn, ID, :pParamValue
@@ -141,17 +141,17 @@ VALUES
          (SELECT s.SUBDEVICETYPE FROM SUBDEVID s WHERE s.SDN = :pSdn)",
                     (OracleConnection) connection) {BindByName = true})
                   {
-                    innerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, triggerId, ParameterDirection.Input);
-                    innerCmd.Parameters.Add("pSdn", OracleDbType.Int32, XmlHelper.GetInt(node, "sdn"),
+                    messageTriggerCmd.Parameters.Add("pTriggerId", OracleDbType.Int32, triggerId, ParameterDirection.Input);
+                    messageTriggerCmd.Parameters.Add("pSdn", OracleDbType.Int32, XmlHelper.GetInt(node, "sdn"),
                       ParameterDirection.Input);
-                    innerCmd.Parameters.Add("pParamValue", OracleDbType.Varchar2,
+                    messageTriggerCmd.Parameters.Add("pParamValue", OracleDbType.Varchar2,
                       XmlHelper.GetString(node, "paramValue"), ParameterDirection.Input);
-                    innerCmd.Parameters.Add("pDriverId", OracleDbType.Int32, XmlHelper.GetInt(node, "driverId"),
+                    messageTriggerCmd.Parameters.Add("pDriverId", OracleDbType.Int32, XmlHelper.GetInt(node, "driverId"),
                       ParameterDirection.Input);
-                    innerCmd.Parameters.Add("pMsgCode", OracleDbType.Int32, XmlHelper.GetInt(node, "msgCode"),
+                    messageTriggerCmd.Parameters.Add("pMsgCode", OracleDbType.Int32, XmlHelper.GetInt(node, "msgCode"),
                       ParameterDirection.Input);
 
-                    innerCmd.ExecuteNonQuery();
+                    messageTriggerCmd.ExecuteNonQuery();
                   }
 
                   break;
