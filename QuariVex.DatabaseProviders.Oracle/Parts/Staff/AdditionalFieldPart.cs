@@ -52,7 +52,7 @@ namespace QuariVex.DatabaseProviders.Oracle.Parts.Staff
 						var pIsUsed = command.Parameters.Add("pIsUsed", OracleDbType.Int32, ParameterDirection.Input);
 						var pIsRequired = command.Parameters.Add("pIsRequired", OracleDbType.Int32, ParameterDirection.Input);
 						var pPos = command.Parameters.Add("pPos", OracleDbType.Int32, ParameterDirection.Input);
-						var pIType = command.Parameters.Add("pIType", OracleDbType.Int32, 1, ParameterDirection.Input); // 1 = Person
+						command.Parameters.Add("pIType", OracleDbType.Int32, 1, ParameterDirection.Input); // 1 = Person
 
 						while (reader.Read())
 						{
