@@ -628,10 +628,10 @@ VALUES
             // Recursion goes depth first, inserting a device before its children so that each
             // child's PARENTID refers to a row already written. Only child elements named device
             // are followed; comPort children are not descended into here.
-            var descendantsOfDeviceNodes = deviceNode.Elements("device");
-            foreach (var descendantNode in descendantsOfDeviceNodes)
+            var childDeviceNodes = deviceNode.Elements("device");
+            foreach (var childDeviceNode in childDeviceNodes)
             {
-                InsertDeviceWithDescendants(connection, descendantNode);
+                InsertDeviceWithDescendants(connection, childDeviceNode);
             }
         }
 
