@@ -476,10 +476,10 @@ values
             CheckActions(oraConnection, newDriverDin, newDriverId);
             CheckTriggers(oraConnection, newDriverDin, newDriverId);
 
-            var devicesWithScript = GetDevicesWithScripts(oraConnection, newDriverDin);
-            if (devicesWithScript.Count != 0)
+            var devicesWithActions = GetDevicesWithScripts(oraConnection, newDriverDin);
+            if (devicesWithActions.Count != 0)
             {
-                TransferActions(oraConnection, devicesWithScript, newDriverId);
+                TransferActions(oraConnection, devicesWithActions, newDriverId);
             }
 
             var devicesWithTriggers = GetDevicesWithTriggers(oraConnection, newDriverDin);
