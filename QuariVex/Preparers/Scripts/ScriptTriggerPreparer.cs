@@ -24,7 +24,7 @@ namespace QuariVex.Preparers.Scripts
         private readonly IOperatorProfileContext _operProfileContext;
 
         /// <summary>
-        /// Keys already written: new sdn, restricting profile id, parameter value, driver id,
+        /// Keys already written: new sdn, new scNo, parameter value, driver id,
         /// device type and message code. A second trigger with the same key is dropped, so the
         /// output never holds duplicates.
         /// </summary>
@@ -100,9 +100,9 @@ namespace QuariVex.Preparers.Scripts
                                     var profilesStr = scriptTrigger.GetString("enabledProfileList");
                                     
                                     // The script number and the raw profile list together pick the
-                                    // restricting profile id. A trigger whose pair has no entry in
+                                    // new scNo. A trigger whose pair has no entry in
                                     // the map is dropped and writes nothing.
-                                    if (!_scriptContext.ScriptScNoRestrictProfilesSdnMap.TryGetValue(new Tuple<int, string>(oldScriptId, profilesStr), out  var restrictProfileId))
+                                    if (!_scriptContext.ScriptScNoRestrictProfilesSdnMap.TryGetValue(new Tuple<int, string>(oldScriptId, profilesStr), out  var newScNo))
                                         continue;
 
                                     // Получено событие инициализации/завершения сценария
@@ -125,16 +125,16 @@ namespace QuariVex.Preparers.Scripts
                                     var paramVal = scriptTrigger.GetString("paramValue");
 
                                     var newScriptTriggerKey = new Tuple<int, int, string, int, int, int>(sdn,
-                                        restrictProfileId, paramVal, driverId, devType, msgCode);
+                                        newScNo, paramVal, driverId, devType, msgCode);
 
                                     if (_scriptTriggerHashSet.Contains(newScriptTriggerKey))
                                         continue;
 
                                     _scriptTriggerHashSet.Add(newScriptTriggerKey);
 
-                                    // scNo is overwritten with the restricting profile id, not the
-                                    // script number. The duplicate key above uses that same id.
-                                    scriptTrigger.SetAttributeValue("scNo", restrictProfileId);
+                                    // scNo is overwritten with the new scNo of the script copy made
+                                    // for this profile list. The duplicate key above uses that same id.
+                                    scriptTrigger.SetAttributeValue("scNo", newScNo);
                                     scriptTrigger.SetAttributeValue("msgCode", msgCode);
                                     scriptTrigger.SetAttributeValue("sdn", sdn);
                                     scriptTrigger.SetAttributeValue("driverId", driverId);
@@ -165,7 +165,7 @@ namespace QuariVex.Preparers.Scripts
                                     foreach (var profileId in excludedProfiles)
                                     {
                                         new XElement("restrictedProfile",
-                                            new XAttribute("scNo", restrictProfileId),
+                                            new XAttribute("scNo", newScNo),
                                             new XAttribute("profileId",
                                                 _operProfileContext.GetNewProfileId(profileId))
                                         ).WriteTo(profileWriter);
