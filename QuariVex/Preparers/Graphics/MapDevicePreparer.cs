@@ -39,10 +39,10 @@ namespace QuariVex.Preparers.Graphics
             progress.NotifyProgress("Подготовка устройств планов");
             await Task.Run(() =>
             {
-                using (var mapsWriter = _importContext.GetEntityWriter(ExportEntityType.MapDevice))
+                using (var writer = _importContext.GetEntityWriter(ExportEntityType.MapDevice))
                 {
-                    mapsWriter.WriteStartDocument();
-                    mapsWriter.WriteStartElement("mapDeviceList");
+                    writer.WriteStartDocument();
+                    writer.WriteStartElement("mapDeviceList");
                     using (var reader = _importContext.GetEntityReader(ExportEntityType.MapDevice))
                     {
                         while (reader.Read())
@@ -83,7 +83,7 @@ namespace QuariVex.Preparers.Graphics
                                     mapDevice.SetAttributeValue("ROTATION", string.Empty);
                                 }
 
-                                mapDevice.WriteTo(mapsWriter);
+                                mapDevice.WriteTo(writer);
 
                                 // Records only devices actually written, for later steps that read
                                 // InsertedMapDeviceIdList.
@@ -101,9 +101,9 @@ namespace QuariVex.Preparers.Graphics
                         }
                     }
 
-                    mapsWriter.WriteEndElement();
-                    mapsWriter.WriteEndDocument();
-                    mapsWriter.Close();
+                    writer.WriteEndElement();
+                    writer.WriteEndDocument();
+                    writer.Close();
                 }
             }, token);
         }
