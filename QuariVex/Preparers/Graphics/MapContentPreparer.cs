@@ -32,31 +32,31 @@ namespace QuariVex.Preparers.Graphics
             progress.NotifyProgress("Подготовка изображений планов");
             await Task.Run(() =>
             {
-                using (var mapsWriter = _importContext.GetEntityWriter(ExportEntityType.MapContent))
+                using (var writer = _importContext.GetEntityWriter(ExportEntityType.MapContent))
                 {
-                    mapsWriter.WriteStartDocument();
-                    mapsWriter.WriteStartElement("mapContentList");
+                    writer.WriteStartDocument();
+                    writer.WriteStartElement("mapContentList");
                     using (var reader = _importContext.GetEntityReader(ExportEntityType.MapContent))
                     {
                         while (reader.Read())
                         {
                             if (!reader.Name.Equals("mapContent")) continue;
 
-                            var map = XElement.Load(reader.ReadSubtree());
+                            var mapContent = XElement.Load(reader.ReadSubtree());
                             try
                             {
                                 // Both whitespace-only and absent names fall back to fileName.
-                                if (string.IsNullOrWhiteSpace(map.GetString("name")))
+                                if (string.IsNullOrWhiteSpace(mapContent.GetString("name")))
                                 {
-                                    map.SetAttributeValue("name",map.GetString("fileName"));
+                                    mapContent.SetAttributeValue("name",mapContent.GetString("fileName"));
                                 }
 
-                                map.WriteTo(mapsWriter);
+                                mapContent.WriteTo(writer);
                             }
                             catch (Exception ex)
                             {
                                 var lineInfo = (IXmlLineInfo) reader;
-                                throw new ImportException(ex, ExportEntityType.MapContent.ToString(), map)
+                                throw new ImportException(ex, ExportEntityType.MapContent.ToString(), mapContent)
                                 {
                                     LineNumber = lineInfo.LineNumber,
                                     LinePosition = lineInfo.LinePosition
@@ -65,9 +65,9 @@ namespace QuariVex.Preparers.Graphics
                         }
                     }
 
-                    mapsWriter.WriteEndElement();
-                    mapsWriter.WriteEndDocument();
-                    mapsWriter.Close();
+                    writer.WriteEndElement();
+                    writer.WriteEndDocument();
+                    writer.Close();
                 }
             }, token);
         }
