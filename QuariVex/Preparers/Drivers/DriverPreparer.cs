@@ -281,7 +281,7 @@ namespace QuariVex.Preparers.Drivers
         /// This must run before any identifier is issued. The counters continue from the next free
         /// values reported by the database.
         /// </summary>
-        private async Task LoadNextIdentificatorsAsync(DbConnection connection, CancellationToken token)
+        private async Task LoadNextIdentifiersAsync(DbConnection connection, CancellationToken token)
         {
             _nextDriverInstanceId = await _importContext.DbProvider.GetNextDriverInstanceIdAsync(connection, token);
             _nextDeviceId = await _importContext.DbProvider.GetNextDeviceIdAsync(connection, token);
@@ -295,7 +295,7 @@ namespace QuariVex.Preparers.Drivers
             progress.NotifyProgress(progressValue, "Начало процесса подготовки экспортированных данных драйверов к импорту");
 
             progress.NotifyProgress("Загрузка значений для идентификаторов экземпляров драйверов, устройств и ГУО");
-            await LoadNextIdentificatorsAsync(connection, token);
+            await LoadNextIdentifiersAsync(connection, token);
 
             progressValue += 0.1;
             progress.NotifyProgress(progressValue, "Поиск информации об импортируемых драйверах");
