@@ -36,7 +36,7 @@ namespace QuariVex.Preparers.Staff
         /// entry, so a blank value for them throws KeyNotFoundException, which is wrapped as an
         /// ImportException.
         /// </summary>
-        private static readonly Dictionary<int, string> DictValDefaultValue = new Dictionary<int, string>
+        private static readonly Dictionary<int, string> DictValDefaultValues = new Dictionary<int, string>
         {
             { 1, "Неизвестна" },
             { 2, "Неизвестен" },
@@ -136,7 +136,7 @@ namespace QuariVex.Preparers.Staff
                         progress.NotifyProgress("Подготовка словарных значений по умолчанию");
                         // Only ids 13 and 14 pass this filter, so exactly two default values are
                         // generated, in the dictionary's entry order.
-                        foreach (var dictValue in DictValDefaultValue.Where(x => x.Key > MaxOldVersionAttributeId))
+                        foreach (var dictValue in DictValDefaultValues.Where(x => x.Key > MaxOldVersionAttributeId))
                         {
                             new XElement("dictVal",
                                     new XAttribute("id", ++MaxDictValId),
@@ -197,7 +197,7 @@ namespace QuariVex.Preparers.Staff
                                     if (string.IsNullOrWhiteSpace(value))
                                     {
                                         var attrId = dictVal.GetInt("attributeId");
-                                        value = DictValDefaultValue[attrId];
+                                        value = DictValDefaultValues[attrId];
                                         dictVal.SetAttributeValue("value", value);
                                     }
 
