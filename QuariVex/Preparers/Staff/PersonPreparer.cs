@@ -114,12 +114,11 @@ namespace QuariVex.Preparers.Staff
                                     // The reader's current line and position are attached to the
                                     // error so the failing record can be found in the source file.
                                     var lineInfo = (IXmlLineInfo)reader;
-                                    var importException = new ImportException(ex, ExportEntityType.Person.ToString(), node)
+                                    throw new ImportException(ex, ExportEntityType.Person.ToString(), node)
                                     {
                                         LineNumber = lineInfo.LineNumber,
                                         LinePosition = lineInfo.LinePosition,
                                     };
-                                    throw importException;
                                 }
                             }
                         }

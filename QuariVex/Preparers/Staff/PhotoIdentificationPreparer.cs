@@ -91,12 +91,11 @@ namespace QuariVex.Preparers.Staff
                                     // On failure, the reader's line and position are added to the
                                     // exception to locate the record.
                                     var lineInfo = (IXmlLineInfo)reader;
-                                    var importException = new ImportException(ex, ExportEntityType.PhotoIdentification.ToString(), node)
+                                    throw new ImportException(ex, ExportEntityType.PhotoIdentification.ToString(), node)
                                     {
                                         LineNumber = lineInfo.LineNumber,
                                         LinePosition = lineInfo.LinePosition,
                                     };
-                                    throw importException;
                                 }
                             }
                         }
