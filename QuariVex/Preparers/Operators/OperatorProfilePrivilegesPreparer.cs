@@ -111,12 +111,9 @@ namespace QuariVex.Preparers.Operators
                             while (true)
                             {
                                 profileName = $"{rootProfile.GetString("PROFILENAME")} {suffix}";
-                                // A per-iteration copy, so the lambda in Any sees the candidate
-                                // from this pass.
-                                string pName = profileName; // closure
                                 // operProfList also holds clones added earlier, so two clones of
                                 // one root never share a name.
-                                if (!operProfList.Any(x => x != rootProfile && string.Equals(x.GetString("PROFILENAME"), pName, StringComparison.OrdinalIgnoreCase)))
+                                if (!operProfList.Any(x => x != rootProfile && string.Equals(x.GetString("PROFILENAME"), profileName, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     break;
                                 }
