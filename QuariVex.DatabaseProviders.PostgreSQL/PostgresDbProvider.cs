@@ -14,7 +14,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
 {
     public class PostgresDbProvider : IDatabaseProvider
     {
-        private List<(string OperationName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> _operations;
+        private List<(string PartName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)> _operations;
 
         public Version RequiredDbVersion { get; } = new Version(2, 1, 13);
         public string Host { get; set; } = "localhost";
@@ -77,19 +77,19 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
         {
             // The queue is a copy, so each import walks the full step list and _operations is left
             // unchanged.
-            var operationsQueue = new Queue<(string Key, Func<DbConnection, IProgressObserver, CancellationToken, Task> Value)>(_operations);
+            var operationsQueue = new Queue<(string PartName, Func<DbConnection, IProgressObserver, CancellationToken, Task> Handler)>(_operations);
 
             while (operationsQueue.Count > 0)
             {
                 var nextOperation = operationsQueue.Dequeue();
-                var handler = nextOperation.Value;
+                var handler = nextOperation.Handler;
 
                 // Each step reports through its own nested observer weighted by operationWeight,
                 // and its messages are prefixed with the name of the part that supplied the
                 // handler.
                 var nestedProgress = new NestedProgressObserver(progress, operationWeight)
                 {
-                    ProgressMessagePrefix = nextOperation.Key
+                    ProgressMessagePrefix = nextOperation.PartName
                 };
 
                 // Steps run strictly one after another on the same connection; an exception or
