@@ -473,17 +473,17 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                     command.Parameters.AddWithValue("pNewDriverId", NpgsqlDbType.Integer, newDriverId);
                     // One prepared command is reused for every id; only the parameter value
                     // changes per run.
-                    var actId = command.Parameters.Add("pActId", NpgsqlDbType.Integer);
-                    foreach (var v in actionTypeIds)
+                    var actionTypeIdParameter = command.Parameters.Add("pActId", NpgsqlDbType.Integer);
+                    foreach (var actionTypeId in actionTypeIds)
                     {
-                        actId.Value = v;
+                        actionTypeIdParameter.Value = actionTypeId;
                         using (var reader = command.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
                                 #region Если загружаемый драйвер не поддерживает действия, заведенные в базе, то запоминаем список идентификаторов для удаления
 
-                                unmatchedActionTypeIds.Add(v);
+                                unmatchedActionTypeIds.Add(actionTypeId);
 
                                 #endregion
                             }
@@ -504,10 +504,10 @@ ON dev.device_id = sa.target_device_id and dev.driver_instance_id = :pDin", conn
                     where sact.action_type_id = :pMsgID and d.device_id = sact.target_device_id and d.driver_instance_id = :pDin", connection))
                     {
                         command.Parameters.AddWithValue("pDin", NpgsqlDbType.Integer, din);
-                        var id = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
-                        foreach (var v in unmatchedActionTypeIds)
+                        var actionTypeIdParameter = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
+                        foreach (var actionTypeId in unmatchedActionTypeIds)
                         {
-                            id.Value = v;
+                            actionTypeIdParameter.Value = actionTypeId;
                             command.ExecuteNonQuery();
                         }
                     }
@@ -540,8 +540,8 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                 {
                     while (reader.Read())
                     {
-                        var id = reader.GetInt32(0);
-                        messageTypeIds.Add(id);
+                        var messageTypeId = reader.GetInt32(0);
+                        messageTypeIds.Add(messageTypeId);
                     }
                 }
             }
@@ -562,17 +562,17 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
               and mnew.driver_type_id = :pNewDriverId", connection))
                 {
                     command.Parameters.AddWithValue("pNewDriverId", NpgsqlDbType.Integer, newDriverId);
-                    var id = command.Parameters.Add("pId", NpgsqlDbType.Integer);
-                    foreach (var v in messageTypeIds)
+                    var messageTypeIdParameter = command.Parameters.Add("pId", NpgsqlDbType.Integer);
+                    foreach (var messageTypeId in messageTypeIds)
                     {
-                        id.Value = v;
+                        messageTypeIdParameter.Value = messageTypeId;
                         using (var reader = command.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
                                 #region Если загружаемый драйвер не поддерживает триггер, заведенный в базе, то запоминаем список идентификаторов для удаления
 
-                                unmatchedMessageTypeIds.Add(v);
+                                unmatchedMessageTypeIds.Add(messageTypeId);
 
                                 #endregion
                             }
@@ -591,10 +591,10 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
                     where mt.driver_message_type_id = :pMsgID and d.device_id = mt.device_id and d.driver_instance_id = :pDin", connection))
                     {
                         command.Parameters.AddWithValue("pDin", NpgsqlDbType.Integer, din);
-                        var id = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
-                        foreach (var v in unmatchedMessageTypeIds)
+                        var messageTypeIdParameter = command.Parameters.Add("pMsgID", NpgsqlDbType.Integer);
+                        foreach (var messageTypeId in unmatchedMessageTypeIds)
                         {
-                            id.Value = v;
+                            messageTypeIdParameter.Value = messageTypeId;
                             command.ExecuteNonQuery();
                         }
                     }
@@ -651,10 +651,10 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
  where sc.target_device_id = :pSdn", connection))
             {
                 command.Parameters.AddWithValue("pNewDriverId", NpgsqlDbType.Integer, newDriverId);
-                var id = command.Parameters.Add("pSdn", NpgsqlDbType.Integer);
+                var sdnParameter = command.Parameters.Add("pSdn", NpgsqlDbType.Integer);
                 foreach (var sdn in devicesSdn)
                 {
-                    id.Value = sdn;
+                    sdnParameter.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
@@ -704,10 +704,10 @@ ON dev.device_id = mt.device_id and dev.driver_instance_id = :pDin", connection)
  where mt.device_id = :pSdn", connection))
             {
                 command.Parameters.AddWithValue("pNewDriverId", NpgsqlDbType.Integer, newDriverId);
-                var id = command.Parameters.Add("pSdn", NpgsqlDbType.Integer);
+                var sdnParameter = command.Parameters.Add("pSdn", NpgsqlDbType.Integer);
                 foreach (var sdn in devicesSdn)
                 {
-                    id.Value = sdn;
+                    sdnParameter.Value = sdn;
                     command.ExecuteNonQuery();
                 }
             }
