@@ -217,7 +217,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
 
                     while (reader.Read())
                     {
-                        var di = new DriverInstance
+                        var instance = new DriverInstance
                         {
                             Din = reader.GetInt32(0),
                             Socket = reader.GetInt32(1),
@@ -225,7 +225,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                             DriverId = driverId
                         };
 
-                        instances.Add(di);
+                        instances.Add(instance);
                     }
 
                     return instances;
