@@ -83,7 +83,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
             {
                 // A null converter falls back to the type-based default, so callers may pass null
                 // instead of choosing an overload.
-                _parameterConverter = parameterConverter ?? new Func<string, object>(DefaultConverter);
+                _parameterConverter = parameterConverter ?? DefaultConverter;
                 DescriptionName = descriptionName;
                 PostgresName = postgresName;
                 DbType = dbType;
