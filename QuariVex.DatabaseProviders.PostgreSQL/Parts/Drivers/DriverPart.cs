@@ -513,10 +513,10 @@ values
           parent == -1 ? DBNull.Value : (object)parent);
         // The stored value is the inner SpecificParams element nested inside the outer one. A node
         // with only the outer element, or with no such element, gets NULL.
-        var additionalParams = deviceNode.Element("SpecificParams");
+        var outerSpecificParams = deviceNode.Element("SpecificParams");
         XElement specificParams = null;
-        if (additionalParams != null)
-          specificParams = additionalParams.Element("SpecificParams");
+        if (outerSpecificParams != null)
+          specificParams = outerSpecificParams.Element("SpecificParams");
         command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
           specificParams?.ToString() ?? (object)DBNull.Value);
         command.ExecuteNonQuery();
@@ -543,13 +543,13 @@ values
       // newSdn is required here. A missing attribute makes the whole driver element fail.
       var sdn = description.GetInt("newSdn");
       var tag = description.GetString("tag");
-      var additionalParams = description.Element("SpecificParams");
+      var outerSpecificParams = description.Element("SpecificParams");
       // The update runs only when the node has a newSdn other than -1, a non-empty tag and an
       // outer SpecificParams element. Child updateDevice nodes are still visited when this node is
       // skipped.
-      if (sdn != -1 && !string.IsNullOrEmpty(tag) && additionalParams != null)
+      if (sdn != -1 && !string.IsNullOrEmpty(tag) && outerSpecificParams != null)
       {
-        var specificParams = additionalParams.Element("SpecificParams");
+        var specificParams = outerSpecificParams.Element("SpecificParams");
         if (specificParams != null)
           UpdateDeviceSpecificParams(connection, sdn, specificParams);
       }
