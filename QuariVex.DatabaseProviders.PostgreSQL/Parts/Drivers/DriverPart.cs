@@ -274,7 +274,7 @@ values
 
       // Every child element becomes a device row in this group and must carry newSdn and
       // canDisarm.
-      foreach (var opsNode in hwGroupNode.Elements())
+      foreach (var deviceNode in hwGroupNode.Elements())
         try
         {
           using (var command = new NpgsqlCommand(
@@ -285,8 +285,8 @@ values
             connection))
           {
             command.Parameters.AddWithValue("pHwId", NpgsqlTypes.NpgsqlDbType.Integer, hwGroupNode.GetInt("id"));
-            command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, opsNode.GetInt("newSdn"));
-            command.Parameters.AddWithValue("pCanDisarm", NpgsqlTypes.NpgsqlDbType.Boolean, opsNode.GetBool("canDisarm"));
+            command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, deviceNode.GetInt("newSdn"));
+            command.Parameters.AddWithValue("pCanDisarm", NpgsqlTypes.NpgsqlDbType.Boolean, deviceNode.GetBool("canDisarm"));
 
             command.ExecuteNonQuery();
           }
@@ -294,7 +294,7 @@ values
         catch (Exception e)
         {
           var xmlInfo = (IXmlLineInfo)reader;
-          throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.OperationGroup}", opsNode)
+          throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.OperationGroup}", deviceNode)
             { LineNumber = xmlInfo.LineNumber, LinePosition = xmlInfo.LinePosition };
         }
     }
