@@ -238,8 +238,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                 // ReadSubtree limits loading to the current element; once it is disposed by
                 // XElement.Load, the outer reader sits on that element's end, so ReadToNextSibling
                 // moves on to the next entity.
-                var subreader = reader.ReadSubtree();
-                var description = System.Xml.Linq.XElement.Load(subreader);
+                var description = System.Xml.Linq.XElement.Load(reader.ReadSubtree());
                 Insert(connection, description);
             } 
             while (!reader.EOF && reader.ReadToNextSibling(_entityName));
