@@ -51,8 +51,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
     {
       progress.NotifyProgress("Начало процесса импорта драйверов");
 
-      var driverInfos = _importContext.GetDriversInfo(progress);
-      foreach (var driverInfo in driverInfos)
+      foreach (var driverInfo in _importContext.GetDriversInfo(progress))
       {
         progress.NotifyProgress($"Импорт драйверов \"{driverInfo.DriverName}\"");
 
