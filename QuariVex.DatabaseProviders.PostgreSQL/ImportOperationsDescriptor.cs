@@ -83,7 +83,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
             {
                 // A null converter falls back to the type-based default, so callers may pass null
                 // instead of choosing an overload.
-                _parameterConverter = parameterConverter ?? new Func<string, object>(DefaultConverter);
+                _parameterConverter = parameterConverter ?? DefaultConverter;
                 DescriptionName = descriptionName;
                 PostgresName = postgresName;
                 DbType = dbType;
@@ -238,8 +238,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL
                 // ReadSubtree limits loading to the current element; once it is disposed by
                 // XElement.Load, the outer reader sits on that element's end, so ReadToNextSibling
                 // moves on to the next entity.
-                var subreader = reader.ReadSubtree();
-                var description = System.Xml.Linq.XElement.Load(subreader);
+                var description = System.Xml.Linq.XElement.Load(reader.ReadSubtree());
                 Insert(connection, description);
             } 
             while (!reader.EOF && reader.ReadToNextSibling(_entityName));

@@ -51,8 +51,7 @@ namespace QuariVex.DatabaseProviders.PostgreSQL.Parts.Drivers
     {
       progress.NotifyProgress("Начало процесса импорта драйверов");
 
-      var driverInfos = _importContext.GetDriversInfo(progress);
-      foreach (var driverInfo in driverInfos)
+      foreach (var driverInfo in _importContext.GetDriversInfo(progress))
       {
         progress.NotifyProgress($"Импорт драйверов \"{driverInfo.DriverName}\"");
 
@@ -274,7 +273,7 @@ values
 
       // Every child element becomes a device row in this group and must carry newSdn and
       // canDisarm.
-      foreach (var opsNode in hwGroupNode.Elements())
+      foreach (var deviceNode in hwGroupNode.Elements())
         try
         {
           using (var command = new NpgsqlCommand(
@@ -285,8 +284,8 @@ values
             connection))
           {
             command.Parameters.AddWithValue("pHwId", NpgsqlTypes.NpgsqlDbType.Integer, hwGroupNode.GetInt("id"));
-            command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, opsNode.GetInt("newSdn"));
-            command.Parameters.AddWithValue("pCanDisarm", NpgsqlTypes.NpgsqlDbType.Boolean, opsNode.GetBool("canDisarm"));
+            command.Parameters.AddWithValue("pSdn", NpgsqlTypes.NpgsqlDbType.Integer, deviceNode.GetInt("newSdn"));
+            command.Parameters.AddWithValue("pCanDisarm", NpgsqlTypes.NpgsqlDbType.Boolean, deviceNode.GetBool("canDisarm"));
 
             command.ExecuteNonQuery();
           }
@@ -294,7 +293,7 @@ values
         catch (Exception e)
         {
           var xmlInfo = (IXmlLineInfo)reader;
-          throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.OperationGroup}", opsNode)
+          throw new ImportException(e, $"{driverInfo.DriverName}\\{EntityType.OperationGroup}", deviceNode)
             { LineNumber = xmlInfo.LineNumber, LinePosition = xmlInfo.LinePosition };
         }
     }
@@ -513,10 +512,10 @@ values
           parent == -1 ? DBNull.Value : (object)parent);
         // The stored value is the inner SpecificParams element nested inside the outer one. A node
         // with only the outer element, or with no such element, gets NULL.
-        var additionalParams = deviceNode.Element("SpecificParams");
+        var outerSpecificParams = deviceNode.Element("SpecificParams");
         XElement specificParams = null;
-        if (additionalParams != null)
-          specificParams = additionalParams.Element("SpecificParams");
+        if (outerSpecificParams != null)
+          specificParams = outerSpecificParams.Element("SpecificParams");
         command.Parameters.AddWithValue("pSpecificParams", NpgsqlTypes.NpgsqlDbType.Text,
           specificParams?.ToString() ?? (object)DBNull.Value);
         command.ExecuteNonQuery();
@@ -543,13 +542,13 @@ values
       // newSdn is required here. A missing attribute makes the whole driver element fail.
       var sdn = description.GetInt("newSdn");
       var tag = description.GetString("tag");
-      var additionalParams = description.Element("SpecificParams");
+      var outerSpecificParams = description.Element("SpecificParams");
       // The update runs only when the node has a newSdn other than -1, a non-empty tag and an
       // outer SpecificParams element. Child updateDevice nodes are still visited when this node is
       // skipped.
-      if (sdn != -1 && !string.IsNullOrEmpty(tag) && additionalParams != null)
+      if (sdn != -1 && !string.IsNullOrEmpty(tag) && outerSpecificParams != null)
       {
-        var specificParams = additionalParams.Element("SpecificParams");
+        var specificParams = outerSpecificParams.Element("SpecificParams");
         if (specificParams != null)
           UpdateDeviceSpecificParams(connection, sdn, specificParams);
       }
