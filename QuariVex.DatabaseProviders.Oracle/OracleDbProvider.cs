@@ -77,10 +77,10 @@ namespace QuariVex.DatabaseProviders.Oracle
 
             while (operationsQueue.Count > 0)
             {
-                var (operationName, handler)  = operationsQueue.Dequeue();
+                var (partName, handler)  = operationsQueue.Dequeue();
                 var nestedProgress = new NestedProgressObserver(progress, operationWeight)
                 {
-                    ProgressMessagePrefix = operationName,
+                    ProgressMessagePrefix = partName,
                 };
 
                 await handler(connection, nestedProgress, token);
@@ -671,7 +671,7 @@ values
         private static void CheckTriggers(OracleConnection connection, int din, int newDriverId)
         {
             var deleteList = new List<int>();
-            var triggerList = new List<int>();
+            var messageTypeIds = new List<int>();
             using (var command = new OracleCommand(
                 @"select distinct mt.msgtype_id
 from device_message_trigger mt, subdevid s
@@ -685,13 +685,13 @@ from device_message_trigger mt, subdevid s
                 {
                     while (reader.Read())
                     {
-                        var triggerId = reader.GetInt32(0);
-                        triggerList.Add(triggerId);
+                        var messageTypeId = reader.GetInt32(0);
+                        messageTypeIds.Add(messageTypeId);
                     }
                 }
             }
 
-            if (triggerList.Count != 0)
+            if (messageTypeIds.Count != 0)
             {
                 using (var lookupCmd = new OracleCommand(
                         @"select mnew.id
@@ -706,14 +706,14 @@ from device_message_trigger mt, subdevid s
                     lookupCmd.Parameters.Add("pNewDriverId", OracleDbType.Int32, newDriverId, ParameterDirection.Input);
                     var pId = lookupCmd.Parameters.Add("pId", OracleDbType.Int32, ParameterDirection.Input);
 
-                    foreach (var triggerId in triggerList)
+                    foreach (var messageTypeId in messageTypeIds)
                     {
-                        pId.Value = triggerId;
+                        pId.Value = messageTypeId;
                         using (var reader = lookupCmd.ExecuteReader())
                         {
                             if (!reader.Read())
                             {
-                                deleteList.Add(triggerId);
+                                deleteList.Add(messageTypeId);
                             }
                         }
                     }
@@ -728,9 +728,9 @@ from device_message_trigger mt, subdevid s
                     {
                         command.Parameters.Add("pDin", OracleDbType.Int32, din, ParameterDirection.Input);
                         var pMsgID = command.Parameters.Add("pMsgID", OracleDbType.Int32, ParameterDirection.Input);
-                        foreach (var triggerId in deleteList)
+                        foreach (var messageTypeId in deleteList)
                         {
-                            pMsgID.Value = triggerId;
+                            pMsgID.Value = messageTypeId;
                             command.ExecuteNonQuery();
                         }
                     }
